@@ -1,0 +1,56 @@
+using Docunet.Model.AppData.Documents;
+using Docunet.Model.Documents;
+using System.Collections.Generic;
+
+namespace Docunet.Extensions
+{
+    public static class DocunetExtensions
+    {
+        /// <summary>
+        /// Branding content lives in the shared "common" folder; every other code names its own
+        /// folder.
+        /// </summary>
+        public static string GetDocumentFolderName(this string code) => code == "BRANDING" ? "common" : code;
+        public static bool IsBranding(this IDocumentResponse response) => response?.Code == "BRANDING";
+        /// <summary>
+        /// A null document is not branding, but a document whose Response is null passes null on,
+        /// which IsBranding(response) also treats as not branding.
+        /// </summary>
+        public static bool IsBranding(this IDocument document) => document == null ? false : document.Response.IsBranding();
+        public static bool IsCrewNet(this IDocument document) => document is CrewNetDocument;
+        /// <summary>
+        /// Unlike the string overload, a null response makes response.Code throw.
+        /// </summary>
+        public static string GetDocumentFolderName(this IDocumentResponse response) => IsBranding(response) ? "common" : response.Code;
+        public static string GetContentSQLiteFileName(this IDocumentResponse response) => "content.sqlite";
+        public static string GetFTSSQLiteFileName(this IDocumentResponse response) => "fts.sqlite";
+        public static string GetManualSQLiteFileName(this IDocumentResponse response) => "manual.sqlite";
+        public static string GetTempManualSQLiteFileName(this IDocumentResponse response) => "manual-temp.sqlite";
+        public static string GetTempContentSQLiteFileName(this IDocumentResponse response) => "content-temp.sqlite";
+        /// <summary>
+        /// Branding always uses a fixed file name; other documents use the name sent in their
+        /// update.
+        /// </summary>
+        public static string GetContentVFFFileName(this IDocumentResponse response) => IsBranding(response) ? "branding.vff" : response.UpdateFileName;
+
+
+    }
+
+    public static class ObservableCollectionExtension
+    {
+        /// <summary>
+        /// Clears then adds one by one, so observers see a reset followed by one add per item
+        /// rather than a single swap. A null items list throws after the collection is already
+        /// cleared.
+        /// </summary>
+        public static void ReplaceAll<T>(this System.Collections.ObjectModel.ObservableCollection<T> obCol, IList<T> items)
+        {
+            obCol.Clear();
+
+            foreach (var item in items)
+            {
+                obCol.Add(item);
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace Docunet.Model
+{
+    /// <summary>
+    /// Maps a page sequence number to its file.
+    /// </summary>
+    [JsonObject("page_table")]
+    public class PageTable
+    {
+        [JsonProperty("page_seq")]
+        public long PageSequence { get; set; }
+        [JsonProperty("filename")]
+        public string FileName { get; set; }
+    }
+}
