@@ -8,6 +8,11 @@ namespace Dordetro.Core.Exceptions
     /// </summary>
     public class HttpResponseException : Exception
     {
+        public HttpResponseException(System.Net.Http.HttpResponseMessage response) : base($"HTTP {(int?)response?.StatusCode} {response?.ReasonPhrase}")
+        {
+            Status = response?.StatusCode ?? 0;
+        }
+
         public HttpStatusCode Status { get; set; }
     }
 }

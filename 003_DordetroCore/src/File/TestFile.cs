@@ -1,7 +1,6 @@
 using Plugin.Permissions;
 using System;
 using System.IO;
-using Dordetro.Core.ExceptionHandling;
 using Dordetro.Core.Extensions;
 using Xamarin.Essentials;
 

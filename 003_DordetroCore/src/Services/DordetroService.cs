@@ -6,11 +6,8 @@ using System;
 using System.Runtime.CompilerServices;
 using Dordetro.Core.Extensions;
 using Dordetro.Core.Model.Build;
-using Dordetro.Core.Model.Exceptions;
-using Dordetro.Core.Model.Http;
 using Dordetro.Core.Services.Interfaces;
 using Dordetro.Core.Utilities.General;
-using Dordetro.Core.Utilities.Http;
 
 namespace Dordetro.Core.Services
 {

@@ -707,6 +707,8 @@ namespace Dordetro.Core.Services
             return sharedClient;
         }
 
+        public HttpClient GetHttpClient(UserProfile user) => GetClientWithHeadersAsync(null, null, user).Result;
+
         public bool CheckConnectivity()
         {
             LoggerFacade.Log("Checking connectivity", category: Prism.Logging.Category.Debug, priority: Prism.Logging.Priority.Low);

@@ -24,6 +24,7 @@ using FileAccess = PCLStorage.FileAccess;
 
 namespace Dordetro.Core.Services
 {
+    using File = System.IO.File;
     public class StorageService : BindableBase, IStorageService
     {
         private readonly string TemporaryFolderName = "tmp";

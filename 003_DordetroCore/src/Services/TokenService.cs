@@ -41,6 +41,11 @@ namespace Dordetro.Core.Services
             }
         }
 
+        public void DestroyAllTokens()
+        {
+            TokenSourceDictionary.Clear();
+        }
+
         public bool HasTokenSource([CallerMemberName] object key = null)
         {
             return TokenSourceDictionary.ContainsKey(key);

@@ -8,7 +8,6 @@ using System.Reflection;
 using Dordetro.Core.Interfaces;
 using Dordetro.Core.Model.Info;
 using Dordetro.Core.Utilities.General;
-using Dordetro.Core.Utilities.Logging;
 using Xamarin.Forms;
 
 namespace Dordetro.Core.Model.Authentication

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 
 namespace Dordetro.Core.Utilities.Crypto
 {
+    using Stream = System.IO.Stream;
     /// <summary>
     /// A simple class used to calculate the CRC32 value of a sequence of bytes
     /// </summary>

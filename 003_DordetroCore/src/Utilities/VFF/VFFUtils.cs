@@ -10,11 +10,37 @@ using Prism.Ioc;
 
 namespace Dordetro.Core.Utilities.VFF
 {
+    using Stream = System.IO.Stream;
     public static class VFFUtils
     {
+        /// <summary>
+        /// Copies the index SQLite that the VFF embeds, located by the big-endian offset and size in its header, into dest.
+        /// </summary>
         public static async Task<IFile> ExtractVFFIndexAsync(IFile source, IFile dest)
         {
-            return null;
+            using (var input = await source.OpenAsync(PCLStorage.FileAccess.Read))
+            using (var output = await dest.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
+            {
+                var header = new byte[32];
+                input.Read(header, 0, header.Length);
+                var info = ExtractSQLiteInfo(header);
+                long offset = 0, size = 0;
+                for (var i = 0; i < 8; i++)
+                {
+                    offset = (offset << 8) | info[i];
+                    size = (size << 8) | info[i + 8];
+                }
+                input.Seek(offset, SeekOrigin.Begin);
+                output.SetLength(0);
+                var buffer = new byte[81920];
+                int read;
+                while (size > 0 && (read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, size))) > 0)
+                {
+                    output.Write(buffer, 0, read);
+                    size -= read;
+                }
+            }
+            return dest;
         }
 
         /// <summary>

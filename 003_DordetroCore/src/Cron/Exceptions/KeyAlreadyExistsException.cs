@@ -1,0 +1,8 @@
+using System;
+
+namespace Dordetro.Core.Cron.Exceptions
+{
+    public class KeyAlreadyExistsException : Exception
+    {
+    }
+}

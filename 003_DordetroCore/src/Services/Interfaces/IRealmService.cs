@@ -1,0 +1,9 @@
+using Realms;
+
+namespace Dordetro.Core.Services.Interfaces
+{
+    public interface IRealmService
+    {
+        Realm GetDefaultRealm();
+    }
+}

@@ -1,0 +1,18 @@
+namespace Dordetro.Core.Utilities.General
+{
+    public static class UserUtils
+    {
+        /// <summary>
+        /// The answer of the licence check for a device.
+        /// </summary>
+        public enum UserRegistered
+        {
+            Yes,
+            No,
+            DontKnow,
+            NetworkError,
+            NotRegistered,
+            Unregistered
+        }
+    }
+}
