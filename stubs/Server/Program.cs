@@ -108,14 +108,15 @@ app.MapGet("/files/{code}/{revisionId}/{fileName}", (string code, string revisio
     return source == null ? Results.NotFound() : Results.File(library.Pack(source), "application/octet-stream", source.FileName, enableRangeProcessing: true);
 });
 
-// Annotation sync: the form field annotationUpdates holds {"since":ms,"annotations":[{"id",..,"updated":ms,"deleted":bool}]};
-// the answer is {"serverTime":ms,"annotations":[every stored annotation of the device changed after "since"]}.
+// Annotation sync (the native library's request): the form field annotationUpdates holds
+// {"deviceKey","user","lastSync":ms,"annotations":[{"id",..,"updated":ms,"deleted":bool}]};
+// the answer is {"syncTime":ms,"annotations":[every stored annotation of the device changed after "lastSync"]}.
 app.MapPost("/query/annotation/updates", async (HttpRequest request) =>
 {
     var (form, json) = await ReadBody(request);
     var device = form.GetValueOrDefault("udid") ?? DeviceOf(request);
     var updates = JsonNode.Parse(form.GetValueOrDefault("annotationUpdates") ?? json?.ToJsonString() ?? "{}") as JsonObject ?? new JsonObject();
-    var since = (long?)updates["since"] ?? 0;
+    var since = (long?)updates["lastSync"] ?? 0;
     var answer = library.WithState(s =>
     {
         var store = Child(s["annotations"].AsObject(), device);
@@ -133,7 +134,7 @@ app.MapPost("/query/annotation/updates", async (HttpRequest request) =>
             }
         }
         var changed = new JsonArray(store.Select(p => p.Value).Where(a => ((long?)a["serverSync"] ?? 0) > since).Select(a => a.DeepClone()).ToArray());
-        return new JsonObject { ["serverTime"] = now, ["annotations"] = changed };
+        return new JsonObject { ["syncTime"] = now, ["annotations"] = changed };
     });
     return Results.Text(answer.ToJsonString(), "application/json");
 });

@@ -5,7 +5,7 @@ using Docunet.Model.AppData.Layout;
 using Docunet.Model.Documents;
 using Docunet.Model.Webview;
 using Docunet.Services.Extras;
-using Docunet.Services.StaticMethods;
+using static Docunet.Services.StaticMethods;
 using Microsoft.AppCenter.Crashes;
 using Prism.Events;
 using System;
@@ -20,6 +20,7 @@ namespace Docunet.Events
     public class AcceptScrimInputEvent : PubSubEvent { }
     public class ActivateTabAnnotationsEvent : PubSubEvent { }
     public class AdjustMasterEvent : PubSubEvent<int> { }
+    public class AnnotationsCategoryRequestedEvent : PubSubEvent<MarshalledAnnotationResult> { }
     public class BuildTagListEvent : PubSubEvent { }
     public class ChangeSearchFilterEvent : PubSubEvent<int> { }
     public class ClearUpdatesFilterEvent : PubSubEvent { }
@@ -52,12 +53,14 @@ namespace Docunet.Events
     public class HighlightAndScrollDocumentEvent : PubSubEvent { }
     public class HighlightDocumentEvent : PubSubEvent<string> { }
     public class InjectJavascriptEvent : PubSubEvent<JavascriptBundleArgs> { }
+    public class JumpToPreviousAnnotationEvent : PubSubEvent { }
     public class MasterOnAppearingEvent : PubSubEvent { }
     public class NavigateDetailToPage : PubSubEvent<Type> { }
     public class NavigateToMangeProfilesEvent : PubSubEvent { }
     public class NavigateToProfileEvent : PubSubEvent<UserProfile> { }
     public class NewGenDeviceEvent : PubSubEvent { }
     public class NextHighlightSearchEvent : PubSubEvent { }
+    public class NotifyScriptReceived : PubSubEvent<string> { }
     public class OnScrollEndedEvent : PubSubEvent { }
     public class OnScrollEvent : PubSubEvent { }
     public class OnStartupCompleteEvent : PubSubEvent { }
@@ -96,4 +99,20 @@ namespace Docunet.Events
     public class UpdateCrewNetGroupUnreadCount : PubSubEvent<CrewNetDocument> { }
     public class UpdateDetailEvent : PubSubEvent<string> { }
     public class UpdateSearchColorEvent : PubSubEvent<MarshalledSearchResult> { }
+    public class URISchemeEvent : PubSubEvent { }
+    public class WebViewMarginsEvent : PubSubEvent<WebViewMarginsEventArgs> { }
+
+    /// <summary>
+    /// Whether the web view keeps a margin for the top and bottom bars (a pinned bar takes space).
+    /// </summary>
+    public class WebViewMarginsEventArgs : EventArgs
+    {
+        public WebViewMarginsEventArgs(bool topMargin, bool bottomMargin)
+        {
+            TopMargin = topMargin;
+            BottomMargin = bottomMargin;
+        }
+        public bool TopMargin { get; }
+        public bool BottomMargin { get; }
+    }
 }

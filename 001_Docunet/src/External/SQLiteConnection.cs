@@ -46,7 +46,7 @@ namespace Docunet.External
             Commons = DependencyService.Get<ISearch>();
             var returnCode1 = Commons.ext_sqlite3_initialize();
             // Return codes are ignored; success is judged only by whether a handle came back.
-            var returnCode2 = Commons.ext_sqlite3_open_v2(filepath, out _database);
+            Commons.ext_sqlite3_open_v2(filepath, out _database);
             if (_database == IntPtr.Zero)
             {
                 // Clears any partial state so later calls see a zero handle and bail out early.
@@ -68,7 +68,7 @@ namespace Docunet.External
             }
             // Length -1 makes SQLite read the query up to its terminator; anything after the first
             // statement is not run.
-            var returnCode1 = Commons.ext_sqlite3_prepare_v2(_database, query, -1, out _statement, out var pzTail);
+            Commons.ext_sqlite3_prepare_v2(_database, query, -1, out _statement, out var pzTail);
             if (_statement == IntPtr.Zero)
             {
                 return execute;
@@ -97,7 +97,7 @@ namespace Docunet.External
 
             // The table name is joined into the SQL text as given, so it must be a plain table
             // identifier.
-            var returnCode1 = Commons.ext_sqlite3_prepare_v2(_database, "select count(*) from " + tableName, -1, out _statement, out var pzTail);
+            Commons.ext_sqlite3_prepare_v2(_database, "select count(*) from " + tableName, -1, out _statement, out var pzTail);
             if (_statement == IntPtr.Zero)
             {
                 return -1;
@@ -116,7 +116,7 @@ namespace Docunet.External
             {
                 return new List<T>();
             }
-            var returnCode1 = Commons.ext_sqlite3_prepare_v2(_database, query, -1, out _statement, out var pzTail);
+            Commons.ext_sqlite3_prepare_v2(_database, query, -1, out _statement, out var pzTail);
             if (_statement == IntPtr.Zero)
             {
                 return new List<T>();

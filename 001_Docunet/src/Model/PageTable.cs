@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Docunet.Model
+namespace Docunet.Model.Documents
 {
     /// <summary>
     /// Maps a page sequence number to its file.

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-namespace Docunet.Model
+namespace Docunet.Model.Documents
 {
     /// <summary>
     /// Bar layout sent to the web viewer, with heights in physical pixels.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Docunet.Model
+namespace Docunet.Model.Documents
 {
     /// <summary>
     /// Links a referenced file to the file containing it.

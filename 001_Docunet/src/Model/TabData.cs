@@ -4,7 +4,7 @@ using Prism.Mvvm;
 using Realms;
 using Dordetro.Core.Model.ListView;
 
-namespace Docunet.Model {
+namespace Docunet.Model.Documents {
 	/// <summary>
 	/// A viewer tab; also serves as a list item through IGroupItem.
 	/// </summary>

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Docunet.Model
+namespace Docunet.Model.Documents
 {
     /// <summary>
     /// Tab code paired with its display label.

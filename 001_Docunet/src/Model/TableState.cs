@@ -2,7 +2,7 @@ using Docunet.Services;
 using Prism.Mvvm;
 using System;
 
-namespace Docunet.Model
+namespace Docunet.Model.Documents
 {
     /// <summary>
     /// Tracks the document and section the contents view is showing, plus the header text.

@@ -11,6 +11,7 @@ using Dordetro.Core.Model.ListView;
 using WebView;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Tab = Docunet.Model.AppData.Layout.Tab;
 
 namespace Docunet.Services {
     /// <summary>

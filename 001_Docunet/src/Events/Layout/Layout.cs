@@ -54,4 +54,7 @@ namespace Docunet.Events.Layout
     public class ShowHideBottomContainerEvent : PubSubEvent<PopUpBarStateChange>
     {
     }
+    public class ShowHideTopContainerEvent : PubSubEvent<PopUpBarStateChange> { }
+    public class UpdateThumbnailVisibility : PubSubEvent { }
+    public class ZoomTranslateImageViewer : PubSubEvent<bool> { }
 }

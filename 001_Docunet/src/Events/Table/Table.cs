@@ -16,6 +16,7 @@ namespace Docunet.Events.Table
 
     internal class HGroupCollapsedEvent : PubSubEvent<Dictionary<long, IGroup>> { }
     public class HGroupsExpandedEvent : PubSubEvent<bool> { }
+    public class MetricsUploadEvent : PubSubEvent { }
     public class MasterPageTabEvent : PubSubEvent<Page> { }
     public class NavigateCrewNetToTOC : PubSubEvent { }
     public class PerformSearchEvent: PubSubEvent { }
@@ -56,6 +57,7 @@ namespace Docunet.Events.Table
     public class TabDataUpdatedEvent : PubSubEvent<IList<TabList>> { }
     public class TableSectionsScrollEvent: PubSubEvent<double> { }
     public class UpdateGroupExpansionEvent : PubSubEvent { }
+    public class UpdateFilterEvent : PubSubEvent { }
     public class UpdateSectionsEvent : PubSubEvent<UpdateSectionsEventArgs> { }
 
     /// <summary>

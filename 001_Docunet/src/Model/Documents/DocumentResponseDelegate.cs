@@ -4,8 +4,6 @@ using Docunet.Services;
 using Newtonsoft.Json;
 using Dordetro.Core.Model.Downloader;
 using Dordetro.Core.Services;
-using Dordetro.Core.Services.Downloader;
-using Dordetro.Core.Threads;
 using Device = Xamarin.Forms.Device;
 
 namespace Docunet.Model.Documents

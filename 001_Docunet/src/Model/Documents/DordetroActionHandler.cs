@@ -1,5 +1,4 @@
 using System;
-using Dordetro.Core.Model.Documents;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

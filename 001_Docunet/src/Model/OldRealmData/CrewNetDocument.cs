@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Numerics;
 using System.Reflection;
-using Docunet.Helpers;
 using Docunet.Model.Documents;
 using Realms;
 using Xamarin.Forms;

@@ -1,4 +1,5 @@
 using System;
+using Docunet.Model.DataInterfaces;
 using Realms;
 
 namespace Docunet.Model.RealmData
@@ -8,7 +9,7 @@ namespace Docunet.Model.RealmData
     /// through reflection, so removing it can leave a release build unable to map stored fields.
     /// </summary>
     [Realms.Preserve(AllMembers = true)]
-    public class CrewNetDocumentResponseV2 : RealmObject
+    public class CrewNetDocumentResponseV2 : RealmObject, ICrewNetDocumentResponseRecord
     {
 
         /// <summary>

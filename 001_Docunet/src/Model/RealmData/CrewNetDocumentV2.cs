@@ -1,4 +1,5 @@
 using System;
+using Docunet.Model.DataInterfaces;
 using Realms;
 using Newtonsoft.Json;
 
@@ -9,7 +10,7 @@ namespace Docunet.Model.RealmData
     /// or removing one changes the stored schema.
     /// </summary>
     [Realms.Preserve(AllMembers = true)]
-    public class CrewNetDocumentV2 : RealmObject
+    public class CrewNetDocumentV2 : RealmObject, ICrewNetDocumentRecord
     {
         /// <summary>
         /// Id is the primary key, so it must be unique and is the value used to find and replace an
@@ -45,6 +46,7 @@ namespace Docunet.Model.RealmData
         /// </summary>
         [Preserve]
         public CrewNetDocumentResponseV2 Contents { get; set; }
+        ICrewNetDocumentResponseRecord ICrewNetDocumentRecord.Contents { get => Contents; set => Contents = (CrewNetDocumentResponseV2)value; }
 
         [Preserve]
         public DateTimeOffset Created { get; set; }

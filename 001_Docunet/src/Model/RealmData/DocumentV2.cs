@@ -17,7 +17,7 @@ namespace Docunet.Model.RealmData
     [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
     [Woven(typeof(RealmHelper))]
     [Preserve(true, false)]
-    public class DocumentV2 : RealmObject, System.Reflection.IReflectableType
+    public class DocumentV2 : RealmObject, IDocumentRecord, System.Reflection.IReflectableType
     {
         private string _id;
         private string _owner;
@@ -78,6 +78,8 @@ namespace Docunet.Model.RealmData
 			get { return IsManaged ? GetObjectValue<DocumentResponseV2>("Contents") : this._contents; }
 			set { if (!IsManaged) { this._contents = value; RaisePropertyChanged(nameof(Contents)); } else SetObjectValue("Contents", value); }
 		}
+
+        IDocumentResponseRecord IDocumentRecord.Contents { get => Contents; set => Contents = (DocumentResponseV2)value; }
 
         [Preserve]
         [WovenProperty]

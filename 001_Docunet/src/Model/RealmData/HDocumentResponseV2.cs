@@ -1,10 +1,11 @@
+using Docunet.Model.DataInterfaces;
 using Realms;
 
 namespace Docunet.Model.RealmData
 {
     #pragma warning disable CS1591
 
-    public class HDocumentResponseV2 : RealmObject
+    public class HDocumentResponseV2 : RealmObject, IHDocumentResponseRecord
     {
         [PrimaryKey] public string Id { get; set; }
         public string JSON { get; set; }
@@ -14,5 +15,6 @@ namespace Docunet.Model.RealmData
         /// place.
         /// </summary>
         public HGroupDocumentResponseV2 Parent { get; set; }
+        IHGroupDocumentResponseRecord IHDocumentResponseRecord.Parent { get => Parent; set => Parent = (HGroupDocumentResponseV2)value; }
     }
 }

@@ -1,11 +1,12 @@
 using System;
+using Docunet.Model.DataInterfaces;
 using Realms;
 
 namespace Docunet.Model.RealmData
 {
     #pragma warning disable CS1591
 
-    public class HDocumentV2 : RealmObject
+    public class HDocumentV2 : RealmObject, IHDocumentRecord
     {
         [PrimaryKey] public string Id { get; set; }
         public string Owner { get; set; }
@@ -18,6 +19,7 @@ namespace Docunet.Model.RealmData
         /// contents. It may be null.
         /// </summary>
         public HDocumentResponseV2 Contents { get;set; }
+        IHDocumentResponseRecord IHDocumentRecord.Contents { get => Contents; set => Contents = (HDocumentResponseV2)value; }
         /// <summary>
         /// Realm keeps these instants but not their original offsets.
         /// </summary>

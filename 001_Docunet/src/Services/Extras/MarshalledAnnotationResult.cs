@@ -4,7 +4,6 @@ using Prism.Mvvm;
 using System;
 using System.Runtime.InteropServices;
 using Dordetro.Core.Model.ListView;
-using SkiaSharp;
 using Dordetro.Core.Utilities.Unsafe;
 using Xamarin.Forms;
 

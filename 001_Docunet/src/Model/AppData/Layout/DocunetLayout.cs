@@ -1,7 +1,6 @@
 using Dordetro.Core.Model.AppData;
 using Docunet.Model.Documents;
 using Newtonsoft.Json;
-using Docunet.Services.DocunetConfiguration;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.DataInterfaces;
 using Docunet.Services;

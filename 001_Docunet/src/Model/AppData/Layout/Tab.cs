@@ -7,7 +7,6 @@ using System.ComponentModel;
 using Docunet.Extensions;
 using Docunet.Services;
 using Prism.Unity;
-using Dordetro.Core.Model.Documents;
 using System.Linq;
 using Docunet.Services.Extras;
 using Docunet.Model.Documents;
@@ -15,7 +14,6 @@ using Xamarin.Forms;
 using Dordetro.Core.Services.Interfaces;
 using Prism.Logging;
 using Docunet.Model.DataInterfaces;
-using Docunet.Services.DocunetConfiguration;
 using System.Collections.Concurrent;
 
 namespace Docunet.Model.AppData.Layout

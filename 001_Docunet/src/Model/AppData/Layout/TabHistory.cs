@@ -1,11 +1,8 @@
-using Dordetro.Core.Model.Documents;
 using Prism.Mvvm;
 using Dordetro.Core.Model.AppData;
 using Docunet.Extensions;
 using Prism.Unity;
 using Docunet.Services;
-using Dordetro.Core.Validation;
-using Dordetro.Core.Model.AppData.Documents;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.DataInterfaces;
 
