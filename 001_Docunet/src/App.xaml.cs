@@ -38,6 +38,8 @@ using Microsoft.Azure.NotificationHubs;
 using Newtonsoft.Json;
 using Microsoft.AppCenter.Crashes;
 using Docunet.Native;
+using Prism.Logging;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet
 {
@@ -251,7 +253,7 @@ namespace Docunet
                 if (docunetManualService.GetDocument("BRANDING", user.DeviceID) == null)
                 {
                     var navParams = new NavigationParameters { { "profile", user }, { "error", "Failed to get Branding from the Server. Please try again." } };
-                    await NavigationService.NavigateAsync($"/{nameof(Views.UnregistrationPage)}", navParams);
+                    await NavigationService.NavigateAsync($"/{nameof(Dordetro.Core.Views.UnregistrationPage)}", navParams);
                     return false;
                 }
             }
@@ -323,6 +325,7 @@ namespace Docunet
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
             base.RegisterTypes(containerRegistry);
+            globalContainerRegistry = containerRegistry as Prism.Unity.UnityContainerExtension;
 
             containerRegistry.RegisterSingleton<ILoggingService, AppCenterLogger>();
         }

@@ -1,12 +1,7 @@
-using Docunet.Controls.Errors;
-using Docunet.Controls.FAB;
-using Docunet.Shared;
-using Docunet.Views.Bookings;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Prism.Services;
 using Dordetro.Core.Utilities;
-using Dordetro.UI.Resources;
 using PrismApp = Prism.PrismApplicationBase;
 using Xamarin.Essentials;
 using Xamarin.Forms;

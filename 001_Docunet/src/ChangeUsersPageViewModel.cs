@@ -1,7 +1,3 @@
-using Docunet.Resources;
-using Docunet.StateMachine;
-using Docunet.Views.Authentication;
-using Docunet.Views.Login;
 using Newtonsoft.Json.Linq;
 using Prism.Common;
 using Prism.Events;
@@ -11,11 +7,7 @@ using Prism.Services;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Dordetro.Core.Model.API.Response;
-using Dordetro.Core.Model.Enums;
-using Dordetro.Core.Model.Project;
 using Dordetro.Core.Services.Interfaces;
-using Dordetro.Core.Services.Sync;
 using Dordetro.Core.Utilities;
 using Dordetro.Core.Utilities.General;
 using Xamarin.Essentials;
@@ -71,7 +63,7 @@ namespace Docunet
 
                 if (regType == UserUtils.UserRegistered.Unregistered)
                 {
-                    await navigationService.NavigateAsync($"{nameof(Views.Authentication.AuthenticationPage)}");
+                    await navigationService.NavigateAsync($"{nameof(Dordetro.Core.Views.AuthenticationPage)}");
                 }
                 else
                 {
@@ -86,7 +78,7 @@ namespace Docunet
                 // With no current user, sign-in is needed only when no users are stored at all.
                 if (userService.AllUsers.Count() == 0)
                 {
-                    await navigationService.NavigateAsync($"{nameof(Views.Authentication.AuthenticationPage)}");
+                    await navigationService.NavigateAsync($"{nameof(Dordetro.Core.Views.AuthenticationPage)}");
                 }
                 else
                 {

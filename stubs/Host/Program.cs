@@ -1,16 +1,516 @@
-// Device stand-in: the program that plays MainActivity's part and starts the app.
+// Device stand-in (program DocunetHost): plays MainActivity's part — sets up the platform, registers the platform's
+// services, starts the app — and is the screen and the finger: it reads typed commands on stdin and prints what is
+// on screen. Commands: screen, tap NAME|TEXT, hold NAME|TEXT, type NAME TEXT, select NAME INDEX|TEXT, toggle NAME,
+// back, answer BUTTON, js MESSAGE, jsresult VALUE, push, sleep, resume, wait SECONDS, quit.
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Docunet.Droid.Externals;
+using Docunet.External;
+using Docunet.Internal;
+using Docunet.Native;
+using Docunet.Services;
+using Docunet.Utilities.UriScheme;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 
 namespace Docunet.Host
 {
     public static class Program
     {
+        private static MainThreadDispatcher main;
+        private static App app;
+        private static AlertArguments alert;
+        private static ActionSheetArguments actionSheet;
+
         public static int Main(string[] args)
         {
-            var dispatcher = MainThreadDispatcher.StartThread();
-            HeadlessPlatformServices.Install(dispatcher);
-            Console.Error.WriteLine("DocunetHost: the app is not in the build yet.");
-            return 1;
+            main = MainThreadDispatcher.StartThread();
+            HeadlessPlatformServices.Install(main);
+            RegisterPlatformServices();
+            main.Invoke(Start(args));
+            var input = Console.In;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                Console.WriteLine("> " + line);
+                if (line == "quit")
+                {
+                    break;
+                }
+                try
+                {
+                    Run(line);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("error: " + (e.InnerException ?? e).Message);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>The platform's implementations, as the Android project registers them.</summary>
+        public static void RegisterPlatformServices()
+        {
+            DependencyService.RegisterSingleton<Docunet.Services.IAppService>(new HostAppService());
+            DependencyService.RegisterSingleton<Dordetro.Core.Services.Interfaces.IAppService>(new HostAppService());
+            DependencyService.RegisterSingleton<IPermissionsService>(new HostPermissionsService());
+            DependencyService.RegisterSingleton<ISearch>(new Search());
+            DependencyService.RegisterSingleton<IAnnotate>(new Annotate());
+            DependencyService.RegisterSingleton<IAssemblyDependency>(new HostAssemblyDependency());
+            DependencyService.RegisterSingleton<IDisplayConfiguration>(new HostDisplayConfiguration());
+            DependencyService.RegisterSingleton<IOrientationHandler>(new HostOrientationHandler());
+            DependencyService.RegisterSingleton<IDocunetImportAdapter>(new HostImportAdapter());
+            DependencyService.RegisterSingleton<INoSleepService>(new HostNoSleepService());
+        }
+
+        private static Action Start(string[] args)
+        {
+            return () =>
+            {
+                var display = DeviceDisplay.MainDisplayInfo;
+                App.NavigationBarHeight = 0;
+                App.ScreenWidth = (int)(display.Width / display.Density);
+                App.ScreenHeight = (int)(display.Height / display.Density);
+                var link = args.SkipWhile(a => a != "--link").Skip(1).FirstOrDefault();
+                if (link != null)
+                {
+                    URISchemeSingleton.GetInstance().UriScheme = new Uri(link);
+                }
+                MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Program), Page.AlertSignalName, (page, arguments) => alert = arguments);
+                MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Program), Page.ActionSheetSignalName, (page, arguments) => actionSheet = arguments);
+                app = new App();
+                app.PageAppearing += (sender, page) => EnablePlatform(page);
+                PopupNavigation.Instance.Pushed += (sender, e) => EnablePlatform(e.Page);
+                app.SendStart();
+            };
+        }
+
+        private static void Run(string line)
+        {
+            main.Invoke(() => Pages().ToList().ForEach(EnablePlatform));
+            var parts = line.Split(' ', 2);
+            var argument = parts.Length > 1 ? parts[1] : "";
+            switch (parts[0])
+            {
+                case "screen":
+                    main.Invoke(() => Console.Write(Screen()));
+                    break;
+                case "tap":
+                    main.Invoke(() => Tap(Find(argument)));
+                    break;
+                case "hold":
+                    main.Invoke(() => Hold(Find(argument)));
+                    break;
+                case "type":
+                    var typed = argument.Split(' ', 2);
+                    main.Invoke(() => Type(Find(typed[0]), typed.Length > 1 ? typed[1] : ""));
+                    break;
+                case "select":
+                    var selected = argument.Split(' ', 2);
+                    main.Invoke(() => Select(Find(selected[0]), selected.Length > 1 ? selected[1] : "0"));
+                    break;
+                case "toggle":
+                    main.Invoke(() => Toggle(Find(argument)));
+                    break;
+                case "back":
+                    main.Invoke(Back);
+                    break;
+                case "answer":
+                    main.Invoke(() => Answer(argument));
+                    break;
+                case "js":
+                    main.Invoke(() => WebView().SendScriptMessage(argument));
+                    break;
+                case "jsresult":
+                    main.Invoke(() => WebView().QueueScriptResult(argument));
+                    break;
+                case "push":
+                    // As the messaging service does: on its own thread, not the main thread.
+                    app.MessageRecieved();
+                    break;
+                case "sleep":
+                    main.Invoke(app.SendSleep);
+                    break;
+                case "resume":
+                    main.Invoke(app.SendResume);
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)));
+                    break;
+                default:
+                    throw new ArgumentException("unknown command " + parts[0]);
+            }
+        }
+
+        /// <summary>The pages on screen, bottom first: the main page, modal pages, popups.</summary>
+        private static IEnumerable<Page> Pages()
+        {
+            if (app.MainPage == null)
+            {
+                yield break;
+            }
+            yield return app.MainPage;
+            foreach (var modal in app.MainPage.Navigation.ModalStack)
+            {
+                yield return modal;
+            }
+            foreach (var popup in PopupNavigation.Instance.PopupStack)
+            {
+                yield return popup;
+            }
+        }
+
+        private static Page TopPage => Pages().LastOrDefault();
+
+        private static string Screen()
+        {
+            var text = new System.Text.StringBuilder();
+            foreach (var page in Pages())
+            {
+                text.AppendLine($"[{page.GetType().Name}] {page.Title}");
+                Describe(page, Names(page), 1, text);
+            }
+            if (alert != null)
+            {
+                text.AppendLine($"[alert] {alert.Title}: {alert.Message} | {alert.Accept} | {alert.Cancel}");
+            }
+            if (actionSheet != null)
+            {
+                text.AppendLine($"[action sheet] {actionSheet.Title}: {string.Join(" | ", actionSheet.Buttons)} | {actionSheet.Cancel}");
+            }
+            return text.ToString();
+        }
+
+        private static void Describe(Element element, Dictionary<Element, string> names, int depth, System.Text.StringBuilder text)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                return;
+            }
+            var shown = Shown(element);
+            names.TryGetValue(element, out var name);
+            if (shown != null || name != null)
+            {
+                text.AppendLine($"{new string(' ', depth * 2)}{element.GetType().Name}{(name != null ? " #" + name : "")}{(shown != null ? ": " + shown : "")}");
+            }
+            if (element is Page page && !(element is ContentPage))
+            {
+                foreach (var child in CurrentChildren(page))
+                {
+                    Describe(child, names, depth + 1, text);
+                }
+                return;
+            }
+            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+            {
+                Describe(child, names.Count > 0 && child is Page ? Names(child) : MergeNames(names, child), depth + 1, text);
+            }
+        }
+
+        private static IEnumerable<Element> CurrentChildren(Page page)
+        {
+            switch (page)
+            {
+                case MasterDetailPage masterDetail:
+                    return new Element[] { masterDetail.IsPresented || masterDetail.MasterBehavior == MasterBehavior.Split ? masterDetail.Master : null, masterDetail.Detail }.Where(p => p != null);
+                case NavigationPage navigation:
+                    return new Element[] { navigation.CurrentPage }.Where(p => p != null);
+                case TabbedPage tabbed:
+                    return new Element[] { tabbed.CurrentPage }.Where(p => p != null);
+                default:
+                    return ((IElementController)page).LogicalChildren;
+            }
+        }
+
+        /// <summary>What a person sees of an element: its text or value.</summary>
+        private static string Shown(Element element)
+        {
+            switch (element)
+            {
+                case Label label:
+                    return label.FormattedText?.ToString() ?? label.Text;
+                case Button button:
+                    return "[" + button.Text + "]";
+                case Entry entry:
+                    return $"'{entry.Text}' ({entry.Placeholder})";
+                case Editor editor:
+                    return $"'{editor.Text}'";
+                case SearchBar search:
+                    return $"'{search.Text}' ({search.Placeholder})";
+                case Switch toggle:
+                    return toggle.IsToggled ? "on" : "off";
+                case CheckBox check:
+                    return check.IsChecked ? "checked" : "unchecked";
+                case Picker picker:
+                    return $"{picker.SelectedItem ?? "(none)"} of {picker.Items.Count}";
+                case Slider slider:
+                    return slider.Value.ToString();
+                case Image image:
+                    return image.Source?.ToString();
+                case ActivityIndicator indicator:
+                    return indicator.IsRunning ? "busy" : null;
+                case WebView.FormsWebView web:
+                    return $"web view {web.LoadedSource ?? web.Source}";
+            }
+            var type = element.GetType();
+            foreach (var property in new[] { "Text", "IsOn", "Value", "BadgeText", "ItemsSource" })
+            {
+                var info = type.GetProperty(property);
+                if (info != null && type.Namespace != "Xamarin.Forms")
+                {
+                    var value = info.GetValue(element);
+                    return property == "ItemsSource" ? (value is IEnumerable items ? items.Cast<object>().Count() + " items" : null) : value?.ToString();
+                }
+            }
+            return null;
+        }
+
+        /// <summary>x:Name fields of a page or templated view.</summary>
+        private static Dictionary<Element, string> Names(Element root)
+        {
+            var names = new Dictionary<Element, string>();
+            for (var type = root.GetType(); type != null && type.Assembly != typeof(Element).Assembly; type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                {
+                    if (typeof(Element).IsAssignableFrom(field.FieldType) && field.GetValue(root) is Element element && !names.ContainsKey(element))
+                    {
+                        names[element] = field.Name;
+                    }
+                }
+            }
+            return names;
+        }
+
+        private static Dictionary<Element, string> MergeNames(Dictionary<Element, string> names, Element child)
+        {
+            if (child is ContentView && child.GetType().Assembly != typeof(Element).Assembly)
+            {
+                foreach (var pair in Names(child))
+                {
+                    names.TryAdd(pair.Key, pair.Value);
+                }
+            }
+            return names;
+        }
+
+        private static IEnumerable<Element> Visible(Element element)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                yield break;
+            }
+            yield return element;
+            var children = element is Page page && !(element is ContentPage) ? CurrentChildren(page) : ((IElementController)element).LogicalChildren;
+            foreach (var child in children.ToList())
+            {
+                foreach (var descendant in Visible(child))
+                {
+                    yield return descendant;
+                }
+            }
+        }
+
+        /// <summary>The element named so, or showing that text, on the top page first.</summary>
+        private static Element Find(string nameOrText)
+        {
+            foreach (var page in Pages().Reverse())
+            {
+                var names = new Dictionary<Element, string>();
+                foreach (var element in Visible(page))
+                {
+                    foreach (var pair in Names(element))
+                    {
+                        names.TryAdd(pair.Key, pair.Value);
+                    }
+                }
+                var found = Visible(page).FirstOrDefault(e => names.TryGetValue(e, out var n) && n == nameOrText)
+                    ?? Visible(page).FirstOrDefault(e => Shown(e)?.Trim('[', ']') == nameOrText)
+                    ?? Visible(page).FirstOrDefault(e => Shown(e)?.Contains(nameOrText) == true);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            throw new ArgumentException("nothing on screen is named or shows " + nameOrText);
+        }
+
+        private static void Tap(Element element)
+        {
+            if (element is Button button)
+            {
+                button.SendClicked();
+                return;
+            }
+            for (var current = element; current != null; current = current.Parent)
+            {
+                if (current is View view)
+                {
+                    var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+                    if (tap != null)
+                    {
+                        tap.SendTapped(view);
+                        return;
+                    }
+                }
+                if (InvokeHook(current, "SendItemTapped", element.BindingContext))
+                {
+                    return;
+                }
+            }
+            throw new ArgumentException("nothing to tap there");
+        }
+
+        private static void Hold(Element element)
+        {
+            for (var current = element; current != null; current = current.Parent)
+            {
+                if (InvokeHook(current, "SendLongPress", null) || InvokeHook(current, "SendLongPressed", null) || InvokeHook(current, "SendItemHolding", element.BindingContext))
+                {
+                    return;
+                }
+            }
+            throw new ArgumentException("nothing to hold there");
+        }
+
+        /// <summary>Calls a control's stand-in hook (a list's SendItemTapped, a view's SendLongPress, ...).</summary>
+        private static bool InvokeHook(Element element, string hook, object item)
+        {
+            var method = element.GetType().GetMethods().FirstOrDefault(m => m.Name == hook && m.GetParameters().Length == (item == null && hook.StartsWith("SendLong") ? 0 : 1));
+            if (method == null)
+            {
+                return false;
+            }
+            method.Invoke(element, method.GetParameters().Length == 0 ? null : new[] { item });
+            return true;
+        }
+
+        private static void Type(Element element, string text)
+        {
+            switch (element)
+            {
+                case Entry entry:
+                    entry.Text = text;
+                    entry.SendCompleted();
+                    break;
+                case SearchBar search:
+                    search.Text = text;
+                    search.OnSearchButtonPressed();
+                    break;
+                case InputView input:
+                    input.Text = text;
+                    break;
+                default:
+                    var inner = Visible(element).OfType<InputView>().FirstOrDefault() ?? throw new ArgumentException("nothing to type into");
+                    Type(inner, text);
+                    break;
+            }
+        }
+
+        private static void Select(Element element, string choice)
+        {
+            if (element is Picker picker)
+            {
+                picker.SelectedIndex = int.TryParse(choice, out var index) ? index : picker.Items.IndexOf(choice);
+                return;
+            }
+            var items = (element.GetType().GetProperty("ItemsSource")?.GetValue(element) as IEnumerable)?.Cast<object>().ToList()
+                ?? throw new ArgumentException("nothing to select from");
+            var item = int.TryParse(choice, out var position) ? items[position] : items.First(i => i.ToString() == choice);
+            if (!InvokeHook(element, "SendItemTapped", item))
+            {
+                throw new ArgumentException("nothing to select from");
+            }
+        }
+
+        private static void Toggle(Element element)
+        {
+            switch (element)
+            {
+                case Switch toggle:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    break;
+                case CheckBox check:
+                    check.IsChecked = !check.IsChecked;
+                    break;
+                default:
+                    var isOn = element.GetType().GetProperty("IsOn") ?? element.GetType().GetProperty("IsToggled") ?? throw new ArgumentException("nothing to toggle");
+                    isOn.SetValue(element, !(isOn.GetValue(element) as bool? ?? false));
+                    break;
+            }
+        }
+
+        /// <summary>The back button: the top popup, modal page or page handles it, else the platform pops, else the app goes home.</summary>
+        private static async void Back()
+        {
+            var top = TopPage;
+            if (top == null || top.SendBackButtonPressed())
+            {
+                return;
+            }
+            if (PopupNavigation.Instance.PopupStack.Contains(top))
+            {
+                await PopupNavigation.Instance.PopAsync();
+            }
+            else if (app.MainPage.Navigation.ModalStack.Contains(top))
+            {
+                await app.MainPage.Navigation.PopModalAsync();
+            }
+            else
+            {
+                Console.WriteLine("home: the app is in the background");
+                app.SendSleep();
+            }
+        }
+
+        private static void Answer(string button)
+        {
+            if (alert != null)
+            {
+                var answered = alert;
+                alert = null;
+                answered.SetResult(button == answered.Accept);
+            }
+            else if (actionSheet != null)
+            {
+                var answered = actionSheet;
+                actionSheet = null;
+                answered.SetResult(button);
+            }
+            else
+            {
+                throw new ArgumentException("no alert is open");
+            }
+        }
+
+        private static WebView.FormsWebView WebView()
+        {
+            return Pages().Reverse().SelectMany(Visible).OfType<WebView.FormsWebView>().FirstOrDefault() ?? throw new ArgumentException("no web view on screen");
+        }
+
+        /// <summary>The renderer marks what it shows as live (alerts wait for it).</summary>
+        private static void EnablePlatform(Element element)
+        {
+            if (element is VisualElement visual)
+            {
+                visual.IsPlatformEnabled = true;
+            }
+            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+            {
+                EnablePlatform(child);
+            }
         }
     }
 }

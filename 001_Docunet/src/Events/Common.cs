@@ -100,7 +100,6 @@ namespace Docunet.Events
     public class UpdateDetailEvent : PubSubEvent<string> { }
     public class UpdateSearchColorEvent : PubSubEvent<MarshalledSearchResult> { }
     public class URISchemeEvent : PubSubEvent { }
-    public class WebViewMarginsEvent : PubSubEvent<WebViewMarginsEventArgs> { }
 
     /// <summary>
     /// Whether the web view keeps a margin for the top and bottom bars (a pinned bar takes space).

@@ -52,5 +52,15 @@ namespace Docunet.Extensions
                 obCol.Add(item);
             }
         }
+
+        /// <summary>
+        /// Moves the item at oldIndex to newIndex, shifting the items between.
+        /// </summary>
+        public static void MoveTo<T>(this IList<T> list, int oldIndex, int newIndex)
+        {
+            var item = list[oldIndex];
+            list.RemoveAt(oldIndex);
+            list.Insert(newIndex, item);
+        }
     }
 }

@@ -180,6 +180,54 @@ namespace Docunet.External
             return jsonArray.ToObject<List<T>>();
         }
 
+        /// <summary>
+        /// The platform's ISearch has no bind calls, so each ? outside quoted text is filled with
+        /// its argument as an SQL literal: text quoted with its quotes doubled, numbers in the
+        /// invariant culture, null as NULL.
+        /// </summary>
+        public IList<T> Query<T>(string query, params object[] args)
+        {
+            var sql = new System.Text.StringBuilder();
+            var next = 0;
+            var quote = '\0';
+            foreach (var c in query)
+            {
+                if (quote != '\0')
+                {
+                    if (c == quote)
+                        quote = '\0';
+                }
+                else if (c == '\'' || c == '"')
+                {
+                    quote = c;
+                }
+                else if (c == '?' && next < args.Length)
+                {
+                    sql.Append(Literal(args[next++]));
+                    continue;
+                }
+                sql.Append(c);
+            }
+            return Query<T>(sql.ToString());
+        }
+
+        private static string Literal(object value)
+        {
+            switch (value)
+            {
+                case null:
+                    return "NULL";
+                case bool flag:
+                    return flag ? "1" : "0";
+                case string _:
+                case char _:
+                    break;
+                case IFormattable number:
+                    return number.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return "'" + value.ToString().Replace("'", "''") + "'";
+        }
+
         public void CloseCurrentStatement()
         {
             // Zeroing after finalize lets this run any number of times, including from Dispose.

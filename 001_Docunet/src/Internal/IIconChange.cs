@@ -6,5 +6,7 @@ namespace Docunet.Internal
     public interface IIconChange
     {
         string CurrentIcon { get; }
+
+        bool IsSelected { get; set; }
     }
 }

@@ -137,7 +137,7 @@ namespace Docunet.Services
 
             foreach (IDocument d in docs)
             {
-                if (d.Response != null && IsCrewNet(d) == false && IsBranding(d) == false)
+                if (d.Response != null && d.IsCrewNet() == false && d.IsBranding() == false)
                 {
                     List<IDocument> manualDocs;
                     if (!documentsByCode.ContainsKey(d.Response.Code))
@@ -373,7 +373,7 @@ namespace Docunet.Services
             // documents are always dropped.
             foreach (IDocument d in documentManualService.GetDocumentsByFilter(document, currentDocument ? DocumentScope.Doc : DocumentScope.Position).ToList())
             {
-                if (!IsBranding(d))
+                if (!d.IsBranding())
                 {
                     docs.Add(d);
                 }
@@ -701,7 +701,7 @@ namespace Docunet.Services
 
             foreach (IDocument doc in documents)
             {
-                if (IsBranding(doc))
+                if (doc.IsBranding())
                 {
                     continue;
                 }

@@ -16,7 +16,7 @@ using Dordetro.Core.Utilities.General;
 namespace Docunet.Services
 {
     /// <inheritdoc />
-    public class DataExpansionService : IDataExpansionService
+    public class DataExpansionService : IDataExpansionService, IVFFExpanderService
     {
         /// <inheritdoc />
         public class NothingToExpandException : Exception
@@ -110,7 +110,7 @@ namespace Docunet.Services
                 if (vffIndexes?.Count > 0)
                 {
                     var index = vffIndexes[0];
-                    index.VFFFileName = index.VFFFileName.CorrectSeperator();
+                    index.VFFFileName = StringUtils.CorrectSeperator(index.VFFFileName);
                     var file = await revisionFolder.GetFileAsync(index.VFFArchiveFile, token);
                     // The last argument is the overwrite flag: a full top-level pass rewrites
                     // files, while a page-driven pass keeps any reference file that is already
@@ -133,7 +133,7 @@ namespace Docunet.Services
                 if (vffIndexes?.Count > 0)
                 {
                     var index = vffIndexes[0];
-                    index.VFFFileName = index.VFFFileName.CorrectSeperator();
+                    index.VFFFileName = StringUtils.CorrectSeperator(index.VFFFileName);
                     var file = await revisionFolder.GetFileAsync(index.VFFArchiveFile, token);
                     await this.ExpandVFFDataAsync(rootFolder, file, index, revisionId, false, false).ConfigureAwait(true);
                 }
@@ -171,7 +171,7 @@ namespace Docunet.Services
             {
                 // All is used only to run the separator fix on every row; the lambda returns true
                 // so the whole list is visited.
-                index.All(r => { r.VFFFileName = r.VFFFileName.CorrectSeperator(); return true; });
+                index.All(r => { r.VFFFileName = StringUtils.CorrectSeperator(r.VFFFileName); return true; });
 
                 foreach (var row in index)
                 {

@@ -5,8 +5,6 @@ using Docunet.External;
 using Docunet.Model;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.AppData.Layout;
-using Docunet.Model.AppData.Updates;
-using Docunet.Model.DataAccess;
 using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
 using Docunet.Model.Search;
@@ -34,6 +32,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Docunet.Extensions;
 using System.Threading.Tasks;
+using Tab = Docunet.Model.AppData.Layout.Tab;
 
 namespace Docunet.Services
 {
@@ -755,6 +754,22 @@ namespace Docunet.Services
             }
         }
 
+        /// <summary>
+        /// Read through from the update, layout and search state; their changes are raised under
+        /// these names (see the constructor), which the view models listen for.
+        /// </summary>
+        public bool InstallingUpdates => docunetUpdateService.InstallingUpdates;
+        public bool IsPinned => layoutService.IsPinned;
+        public DocunetConfiguration DocunetConfiguration => layoutService.DocunetConfiguration;
+        public MarshalledSearchResult SelectedTableItem => SearchResults?.SelectedTableItem;
+
+        private StaticMethods.ScreenSplitMode splitMode = StaticMethods.ScreenSplitMode.Regular;
+        public StaticMethods.ScreenSplitMode SplitMode
+        {
+            get => splitMode;
+            set => SetProperty(ref splitMode, value);
+        }
+
         public DocunetWebViewService(IUserService userService, IEventAggregator eventAggregator,
             ILoggingService loggerFacade, IDocunetManualService docunetManualService,
             ISearchService searchService, ITokenService tokenService, IJavascriptControllerService javascriptControllerService,
@@ -793,6 +808,12 @@ namespace Docunet.Services
             this.PerformSearchCommand = new DelegateCommand(async () => { await this.PerformSearch(); }, this.CanPerformSearch);
             this.PinOrUnpinLeftPaneCommand = new DelegateCommand(ToggleLeftPin);
             this.positionService.TabActivated += PositionService_TabActivated;
+            this.docunetUpdateService.InstallingUpdatesChanged += (s, e) => RaisePropertyChanged(nameof(InstallingUpdates));
+            this.layoutService.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(IsPinned) || e.PropertyName == nameof(DocunetConfiguration))
+                    RaisePropertyChanged(e.PropertyName);
+            };
         }
 
         private bool CanPerformSearch()
@@ -823,6 +844,7 @@ namespace Docunet.Services
         /// </summary>
         private void HandleSplitModeChanged(StaticMethods.ScreenSplitMode splitMode)
         {
+            SplitMode = splitMode;
             if (splitMode == StaticMethods.ScreenSplitMode.Regular)
             {
                 if (HasBeenSplit)

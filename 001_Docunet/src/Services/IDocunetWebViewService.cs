@@ -38,6 +38,11 @@ namespace Docunet.Services {
         bool SearchInProgress { get; set; }
         string DocumentSearchString { get; set; }
         int PreviousSelectedRevisionNoticeIndex { get; set; }
+        bool InstallingUpdates { get; }
+        bool IsPinned { get; }
+        DocunetConfiguration DocunetConfiguration { get; }
+        MarshalledSearchResult SelectedTableItem { get; }
+        StaticMethods.ScreenSplitMode SplitMode { get; }
         int SelectedFilter { get; set; }
         bool ExactPhrase { get; set; }
         bool TitlesOnly { get; set; }

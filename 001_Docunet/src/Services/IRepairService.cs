@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Docunet.ViewModels;
-using Dordetro.Core.Model.Dependencies;
 
 namespace Docunet.Services
 {

@@ -38,7 +38,7 @@ namespace Docunet.Services
         /// <summary>
         /// pageCount and pageIndex are long, matching the manual service's page counts.
         /// </summary>
-        bool AddHistoryToTab(Tab tab, IDocument doc, string fileName, string anchor, long pageCount, long pageIndex, string state);
+        bool AddHistoryToTab(Tab tab, IDocument doc, string fileName, string anchor, long pageCount, long pageIndex, string state = null);
 
         bool RemoveHistory(Tab tab, TabHistory history);
 

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Prism.Events;
 using Prism.Logging;
 using Prism.Mvvm;
-using Dordetro.Core.Dependencies;
 using Dordetro.Core.Interfaces;
 using Dordetro.Core.Services.Interfaces;
 using Xamarin.Essentials;

@@ -253,6 +253,132 @@ namespace Docunet.Services
         }
 
 
+        public IList<HDocument> GetUnreadDocuments()
+        {
+            return Documents.OfType<HDocument>().Where(d => d.Response != null && d.Response.MandatoryRead && !d.DocumentIsRead).ToList();
+        }
+
+        /// <summary>
+        /// Reloads the current user's documents and notices from the store.
+        /// </summary>
+        public void ResetDocuments()
+        {
+            string owner = knownUserService.CurrentUserId;
+            documents = new List<IDocument>(persistenceService.GetRecords<HDocument>(d => d.Owner == owner));
+            crewNetDocuments = persistenceService.GetRecords<CrewNetDocument>(d => d.Owner == owner).ToList();
+            documents.AddRange(crewNetDocuments);
+            documentDictionary = new Dictionary<string, IDocument>();
+            foreach (IDocument document in documents)
+            {
+                documentDictionary[document.Code + "-" + document.RevisionId] = document;
+            }
+        }
+
+        public System.Threading.Tasks.Task<bool> InstallDocumentAsync(IDocumentResponse update, PCLStorage.IFile tempFile)
+        {
+            return DocunetManualService.InstallDocumentAsync(update, tempFile);
+        }
+
+        public System.Threading.Tasks.Task<bool> InstallBrandingAsync(IDocumentResponse branding, PCLStorage.IFile file)
+        {
+            return DocunetManualService.InstallDocumentAsync(branding, file);
+        }
+
+        /// <summary>
+        /// The install service depends on this one, so it is taken from the container when needed.
+        /// </summary>
+        private IDocunetManualService DocunetManualService => (IDocunetManualService)Prism.PrismApplicationBase.Current.Container.Resolve(typeof(IDocunetManualService));
+
+        public bool UpdateDocuments(string code, string revisionId)
+        {
+            ResetDocuments();
+            return documents.Any(d => d.Code == code && d.RevisionId == revisionId);
+        }
+
+        public bool SaveDocument(IDocument document)
+        {
+            switch (document)
+            {
+                case HDocument hDocument:
+                    return SaveDocument(hDocument);
+                case CrewNetDocument crewNetDocument:
+                    return SaveDocument(crewNetDocument);
+                case Document flat:
+                    return persistenceService.UpdateRecord(flat);
+                default:
+                    return false;
+            }
+        }
+
+        public bool SaveDocument(HDocument document) => persistenceService.UpdateRecord(document);
+
+        public bool SaveDocument(CrewNetDocument document) => persistenceService.UpdateRecord(document);
+
+        /// <summary>
+        /// Stores the response on the installed document of the same code and revision, or as a new
+        /// document.
+        /// </summary>
+        public IDocument SaveDocument(IDocumentResponse document)
+        {
+            HDocument existing = persistenceService.GetRecords<HDocument>(d => d.Owner == knownUserService.CurrentUserId && d.Code == document.Code && d.RevisionId == document.RevisionId).FirstOrDefault();
+            if (existing == null)
+            {
+                DateTimeOffset now = DateTimeOffset.Now;
+                return AddDocument(new HDocument { Owner = knownUserService.CurrentUserId, Created = now, LastDownloaded = now, LastInstalled = now }, document);
+            }
+            existing.Contents = document as HDocumentResponse;
+            persistenceService.UpdateRecord(existing);
+            return existing;
+        }
+
+        public bool RemoveDocument(string docCode, string docRevisionId)
+        {
+            IDocument document = Documents.FirstOrDefault(d => d.Code == docCode && d.RevisionId == docRevisionId);
+            return document != null && RemoveDocument(document);
+        }
+
+        public bool RemoveDocument(IDocument document)
+        {
+            documents.Remove(document);
+            documentDictionary.Remove(document.Code + "-" + document.RevisionId);
+            switch (document)
+            {
+                case HDocument hDocument:
+                    persistenceService.DeleteRecord(hDocument.Contents as HDocumentResponse);
+                    return persistenceService.DeleteRecord(hDocument);
+                case CrewNetDocument crewNetDocument:
+                    crewNetDocuments.Remove(crewNetDocument);
+                    return persistenceService.DeleteRecord(crewNetDocument);
+                default:
+                    return persistenceService.DeleteRecord(document as Document);
+            }
+        }
+
+        public bool RemoveGroup(HGroupDocumentResponse group) => persistenceService.DeleteRecord(group);
+
+        /// <summary>
+        /// Removes the group, then each parent left with no documents or groups.
+        /// </summary>
+        public bool RemoveParent(HGroupDocumentResponse group)
+        {
+            HGroupDocumentResponse parent = group.Parent as HGroupDocumentResponse;
+            bool removed = RemoveGroup(group);
+            if (parent != null
+                && !persistenceService.GetRecords<HGroupDocumentResponse>(g => g.Parent?.Id == parent.Id).Any()
+                && !persistenceService.GetRecords<HDocumentResponse>(r => r.Parent?.Id == parent.Id).Any())
+            {
+                RemoveParent(parent);
+            }
+            return removed;
+        }
+
+        public bool SaveGroup(HGroupDocumentResponse group) => persistenceService.UpdateRecord(group);
+
+        public IList<CrewNetDocumentResponse> CrewNetResponses()
+        {
+            return persistenceService.GetRecords<CrewNetDocumentResponse>(r => r.Owner == knownUserService.CurrentUserId);
+        }
+
         /// <summary>
         /// Walks up the parent chain and attaches the first ancestor whose parent is already
         /// stored; a null parent ends the walk.

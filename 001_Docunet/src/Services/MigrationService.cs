@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Docunet.Model.Documents;
 using Docunet.Model.OldRealmData;
-using Docunet.Services.Interfaces;
 using Docunet.ViewModels;
 using Prism.Logging;
 using Realms;

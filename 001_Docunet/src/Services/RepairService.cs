@@ -7,7 +7,6 @@ using Docunet.Model.DataInterfaces;
 using Docunet.ViewModels;
 using Dordetro.Core.Interfaces;
 using Dordetro.Core.Model.AppData;
-using Dordetro.Core.Model.DataInterfaces;
 using Dordetro.Core.Services.Interfaces;
 
 namespace Docunet.Services

@@ -19,6 +19,7 @@ using Docunet.Native;
 using PCLStorage;
 using System.IO;
 using System.Runtime.CompilerServices;
+using FileAccess = PCLStorage.FileAccess;
 
 namespace Docunet.Services
 {

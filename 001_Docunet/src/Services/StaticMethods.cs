@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Xamarin.Essentials;
 using Docunet.Views;
 using Newtonsoft.Json;
-using Docunet.Model.IoB;
 using Prism.Unity;
 using Prism.Ioc;
 using Prism.Common;

@@ -1,6 +1,5 @@
 using Docunet.Model.OldRealmData;
 using Docunet.Model.RealmData;
-using Docunet.Services.RealmMigration;
 using Docunet.ViewModels;
 using Prism.Logging;
 using Realms;

@@ -1,6 +1,5 @@
 using Docunet.Enumerations;
 using Docunet.Events;
-using Docunet.Events.ModalContents;
 using Docunet.Events.Table;
 using Docunet.Events.Webview;
 using Docunet.Extensions;
@@ -11,11 +10,9 @@ using Docunet.Model.Documents;
 using Docunet.Model.Layout;
 using Docunet.Model.Search;
 using Docunet.Model.Webview;
-using Docunet.ModelInterfaces;
 using Docunet.Services;
 using Docunet.Services.Extras;
-using Docunet.Services.Implementations.Layout;
-using Docunet.Services.StaticMethods;
+using static Docunet.Services.StaticMethods;
 using Docunet.Views;
 using Flex;
 using Microsoft.AppCenter.Analytics;
@@ -786,7 +783,7 @@ namespace Docunet.ViewModels
             LoggerFacade.NewLineAdded -= LoggingService_NewLineAdded;
             EventAggregator.GetEvent<HandleTextZoomEvent>().Unsubscribe(HandleTextZoom);
             EventAggregator.GetEvent<HandleNightModeChangedEvent>().Unsubscribe(HandleNightModeChanged);
-            EventAggregator.GetEvent<NotifyScriptReceived>().Unsubscribe(HandleActionHandler);
+            EventAggregator.GetEvent<WebView.Events.NotifyScriptReceived>().Unsubscribe(HandleActionHandler);
             EventAggregator.GetEvent<ClosePopupEvent>().Unsubscribe(ClosePopup);
             EventAggregator.GetEvent<DefaultPdfScaleEvent>().Unsubscribe(DefaultPdfScale);
             EventAggregator.GetEvent<PinorUnpinLeftPaneEvent>().Unsubscribe(PinOrUnpinLeftPane);

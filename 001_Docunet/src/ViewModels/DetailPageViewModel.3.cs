@@ -3,24 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Docunet.Cartography;
 using Docunet.Events;
-using Docunet.Events.InProduct;
 using Docunet.Events.Layout;
 using Docunet.Events.Navigation;
-using Docunet.Events.PDF;
-using Docunet.Events.Settings;
 using Docunet.Events.Table;
-using Docunet.Events.WebView;
 using Docunet.Extensions;
 using Docunet.Model.AppData.Layout;
 using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
-using Docunet.Model.Events;
 using Docunet.Model.Layout;
-using Docunet.Model.Navigation;
-using Docunet.Resx;
-using Docunet.Search;
 using Docunet.Services;
 using Prism.Events;
 using Prism.Logging;
@@ -29,10 +20,9 @@ using Syncfusion.DataSource.Extensions;
 using Dordetro.Core.Model.AppData;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Docunet.Model.MenuItems;
 using Newtonsoft.Json;
 using static Docunet.Services.StaticMethods;
-using static Dordetro.Core.Services.CoreConstants;
+using Tab = Docunet.Model.AppData.Layout.Tab;
 
 namespace Docunet.ViewModels
 {
@@ -71,11 +61,11 @@ namespace Docunet.ViewModels
                 var success = await DisplayDocumentInWebView(document,
                                                              fileName,
                                                              anchor,
-                                                             isNewPage: true,
-                                                             isFollowingTocLink: false,
-                                                             isFollowingInternalLink: false,
-                                                             scrollToTop: false,
-                                                             restorePositionFromTabHistory: !getPositionFromWebview,
+                                                             saveStateRequired: true,
+                                                             loadStateRequired: !getPositionFromWebview,
+                                                             scrollSamePage: false,
+                                                             doNotLoad: false,
+                                                             tocSelected: false,
                                                              isBranding: document.IsBranding(),
                                                              isCrewNet: document.IsCrewNet(),
                                                              wantedAnchorNotFound: wantedAnchorNotFound);
@@ -120,11 +110,11 @@ namespace Docunet.ViewModels
                 var success = await DisplayDocumentInWebView(document,
                                                              fileName,
                                                              anchor,
-                                                             isNewPage: true,
-                                                             isFollowingTocLink: false,
-                                                             isFollowingInternalLink: false,
-                                                             scrollToTop: false,
-                                                             restorePositionFromTabHistory: !getPositionFromWebview,
+                                                             saveStateRequired: true,
+                                                             loadStateRequired: !getPositionFromWebview,
+                                                             scrollSamePage: false,
+                                                             doNotLoad: false,
+                                                             tocSelected: false,
                                                              isBranding: document.IsBranding(),
                                                              isCrewNet: document.IsCrewNet(),
                                                              wantedAnchorNotFound: wantedAnchorNotFound);
@@ -705,7 +695,7 @@ namespace Docunet.ViewModels
                             await positionService.ReopenDocumentAtCurrentPosition(
                                     positionService.CurrentActiveTab,
                                     positionService.CurrentActiveTab.CurrentPosition as TabHistory,
-                                    reloadDocumentIfPossible: false);
+                                    allowRestoreAfterFailure: false);
                         }
                         else
                         {
@@ -720,7 +710,7 @@ namespace Docunet.ViewModels
                             {
                                 LoggerFacade.Log("Tab found to make active", Category.Warn, Priority.High);
                                 await positionService.ReopenDocumentAtCurrentPosition(tab, tab.CurrentPosition as TabHistory,
-                                        reloadDocumentIfPossible: false);
+                                        allowRestoreAfterFailure: false);
                             }
                         }
                         return;

@@ -1,5 +1,4 @@
 using Docunet.Constants;
-using Docunet.Constants.CommandConstants;
 using Docunet.Enumerations;
 using Docunet.Events;
 using Docunet.Events.Layout;
@@ -7,22 +6,16 @@ using Docunet.External;
 using Docunet.Extensions;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.AppData.Layout;
-using Docunet.Model.AppData.User;
-using Docunet.Model.AppData.User.Annotation;
-using Docunet.Model.CrewNet;
 using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
-using Docunet.Model.Events;
 using Docunet.Services;
 using Docunet.Services.Extras;
-using Docunet.Services.Interfaces;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PCLStorage;
 using Prism.Logging;
 using Prism.Navigation;
-using SkiaSharp.Views.Forms;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -34,6 +27,7 @@ using System.Web;
 using Dordetro.Core.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Tab = Docunet.Model.AppData.Layout.Tab;
 
 namespace Docunet.ViewModels
 {

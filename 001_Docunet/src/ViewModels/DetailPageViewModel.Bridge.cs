@@ -7,8 +7,6 @@ using Xamarin.Forms;
 using Docunet.Model;
 using Docunet.Model.Webview;
 using Docunet.Services.Extras;
-using Docunet.Services.Managers;
-using Docunet.Services.Managers.JSON;
 using Newtonsoft.Json.Linq;
 using Prism.Navigation;
 using System.Linq;
@@ -26,7 +24,6 @@ using Docunet.Constants;
 using Dordetro.Core.Utilities.General;
 using Docunet.Model.Documents;
 using System.IO;
-using Docunet.Views.Main;
 using static Docunet.Services.DocunetWebViewService;
 
 namespace Docunet.ViewModels
@@ -62,6 +59,24 @@ namespace Docunet.ViewModels
 			// The returned path is built from the unnormalised inputs; only the normalised form
 			// above is checked.
 			return Path.Combine(baseDirectory ?? string.Empty, relativePath);
+		}
+
+		/// <summary>
+		/// A plain message from the viewer names a bridge event that carries no data; it is handled
+		/// as that event.
+		/// </summary>
+		private Task HandleInteropHandlerInstruction(InteropHandlerInstruction instruction)
+		{
+			return Handler_Bridge(JsonConvert.SerializeObject(new DordetroActionHandler { Event = instruction.Instruction.Trim() }));
+		}
+
+		/// <summary>
+		/// Once the viewer is ready, the layers, breadcrumbs and the position it reports are taken
+		/// from it (OnBeforeDOMInitializedAsync).
+		/// </summary>
+		private Task LoadPDFViewerPositionResults(DordetroActionHandler handler)
+		{
+			return OnBeforeDOMInitializedAsync(handler);
 		}
 
 		/// <summary>
@@ -129,7 +144,7 @@ namespace Docunet.ViewModels
 							// observed by this handler.
 							Task.Run(async () =>
 							{
-								JavascriptControllerService.ScrollCallback(handler.Json.ToObject<JavascriptControllerService.WebViewScrollData>());
+								await OnScroll(handler);
 							});
 						}
 
@@ -395,13 +410,13 @@ namespace Docunet.ViewModels
 
 					case DordetroBridgeEvents.ConfirmDialog:
 						{
-							await MainThread.InvokeOnMainThreadAsync(handler.OnConfirm);
+							await MainThread.InvokeOnMainThreadAsync(() => OnConfirmDialog(handler));
 						}
 
 						break;
 					case DordetroBridgeEvents.AlertDialog:
 						{
-							await MainThread.InvokeOnMainThreadAsync(handler.OnAlert);
+							await MainThread.InvokeOnMainThreadAsync(() => OnAlertDialog(handler));
 						}
 
 						break;
@@ -525,7 +540,7 @@ namespace Docunet.ViewModels
 							{
 								await Device.InvokeOnMainThreadAsync(async() =>
 								{
-									await centralBodyNavigationService.ShowWebView();
+									EventAggregator.GetEvent<Docunet.Events.Webview.ShowWebView>().Publish();
 								});
 							});
 

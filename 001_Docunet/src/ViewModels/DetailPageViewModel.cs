@@ -1,21 +1,15 @@
 using Docunet.Events;
-using Docunet.Events.Document;
 using Docunet.Events.Layout;
-using Docunet.Events.MainWindow;
 using Docunet.Events.Updates;
 using Docunet.Events.Webview;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.AppData.Layout;
-using Docunet.Model.AppData.Pins;
 using Docunet.Model.Documents;
 using Docunet.Model.Layout;
 using Docunet.Model.Search;
 using Docunet.Services;
-using Docunet.Services.Attributes;
-using Docunet.Services.Data;
-using Docunet.Services.StaticMethods;
+using static Docunet.Services.StaticMethods;
 using Docunet.Services.Wrappers;
-using Docunet.Styles;
 using Newtonsoft.Json;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
@@ -23,20 +17,19 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
 using Prism.Services;
-using SkiaSharp;
-using SkiaSharp.Views.Forms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
-using Dordetro.Core.Constants;
 using Dordetro.Core.Events;
 using Dordetro.Core.Services.Interfaces;
 using WebView.Enumerations;
 using WebView.Events;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Tab = Docunet.Model.AppData.Layout.Tab;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels {
     /// <summary>
@@ -65,7 +58,7 @@ namespace Docunet.ViewModels {
         private readonly ITabService tabService;
         private readonly IAnnotateService annotateService;
         private readonly IUserService userService;
-        private readonly IAppService coreAppService;
+        private readonly Dordetro.Core.Services.Interfaces.IAppService coreAppService;
         private readonly IDocunetWebViewService docunetWebViewService;
         #endregion services
 
@@ -670,7 +663,7 @@ namespace Docunet.ViewModels {
                                    IPageDialogService pageDialogService,
                                    IStorageService storageService,
                                    IThemeService themeService,
-                                   IAppService coreAppService,
+                                   Dordetro.Core.Services.Interfaces.IAppService coreAppService,
                                    ITabService tabService,
                                    IDocumentService documentService,
                                    ICurrentDocumentPositionService currentDocumentPositionService,
@@ -762,7 +755,7 @@ namespace Docunet.ViewModels {
 
             this.EventAggregator.GetEvent<HandleNightModeChangedEvent>().Subscribe(HandleNightModeChanged);
 
-            this.EventAggregator.GetEvent<NotifyScriptReceived>().Subscribe(HandleActionHandler);
+            this.EventAggregator.GetEvent<WebView.Events.NotifyScriptReceived>().Subscribe(HandleActionHandler);
             this.EventAggregator.GetEvent<ClosePopupEvent>().Subscribe(ClosePopup);
             this.EventAggregator.GetEvent<DefaultPdfScaleEvent>().Subscribe(DefaultPdfScale);
             this.EventAggregator.GetEvent<PinorUnpinLeftPaneEvent>().Subscribe(PinOrUnpinLeftPane);

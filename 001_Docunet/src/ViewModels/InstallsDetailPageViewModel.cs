@@ -3,7 +3,7 @@ using Docunet.Events.Layout;
 using Docunet.Events.Updates;
 using Docunet.Model.Documents;
 using Docunet.Services;
-using Docunet.Services.StaticMethods;
+using static Docunet.Services.StaticMethods;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -17,6 +17,7 @@ using Xamarin.Forms;
 using Docunet.Services.Wrappers;
 using System;
 using Dordetro.Core.Model.AppData;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

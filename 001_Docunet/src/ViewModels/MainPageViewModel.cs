@@ -8,25 +8,19 @@ using Prism.Services;
 using Prism.Events;
 using Prism.Navigation;
 using Dordetro.Core.Model.AppData;
-using Dordetro.Core.Model.Annotations;
-using Dordetro.Core.Utilities.Chart;
 using System.Collections.Generic;
 using Docunet.Events;
 using System.Threading.Tasks;
 using Docunet.Events.Navigation;
 using Dordetro.Core.Utilities.General;
-using Dordetro.Core.Model.Documents;
-using Docunet.Events.Annotation;
 using Prism.Logging;
 using System;
 using Docunet.Utilities;
 using WebView = Xamarin.Forms.WebView;
 using Syncfusion.XForms.TreeView;
-using Docunet.UWPListner;
-using Docunet.Events.Tab;
-using Dordetro.Core.Events.File;
 using Dordetro.Core.Utilities;
 using Microsoft.AppCenter;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

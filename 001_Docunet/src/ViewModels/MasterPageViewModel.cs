@@ -1,10 +1,7 @@
 using Docunet.Events;
-using Docunet.Events.Document;
 using Docunet.Events.Layout;
 using Docunet.Events.Table;
-using Docunet.Events.Tab;
 using Docunet.Model.Documents;
-using Docunet.Model.Map;
 using Docunet.Services;
 using Docunet.Utilities;
 using Prism.Commands;
@@ -15,11 +12,10 @@ using Prism.Services;
 using Syncfusion.XForms.PopupLayout;
 using Syncfusion.XForms.TreeView;
 using Dordetro.Core.Model.AppData;
-using Dordetro.Core.Model.Downloads;
-using Dordetro.Core.Model.File;
 using Dordetro.Core.Services.Interfaces;
 using Xamarin.Forms;
 using WebView = Xamarin.Forms.WebView;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

@@ -4,6 +4,7 @@ using Xamarin.Essentials;
 using Prism.Events;
 using Docunet.Services;
 using Xamarin.Forms;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using Dordetro.Core.Services.Interfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

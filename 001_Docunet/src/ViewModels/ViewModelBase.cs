@@ -3,14 +3,14 @@ using System.Linq;
 using Docunet.Events;
 using Docunet.Model.Documents;
 using Docunet.Services;
-using Docunet.Services.StaticMethods;
+using static Docunet.Services.StaticMethods;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Dordetro.Core;
 using Dordetro.Core.Services.Interfaces;
-using static Docunet.Extensions.EventAggregatorEvents;
 using static Prism.PrismApplicationBase;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels
 {

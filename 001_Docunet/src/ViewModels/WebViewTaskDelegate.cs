@@ -6,7 +6,6 @@ using Prism.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Dordetro.Core.Utils;
 using Xamarin.Essentials;
 
 namespace Docunet.ViewModels

@@ -16,14 +16,12 @@ using Prism.Navigation;
 using Docunet.Model.Documents;
 using Docunet.Views.Custom;
 using Syncfusion.GridCommon.ScrollAxis;
+using Tab = Docunet.Model.AppData.Layout.Tab;
 
 namespace Docunet.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DetailPage : ContentPage, IDestructible
     {
-        private PixelScrollAxis scrollAxis;
-        public DetailPageViewModel DetailPageViewModel { get; }
         private void ScrollToActiveTab(int index)
         {
             if(scrollAxis != null)
@@ -284,68 +282,5 @@ namespace Docunet.Views
                 }
             }
         }
-        private async Task FadeInWebView()
-        {
-            DetailPageViewModel.LoggerFacade.Log("Fade in webview", Prism.Logging.Category.Info, Prism.Logging.Priority.Medium);
-            await MainThread.InvokeOnMainThreadAsync(async () =>
-            {
-                // Display Webview Area
-                // Note: If WebviewContainer is not made visible after the widget collectionview is
-                // some odd layout issues seem to occur...
-                DocunetWebviewContainer.IsVisible = true;
-
-                // The fade starts from half opacity, which matches where FadeOutWebView leaves it.
-                WidgetCollectionView.Opacity = 0.5;
-
-                // Animate
-                await Task.WhenAll(
-                    WidgetCollectionView.FadeTo(1, 1000, Easing.CubicIn),
-                    WidgetCollectionView.TranslateTo(0, 0, 1000, Easing.CubicOut)
-                );
-            });
-        }
-
-        private async Task FadeOutWebView()
-        {
-            DetailPageViewModel.LoggerFacade.Log("Fade out webview", Prism.Logging.Category.Info, Prism.Logging.Priority.Medium);
-            await MainThread.InvokeOnMainThreadAsync(async () =>
-            {
-                // The top offset also includes the bar's bottom margin. The bottom offset uses
-                // only the bar height.
-                var _topOffset = TopBar.Height + TopBar.Margin.Bottom;
-                var _bottomOffset = BottomBarGrid.Height;
-
-                var parentWidth = this.Width;
-                var parentHeight = this.Height;
-
-                var margins = WidgetCollectionView.Margin;
-                var paddings = WidgetCollectionView.Padding;
-
-                // The card's width-to-height ratio is used to work out the card height from the
-                // width that is available.
-                var ratio = WidgetCollectionView.OriginalCardWidth / WidgetCollectionView.OriginalCardHeight;
-
-                var width = parentWidth - (paddings.Left + paddings.Right) - (margins.Left + margins.Right);
-
-                // The content height is the card height at the available width plus the vertical
-                // padding. Example: width 300 and ratio 1.5 give 200, and padding of 10 on top and
-                // bottom gives 220.
-                var contentHeight = (width / ratio) + (paddings.Top + paddings.Bottom);
-                var containerHeight = parentHeight - _topOffset - _bottomOffset;
-                var posDiff = containerHeight - contentHeight;
-
-                // Shifting up by half the leftover space plus the top padding centres the card in
-                // the area between the bars. Example: container 600, content 400 gives posDiff
-                // 200, and with top padding 10 the view moves up by 110.
-                var top = posDiff / 2 + paddings.Top;
-
-                // Animate
-                await Task.WhenAll(
-                    WidgetCollectionView.FadeTo(0.5),
-                    WidgetCollectionView.TranslateTo(0, -top, 1000)
-                );
-            });
-        }
-
     }
 }

@@ -7,9 +7,7 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Xaml.Diagnostics;
 using Docunet;
 using Docunet.Behaviours;
-using Docunet.Effects;
 using Docunet.Events;
-using Docunet.Models;
 using Docunet.ViewModels;
 using Docunet.Views;
 using Docunet.Views.Custom;
@@ -218,7 +216,7 @@ namespace Docunet.Views
             };
             // A dynamic resource keeps the popup background following theme changes at runtime.
             popupView.SetDynamicResource(VisualElement.BackgroundColorProperty, "webviewBackground");
-            popupView.ContentTemplate = new DataTemplate(LoadTabPopupContentTemplate);
+            popupView.ContentTemplate = new DataTemplate(CreateTabOptions);
             popupLayout.PopupView = popupView;
 
             var closeStack = new StackLayout

@@ -38,6 +38,9 @@ namespace Docunet.Views
 		{
 			NavigationPage.SetHasNavigationBar(this, false);
 			InitializeComponent();
+			// The tab and breadcrumb rows are built in code (DetailPage.cs, DetailPage.5).
+			TabList.ItemTemplate = new DataTemplate(LoadTabTemplate);
+			BreadcrumbList.ItemTemplate = CreateBreadcrumbTemplate();
 
 			// BindingContext must already be a DetailPageViewModel when InitializeComponent
 			// returns, because this line and the OnTabMaxSizeChanged hookup dereference it without
@@ -46,7 +49,8 @@ namespace Docunet.Views
 
 			DetailPageViewModel?.EventAggregator.GetEvent<ScrollToTabEvent>().Subscribe(ScrollToActiveTab);
 			DetailPageViewModel?.EventAggregator.GetEvent<HighlightThumbnailEvent>().Subscribe(HighlightThumbnail);
-			DetailPageViewModel?.EventAggregator.GetEvent<UpdateThumbnailVisibility>().Subscribe(UpdateThumbnailVisibility);
+			DetailPageViewModel?.EventAggregator.GetEvent<UpdateThumbnailVisibility>().Subscribe(ShowThumbnails);
+			DetailPageViewModel?.EventAggregator.GetEvent<HideThumbnailsEvent>().Subscribe(HideThumbnails);
 			DetailPageViewModel?.EventAggregator.GetEvent<MaskThumbnailsEvent>().Subscribe(MaskThumbnails);
 			DetailPageViewModel?.EventAggregator.GetEvent<InjectJavascriptEvent>().Subscribe(InjectJavascript);
 
@@ -108,7 +112,7 @@ namespace Docunet.Views
 
 			DetailPageViewModel?.EventAggregator.GetEvent<ScrollToTabEvent>().Unsubscribe(ScrollToActiveTab);
 			DetailPageViewModel?.EventAggregator.GetEvent<HighlightThumbnailEvent>().Unsubscribe(HighlightThumbnail);
-			DetailPageViewModel?.EventAggregator.GetEvent<UpdateThumbnailVisibility>().Unsubscribe(UpdateThumbnailVisibility);
+			DetailPageViewModel?.EventAggregator.GetEvent<UpdateThumbnailVisibility>().Unsubscribe(ShowThumbnails);
 			DetailPageViewModel?.EventAggregator.GetEvent<HideThumbnailsEvent>().Unsubscribe(HideThumbnails);
 			DetailPageViewModel?.EventAggregator.GetEvent<MaskThumbnailsEvent>().Unsubscribe(MaskThumbnails);
 			DetailPageViewModel?.EventAggregator.GetEvent<InjectJavascriptEvent>().Unsubscribe(InjectJavascript);
@@ -360,7 +364,7 @@ namespace Docunet.Views
 				group.NotifyInstall();
 
 				// Recurses depth first, so every Groups collection must be non-null.
-				UpdateHGroupHeaders(group.Groups.ToList());
+				UpdateHGroupHeaders(group.Groups.ToList<IHGroupResponse>());
 			}
 		}
 

@@ -11,6 +11,7 @@ namespace Docunet.Views
     {
         private sealed partial class bf
         {
+            internal object[] parentValues;
             /// <summary>
             /// Builds one group header row: an expand marker, the group name and an install label,
             /// with a faint separator line below. All text sizes follow the detail container's

@@ -2,9 +2,7 @@ using Docunet.Events.Table;
 using Docunet.Internal;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
-using Docunet.Resources;
 using Docunet.Selectors;
-using Docunet.Validators;
 using Docunet.ViewModels;
 using Prism.Navigation;
 using Syncfusion.TreeView.Engine;
@@ -26,6 +24,9 @@ namespace Docunet.Views
         public InstallsDetailPage()
         {
             InitializeComponent();
+            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new bf { parentValues = new object[] { this } }.LoadDataTemplate());
+            HUpdatesDataSelector.UpdateItemTemplate = new DataTemplate(LoadDataTemplate);
+            InstallTreeView.RefreshView(false);
 
             if(Device.RuntimePlatform == Device.iOS && Device.Idiom == TargetIdiom.Tablet)
             {
@@ -292,7 +293,7 @@ namespace Docunet.Views
             {
                 g.NotifyInstall();
                 // Depth-first over the whole group tree, so every nested group is notified.
-                UpdateHGroupHeaders(g.Groups.ToList());
+                UpdateHGroupHeaders(g.Groups.ToList<IHGroupResponse>());
             }
         }
 

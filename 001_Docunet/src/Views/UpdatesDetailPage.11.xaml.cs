@@ -8,6 +8,7 @@ namespace Docunet.Views
     {
         private sealed partial class UpdateGroupTemplateLoader
         {
+            internal object[] parentValues;
             // Builds the header used to display the update groups in the UpdatesDetailPage
             internal object LoadDataTemplate()
             {

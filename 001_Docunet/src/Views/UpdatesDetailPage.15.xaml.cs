@@ -12,6 +12,7 @@ namespace Docunet.Views
     {
         private sealed partial class cb
         {
+            internal object[] parentValues;
             internal object LoadDataTemplate()
             {
                 // Tablet layout

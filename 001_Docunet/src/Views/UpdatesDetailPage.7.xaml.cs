@@ -4,6 +4,7 @@ using Xamarin.Forms.Internals;
 namespace Docunet.Views {
     public partial class UpdatesDetailPage : global::Xamarin.Forms.ContentPage, Prism.Navigation.IDestructible {
         private sealed partial class bw {
+            internal object[] parentValues;
             internal object LoadDataTemplate() {
                 var noInstallsItemLayout = new Grid();
                 var nameScope = new NameScope();

@@ -10,6 +10,7 @@ namespace Docunet.Views
   {
     private sealed partial class bx
     {
+      internal object[] parentValues;
       /// <summary>
       /// Builds one group header. The root carries its own name scope so the template's name
       /// resolves within each instance rather than clashing between rows.
@@ -28,7 +29,7 @@ namespace Docunet.Views
         ((BindableObject) root).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
 
         Grid grid = new Grid();
-        ((BindableObject) grid).SetValue(Layout.PaddingProperty, (object) new Thickness(5.0, 0.0, 5.0, 0.0));
+        ((BindableObject) grid).SetValue(Xamarin.Forms.Layout.PaddingProperty, (object) new Thickness(5.0, 0.0, 5.0, 0.0));
         grid.SetDynamicResource(VisualElement.BackgroundColorProperty, "activeBackground");
         ((BindableObject) grid).SetValue(Grid.ColumnSpacingProperty, (object) 0.0);
         ((BindableObject) grid).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
@@ -127,7 +128,7 @@ namespace Docunet.Views
         label3.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer2);
         // HandEffect is attached only to the install label, the one element in the template that
         // starts an action with a parameter.
-        label3.Effects.Add((Effect) new HandEffect());
+        label3.Effects.Add((Xamarin.Forms.Effect) new HandEffect());
         grid.Children.Add((View) label3);
         root.Children.Add((View) grid);
 
@@ -172,9 +173,9 @@ namespace Docunet.Views
         object value;
         foreach (object parentValue in parentValues)
         {
-          IResourcesProvider provider = parentValue as IResourcesProvider;
+          VisualElement provider = parentValue as VisualElement;
           // Providers whose resource dictionary has not been created yet are skipped.
-          if (provider != null && provider.IsResourcesCreated && provider.Resources.TryGetValue(key, out value))
+          if (provider != null && provider.Resources != null && provider.Resources.TryGetValue(key, out value))
             return value;
         }
         if (Application.Current != null && Application.Current.Resources != null && Application.Current.Resources.TryGetValue(key, out value))

@@ -1,7 +1,6 @@
 using Docunet.Events;
 using Docunet.Events.Layout;
 using Docunet.Events.Table;
-using Docunet.Helpers;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
 using Docunet.ViewModels;
@@ -31,6 +30,10 @@ namespace Docunet.Views
         {
             NavigationPage.SetHasNavigationBar(this, false);
             InitializeComponent();
+            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new bx { parentValues = new object[] { this } }.LoadDataTemplate());
+            HUpdatesDataSelector.UpdateItemTemplate = new DataTemplate(LoadDataTemplate);
+            UpdateHistoryListView.ItemTemplate = new DataTemplate(() => new cb { parentValues = new object[] { this } }.LoadDataTemplate());
+            UpdatesTreeView.RefreshView(false);
             if (Device.RuntimePlatform == Device.iOS && Device.Idiom == TargetIdiom.Phone) {
                 DependencyService.Get<IOrientationHandler>().ForcePortrait();
             }
@@ -249,7 +252,7 @@ namespace Docunet.Views
             foreach (var updateGroups in groups)
             {
                 updateGroups.NotifyInstall();
-                UpdateHGroupHeaders(updateGroups.Groups.ToList());
+                UpdateHGroupHeaders(updateGroups.Groups.ToList<IHGroupResponse>());
             }
         }
 
@@ -327,7 +330,7 @@ namespace Docunet.Views
         private void DebugLabel_SizeChanged(object sender, EventArgs e)
         {
             var label = (Label)sender;
-            var scrollView = label.Parent as ScrollView;
+            var scrollView = label.Parent as Xamarin.Forms.ScrollView;
             scrollView?.ScrollToAsync(0, label.Height, true);
         }
     }

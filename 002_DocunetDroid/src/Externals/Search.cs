@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Docunet.External;
-using Docunet.Models;
 
 namespace Docunet.Droid.Externals
 {

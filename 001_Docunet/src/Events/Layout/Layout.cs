@@ -25,7 +25,7 @@ namespace Docunet.Events.Layout
     /// </summary>
     public class PopUpBarStateChange
     {
-        public PopUpBarStateChange(bool showMe, bool imPinned)
+        public PopUpBarStateChange(bool showMe, bool imPinned = false)
         {
             IsShown = showMe;
             IsPinned = imPinned;
@@ -56,5 +56,6 @@ namespace Docunet.Events.Layout
     }
     public class ShowHideTopContainerEvent : PubSubEvent<PopUpBarStateChange> { }
     public class UpdateThumbnailVisibility : PubSubEvent { }
+    public class WebViewMarginsEvent : PubSubEvent<WebViewMarginsEventArgs> { }
     public class ZoomTranslateImageViewer : PubSubEvent<bool> { }
 }

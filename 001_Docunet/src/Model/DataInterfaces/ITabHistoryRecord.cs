@@ -18,6 +18,8 @@ namespace Docunet.Model.DataInterfaces
         string DocumentId { get; set; }
         string HDocumentId { get; set; }
         string CrewNetDocumentId { get; set; }
+        string SearchPhrase { get; set; }
+        bool ExactPhrase { get; set; }
 
         /// <summary>
         /// The document this position is in, or null when none resolves.

@@ -75,12 +75,12 @@ namespace Docunet.Model.Documents
                 {
                     var documentUnavailable = GetHDocumentUnavailable();
                     items.Add(documentUnavailable);
-                    return items.ToObservableCollection();
+                    return new ObservableCollection<IHGroupResponse>(items);
                 }
 
                 // Documents and groups are merged and ordered by SortKeyLong; ties keep the order
                 // documents-then-groups because OrderBy is stable.
-                return items.OrderBy(i => i.SortKeyLong).ToObservableCollection();
+                return new ObservableCollection<IHGroupResponse>(items.OrderBy(i => i.SortKeyLong));
             }
         }
 

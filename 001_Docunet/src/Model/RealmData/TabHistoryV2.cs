@@ -24,6 +24,8 @@ namespace Docunet.Model.RealmData
         public string HDocumentId { get; set; }
         public CrewNetDocumentV2 CrewNetDocument { get; set; }
         public string CrewNetDocumentId { get; set; }
+        public string SearchPhrase { get; set; }
+        public bool ExactPhrase { get; set; }
 
         /// <summary>
         /// A stored row holds no app document; it resolves once read back as a TabHistory.

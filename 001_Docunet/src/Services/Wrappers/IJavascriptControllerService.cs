@@ -48,6 +48,11 @@ namespace Docunet.Services.Wrappers
 
         Task LoadHTMLCallback(LoadHTMLObject html);
 
+        /// <summary>
+        /// Answers the viewer's LoadHTML request with the page (the same call as LoadHTMLCallback).
+        /// </summary>
+        Task LoadHTML(LoadHTMLObject html);
+
         Task NightMode(string mode);
 
         Task ReattachAnnotation(string annotationJson);

@@ -194,6 +194,8 @@ namespace Docunet.Services.Wrappers {
             await args.ResultAsync();
         }
 
+        public Task LoadHTML(LoadHTMLObject html) => LoadHTMLCallback(html);
+
         public async Task ScrollToAnchor(string anchor, bool tocSelected)
         {
             // The TOC flag is set on DisplayPageFilter before the script is published, so it is

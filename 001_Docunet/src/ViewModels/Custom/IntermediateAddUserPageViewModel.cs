@@ -4,6 +4,7 @@ using Prism.Logging;
 using Prism.Navigation;
 using System.Threading.Tasks;
 using Dordetro.Core.Services.Interfaces;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.Custom
 {

@@ -19,6 +19,7 @@ using Dordetro.Core.Services.Interfaces;
 using Xamarin.Forms;
 
 using DelegateCommand = Prism.Commands.DelegateCommand;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.PopupPages
 {

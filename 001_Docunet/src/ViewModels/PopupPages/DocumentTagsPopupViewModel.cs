@@ -25,6 +25,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 
 using DelegateCommand = Prism.Commands.DelegateCommand;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.PopupPages
 {

@@ -7,6 +7,7 @@ using Prism.Navigation;
 using Rg.Plugins.Popup.Services;
 using Dordetro.Core.Services.Interfaces;
 using Xamarin.Forms;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.PopupPages
 {

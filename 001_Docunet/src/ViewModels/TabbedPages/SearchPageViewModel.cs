@@ -5,7 +5,6 @@ using Docunet.Model;
 using Docunet.Services;
 using Docunet.Services.Extras;
 using Docunet.Services.Wrappers;
-using Docunet.Views.Dialogs;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Logging;
@@ -20,6 +19,7 @@ using Dordetro.Core.Services.Interfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Docunet.Views;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.TabbedPages
 {
@@ -189,9 +189,9 @@ namespace Docunet.ViewModels.TabbedPages
         /// The returned task is not awaited, so callers get control back before the search
         /// finishes.
         /// </summary>
-        public void PerformSearch()
+        public Task PerformSearch()
         {
-            docunetWebViewService.PerformSearch();
+            return docunetWebViewService.PerformSearch();
         }
 
         public int GetSearchResultIndex(MarshalledSearchResult result)

@@ -18,11 +18,9 @@ using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
 using Docunet.Services;
 using static Docunet.Services.StaticMethods;
-using Docunet.ViewModels.TabbedPages.Authentication;
 using Docunet.Views;
 using Docunet.Views.Custom;
 using PCLStorage;
-using Dordetro.Core.Dependencies;
 using Dordetro.Core.Events;
 using Dordetro.Core.Interfaces;
 using Dordetro.Core.Model.AppData;
@@ -42,6 +40,7 @@ using SFList = Syncfusion.SfListView.XForms;
 using Range = Syncfusion.SfRangeSlider.XForms;
 using Syncfusion.XForms.Buttons;
 using System.IO;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.TabbedPages
 {

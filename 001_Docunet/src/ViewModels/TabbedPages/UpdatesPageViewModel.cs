@@ -21,6 +21,7 @@ using Dordetro.Core.Services.Interfaces;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using IAppService = Docunet.Services.IAppService;
 
 namespace Docunet.ViewModels.TabbedPages
 {

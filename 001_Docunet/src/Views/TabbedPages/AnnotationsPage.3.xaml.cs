@@ -9,11 +9,11 @@ using Xamarin.Forms.Xaml;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AnnotationsPage : ContentPage, Behaviours.IActiveAware, Prism.Navigation.IDestructible
     {
         private sealed partial class cg
         {
+            internal object[] parentValues;
             /// <summary>
             /// Builds one annotation row for the list by hand: a StackLayout root holding an
             /// SfEffectsView that wraps the item layout. Each call returns a fresh tree, so nothing

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AnnotationsPage : ContentPage, IActiveAware, IDestructible
     {
         /// <summary>

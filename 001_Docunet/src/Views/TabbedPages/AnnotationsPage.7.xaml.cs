@@ -4,13 +4,11 @@ using Xamarin.Forms.Xaml;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AnnotationsPage : ContentPage, Docunet.Behaviours.IActiveAware, Prism.Navigation.IDestructible
     {
-		public AnnotationsPage () => InitializeComponent ();
-
         private sealed partial class ck
         {
+            internal object[] parentValues;
             internal object LoadDataTemplate()
             {
                 // The two star rows split the leftover height evenly around the Auto middle row,

@@ -9,7 +9,6 @@ using Docunet.ViewModels.TabbedPages;
 using Prism.Events;
 using Prism.Logging;
 using Prism.Navigation;
-using SkiaSharp.Views.Forms;
 using Dordetro.Core.Utilities;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -41,6 +40,11 @@ namespace Docunet.Views.TabbedPages
         public AnnotationsPage()
         {
             InitializeComponent();
+            AnnotationResultsDataControl.ItemTemplate = new DataTemplate(() => new cg { parentValues = new object[] { this } }.LoadDataTemplate());
+            LeftSwipeNewTabTemplate = CreateAnnotationSwipeTemplate();
+            RightSwipeToDeleteTemplate = new DataTemplate(() => new ck { parentValues = new object[] { this } }.LoadDataTemplate());
+            AnnotationResultsDataControl.LeftSwipeTemplate = LeftSwipeNewTabTemplate;
+            AnnotationResultsDataControl.RightSwipeTemplate = RightSwipeToDeleteTemplate;
 
             // These subscriptions need BindingContext already set by InitializeComponent or the
             // view model locator; otherwise the constructor throws on a null view model.

@@ -11,6 +11,8 @@ namespace Docunet.Views.TabbedPages
     {
         private sealed partial class de
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 // Every command below binds to this grid's BindingContext, so the commands come

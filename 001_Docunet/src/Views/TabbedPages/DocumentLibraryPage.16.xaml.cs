@@ -6,20 +6,7 @@ namespace Docunet.Views.TabbedPages
 {
 	public partial class DocumentLibraryPage : ContentPage, Behaviours.IActiveAware, Prism.Navigation.IDestructible
 	{
-        /// <summary>
-        /// Looks up a resource key in the page's own dictionary first, then in the application's,
-        /// so a page-level entry wins over an app-wide one. Returns null when neither has the key.
-        /// </summary>
-        object FindStaticResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-                return value;
-            return null;
-        }
-
-        DataTemplate LoadDataTemplate()
+        DataTemplate CreateNoticeTemplate()
         {
             return new DataTemplate(() =>
             {

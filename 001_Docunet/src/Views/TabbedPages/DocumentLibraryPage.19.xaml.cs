@@ -1,13 +1,7 @@
 namespace Docunet.Views.TabbedPages
 {
     using Docunet.Behaviours;
-    using Docunet.Constants;
-    using Docunet.Services;
-    using Docunet.Streaming;
-    using Docunet.Views.Myriad.LeftMenu;
     using Prism.Navigation;
-    using Syncfusion.ListView.XForms;
-    using Xamarin.Essentials;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 

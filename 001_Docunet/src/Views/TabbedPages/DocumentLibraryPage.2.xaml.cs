@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using Docunet.Behaviours;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
-using Docunet.Model.RemoteContent;
 using Docunet.Services;
 using Docunet.ViewModels.TabbedPages;
-using Docunet.Views.Popups.DialogBoxes;
 using Prism.Navigation;
 using Syncfusion.XForms.EffectsView;
 using Syncfusion.XForms.TreeView;
@@ -17,7 +15,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DocumentLibraryPage : ContentPage, IActiveAware, IDestructible
     {
         #region TreeViewEvents

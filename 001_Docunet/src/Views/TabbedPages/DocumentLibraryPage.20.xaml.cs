@@ -6,7 +6,6 @@ using DataTemplate = Xamarin.Forms.DataTemplate;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DocumentLibraryPage : IActiveAware, IDestructible
     {
         /// <summary>

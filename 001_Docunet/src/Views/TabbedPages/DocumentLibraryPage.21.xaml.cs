@@ -10,7 +10,7 @@ namespace Docunet.Views.TabbedPages
         /// values, wrapped in a padded vertical stack. Bindings have no source here, so values
         /// resolve against whatever BindingContext the returned view inherits from its host.
         /// </summary>
-        private object LoadDataTemplate()
+        private object LoadDocumentInfoTemplate()
         {
             // Used as the outer layout's StyleId so the panel can be found by this identifier;
             // changing it breaks any lookup by that string.

@@ -2,34 +2,10 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Docunet.Behaviours;
-using Docunet.Controllers;
-using Docunet.Interfaces;
-using Docunet.Models;
-using Docunet.Models.EventArgs;
-using Docunet.Resx;
-using Docunet.Utilities;
-using Docunet.ViewModels;
-using Docunet.Views.Badge;
-using Docunet.Views.Basket;
-using Docunet.Views.Contents;
-using Docunet.Views.Modal;
-using Docunet.Views.Modal.LinkedDocuments;
-using Docunet.Views.Modal.Notes;
-using Docunet.Views.Modal.Social;
-using Docunet.Views.Modal.Themes;
-using Prism.Behaviors;
-using Prism.Events;
-using Prism.Mvvm;
 using Prism.Navigation;
-using Prism.Services;
-using Realms;
-using Syncfusion.DataSource;
-using Syncfusion.ListView.XForms;
-using Syncfusion.XForms.BadgeView;
 using Syncfusion.XForms.Buttons;
 using Dordetro.Core.Extensions;
 using Dordetro.Core.Utilities.Fonts;
-using static Docunet.Utilities.Constants;
 namespace Docunet.Views.TabbedPages
 {
 	public partial class DocumentLibraryPage : ContentPage, IActiveAware, IDestructible
@@ -38,11 +14,6 @@ namespace Docunet.Views.TabbedPages
 		private Button btnUpdate;
 		private Button btnExport;
 		private Button btnFilter;
-		public DocumentLibraryPage()
-		{
-			InitializeComponent ();
-		}
-
 		/// <summary>
 		/// Builds one chip per filter item. The DataTemplate factory runs once per chip, so each
 		/// chip gets its own bindings to that item's IsChecked, IsChipVisible and Name.

@@ -20,7 +20,7 @@ namespace Docunet.Views.TabbedPages
         /// tappable separator and an inner row grid with a chevron, the title and an out-of-date
         /// badge.
         /// </summary>
-        private object LoadDataTemplate()
+        private object LoadTableHeaderTemplate()
         {
             Grid informalFolderContentGrid = new Grid();
 
@@ -61,7 +61,7 @@ namespace Docunet.Views.TabbedPages
             // The one-unit bottom margin lets the separator's background show beneath the row as a
             // dividing line.
             grid.SetValue(View.MarginProperty, new Thickness(0, 0, 0, 1));
-            grid.SetValue(Layout.PaddingProperty, new Thickness(0, 0, 0, 0));
+            grid.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(0, 0, 0, 0));
             grid.SetDynamicResource(VisualElement.BackgroundColorProperty, "webviewBackground");
 
             TapGestureRecognizer backTapGestureRecognizer = new TapGestureRecognizer();

@@ -1,24 +1,6 @@
-using Docunet.ApiServices;
 using Docunet.Behaviours;
-using Docunet.Cache;
-using Docunet.Constants;
-using Docunet.Controllers;
-using Docunet.Controllers.InputControllers;
-using Docunet.Custom;
-using Docunet.Models;
-using Docunet.Models.InputModels;
-using Docunet.Models.OutputModels;
-using Docunet.Security;
-using Docunet.Services;
-using Docunet.Views.DynamicDataFormTemplates;
-using Docunet.Views.Popups;
 using Prism.Navigation;
-using Realms;
-using SkiaSharp;
-using SkiaSharp.Views.Forms;
-using Syncfusion.XForms.PopupLayout;
 using Dordetro.Core;
-using Dordetro.Core.Enums;
 using Dordetro.Core.Extensions;
 using Dordetro.Core.Utilities.Fonts;
 using Xamarin.Forms;
@@ -111,19 +93,6 @@ namespace Docunet.Views.TabbedPages
                 headerLayout.Children.Add(separator);
                 return headerLayout;
             });
-        }
-
-        private object FindStaticResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-            {
-                return value;
-            }
-
-            // The page's own resources take precedence over application resources. The
-            // ResourceDictionary indexer throws if the key is absent. A missing or non-converter
-            // resource becomes a null converter through the "as" casts.
-            return Application.Current?.Resources[key];
         }
     }
 }

@@ -1,5 +1,4 @@
 using Docunet.Behaviours;
-using Docunet.Interfaces;
 using Docunet.ViewModels.TabbedPages;
 using Docunet.Views.Custom;
 using Prism.Behaviors;
@@ -16,60 +15,6 @@ namespace Docunet.Views.TabbedPages
 {
     public partial class DocumentLibraryPage : ContentPage, IActiveAware, IDestructible
     {
-        public DocumentLibraryPage(DocumentLibraryPageViewModel viewModel)
-        {
-            InitializeComponent();
-            BindingContext = viewModel;
-
-            if(Device.Idiom == TargetIdiom.Tablet)
-            {
-                // Column count is device-independent width divided by a fixed tag width, rounded
-                // to nearest: 120 units per tag on tablets. A 1536-pixel-wide display at density 2
-                // is 768 units, 768 / 120 = 6.4, giving 6 columns.
-                TagList.ColumnCount = Convert.ToInt32(DeviceDisplay.MainDisplayInfo.Width / DeviceDisplay.MainDisplayInfo.Density / 120.0);
-            }
-            else
-            {
-                // Phones use 60 units per tag, so they get roughly twice as many columns per unit
-                // of width as tablets. A 1080-pixel display at density 3 is 360 units, 360 / 60 =
-                // 6 columns.
-                TagList.ColumnCount = Convert.ToInt32(DeviceDisplay.MainDisplayInfo.Width / DeviceDisplay.MainDisplayInfo.Density / 60.0);
-            }
-            
-        }
-
-        /// <summary>
-        /// Sizes each tag item in a row's tag list. Only StringPair items past the first row get a
-        /// column-based width; anything else falls back to the page height.
-        /// </summary>
-        private void Tags_List_QueryItemSize(object sender, QueryItemSizeEventArgs e)
-        {
-            var obj = e.DataItem as Models.StringPair;
-            // Row index 0 and non-StringPair items take the else branch, so the first row never
-            // gets the column-based size.
-            if(obj != null && e.RowIndex > 0)
-            {
-                // This cast yields null when ItemSizing is not a BaseAutoFit, and the call below
-                // would then throw.
-                Syncfusion.ListView.XForms.BaseAutoFit itemSizing = this.TagList.ItemSizing as Syncfusion.ListView.XForms.BaseAutoFit;
-
-                // The calculated size is not kept; e.Size is overwritten on the next line.
-                itemSizing.CalculateItemSize(e.DataItem as object, e.RowIndex, true, true);
-
-                // Width left after a 75-unit allowance is split evenly over the columns set in the
-                // constructor. On a 375-wide page with 5 columns, (375 - 75) / 5 = 60 per tag.
-                // ColumnCount must stay above zero or this divides by zero.
-                e.Size = (this.Width - 75) / TagList.ColumnCount;
-            }
-
-            else
-            {
-                // Page height is used as the size here, so it follows the page rather than the
-                // item.
-                e.Size = this.Height;
-            }
-        }
-
         /// <summary>
         /// Builds each document row in code. Rows 0-5 hold title, a 4-unit gap, detail, tags, the
         /// out-of-date badge and an 8-unit bottom gap. Columns 0-3 hold the markers (10), the
@@ -241,7 +186,7 @@ namespace Docunet.Views.TabbedPages
             tagsList.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasTags"));
             tagsList.SetBinding(SfListView.ItemsSourceProperty, new Binding("TagList"));
             tagsList.QueryItemSize += Tags_List_QueryItemSize;
-            tagsList.ItemTemplate = new DataTemplate(LoadTagItemTemplate);
+            tagsList.ItemTemplate = CreateTagBadgeTemplate(documentTemplateGrid);
             documentTemplateGrid.Children.Add(tagsList);
 
             var outOfDateFrame = new Frame
@@ -336,26 +281,6 @@ namespace Docunet.Views.TabbedPages
             documentTemplateGrid.Children.Add(chevronGrid);
 
             return documentTemplateGrid;
-        }
-
-        /// <summary>
-        /// Page resources are checked before application resources, so a page entry with the same
-        /// key wins. A key found but not holding an IValueConverter gives null without trying the
-        /// application; a missing key in both also gives null.
-        /// </summary>
-        private IValueConverter FindConverter(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-            {
-                return value as IValueConverter;
-            }
-
-            if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
-            {
-                return value as IValueConverter;
-            }
-
-            return null;
         }
 
         private static double GetNamedFontSize(DordetroNamedSize namedSize)

@@ -1,9 +1,7 @@
 using Docunet.Behaviours;
-using Docunet.Effects;
 using Docunet.Events.Table;
-using Docunet.Events.TabbedPages;
 using Docunet.Model.Documents;
-using Docunet.Selectors;
+using Docunet.Model;
 using Docunet.Services;
 using Flex.Controls;
 using Prism.Navigation;
@@ -31,7 +29,7 @@ namespace Docunet.Views.TabbedPages
         private readonly List<Syncfusion.XForms.EffectsView.SfEffectsView> openEffectsViews = new List<Syncfusion.XForms.EffectsView.SfEffectsView>();
         private readonly System.Threading.SemaphoreSlim flowControl = new System.Threading.SemaphoreSlim(1);
         private readonly Stopwatch scrollEventTimer = new Stopwatch();
-        private bool startup;
+        private bool startup = true;
         private SfTreeView hTableContents;
         private ExtendedScrollView sectionsScrollOwner;
 

@@ -20,6 +20,9 @@ using Xamarin.Forms.Xaml;
 namespace Docunet.Views.TabbedPages {
     public partial class SearchPage : global::Xamarin.Forms.ContentPage, global::Docunet.Behaviours.IActiveAware, global::Prism.Navigation.IDestructible {
         private sealed partial class ea {
+            internal object[] parentValues;
+            internal SearchPage root;
+
             /// <summary>
             /// Builds one swiped-result cell. The cell is a Grid with three rows and a background
             /// color taken from the "swipeOpen" static resource. A tap anywhere on the Grid runs

@@ -15,12 +15,21 @@ namespace Docunet.Views.TabbedPages {
 
     public partial class SearchPage : ContentPage, IActiveAware, Prism.Navigation.IDestructible {
 
+        private BorderGrid SearchGrid;
+        private LeftAlignedEntry SearchTableContentEntry;
+        private ButtonGroupView SearchSelectButtonGroup;
+        private SfListView SearchResultsData;
+        private DataTemplate LeftSwipeNewTabTemplate;
+        private ActivityIndicator SearchActivityIndicator;
+        private Button PreviousButton;
+        private Button NextButton;
+
         private void InitializeComponent() {
             SearchGrid = new BorderGrid();
             SearchTableContentEntry = new LeftAlignedEntry();
             SearchSelectButtonGroup = new ButtonGroupView();
             SearchResultsData = new SfListView();
-            var leftSwipeLoader = new LeftSwipeNewTabTemplateLoader { root = this };
+            var leftSwipeLoader = new ea { root = this };
             LeftSwipeNewTabTemplate = new DataTemplate(leftSwipeLoader.LoadDataTemplate);
             leftSwipeLoader.parentValues = new object[] { LeftSwipeNewTabTemplate, SearchResultsData, SearchGrid, this };
             SearchActivityIndicator = new ActivityIndicator();
@@ -42,11 +51,9 @@ namespace Docunet.Views.TabbedPages {
             SetValue(Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.UseSafeAreaProperty, true);
             SetValue(ViewModelLocator.AutowireViewModelProperty, (bool?)true);
             SetDynamicResource(VisualElement.BackgroundColorProperty, "webviewBackground");
-            SetBinding(Page.IconProperty, "CurrentIcon");
+            this.SetBinding(Page.IconProperty, "CurrentIcon");
 
-            var searchGroupHeaderLoader = new SearchGroupHeaderTemplateLoader { root = this };
-            var searchGroupHeaderTemplate = new DataTemplate(searchGroupHeaderLoader.LoadDataTemplate);
-            searchGroupHeaderLoader.parentValues = new object[] { searchGroupHeaderTemplate, this };
+            var searchGroupHeaderTemplate = CreateSearchGroupHeaderTemplate();
             Resources.Add("SearchGroupHeaderTemplate", searchGroupHeaderTemplate);
 
             var searchItemLoader = new SearchItemTemplateLoader { root = this };
@@ -59,12 +66,10 @@ namespace Docunet.Views.TabbedPages {
             searchItemUwpLoader.parentValues = new object[] { searchItemTemplateUwp, this };
             Resources.Add("SearchItemTemplateUWP", searchItemTemplateUwp);
 
-            var searchMoreLoader = new SearchMoreTemplateLoader { root = this };
-            var searchMoreTemplate = new DataTemplate(searchMoreLoader.LoadDataTemplate);
-            searchMoreLoader.parentValues = new object[] { searchMoreTemplate, this };
+            var searchMoreTemplate = CreateShowMoreTemplate();
             Resources.Add("SearchMoreTemplate", searchMoreTemplate);
 
-            var searchLessLoader = new SearchLessTemplateLoader { root = this };
+            var searchLessLoader = new ShowLessItemTemplate { root = this };
             var searchLessTemplate = new DataTemplate(searchLessLoader.LoadDataTemplate);
             searchLessLoader.parentValues = new object[] { searchLessTemplate, this };
             Resources.Add("SearchLessTemplate", searchLessTemplate);
@@ -230,7 +235,7 @@ namespace Docunet.Views.TabbedPages {
             Grid.SetRowSpan(SearchResultsData, 4);
             Grid.SetColumn(SearchResultsData, 0);
             Grid.SetColumnSpan(SearchResultsData, 2);
-            SearchResultsData.SetValue(Layout.PaddingProperty, new Thickness(0, 4, 0, 0));
+            SearchResultsData.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(0, 4, 0, 0));
             SearchResultsData.SetValue(SfListView.AllowSwipingProperty, true);
             SearchResultsData.SetValue(SfListView.AutoFitModeProperty, AutoFitMode.Height);
             SearchResultsData.SetDynamicResource(VisualElement.BackgroundColorProperty, "webviewBackground");

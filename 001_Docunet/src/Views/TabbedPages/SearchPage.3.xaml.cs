@@ -1,21 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Syncfusion.DataSource;
 using Syncfusion.DataSource.Extensions;
-using Syncfusion.ListView.XForms;
-using Dordetro.Core.Services.Models;
-using Xamarin.Essentials;
-using Dordetro.UI.Services.Interfaces;
-using Dordetro.PageFactory.Constants;
-using Dordetro.UI.Services.Constants;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Dordetro.Core.Services.Models.TableColumns;
-using Dordetro.Core.Services.Helpers;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SearchPage : ContentPage, Behaviours.IActiveAware, Prism.Navigation.IDestructible
     {
         /// <summary>

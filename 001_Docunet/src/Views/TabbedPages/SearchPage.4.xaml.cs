@@ -3,17 +3,12 @@
 using Prism.Navigation;
 using Xamarin.Forms;
 using Docunet.Behaviours;
-using Realms;
 
-using Docunet.ViewModels;
-using Syncfusion.SfListView.XForms;
 using Xamarin.Forms.Xaml;
 using Dordetro.Core.Extensions;
-using Docunet.Models;
 
 namespace Docunet.Views.TabbedPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SearchPage : ContentPage, IActiveAware, IDestructible
     {
         /// <summary>

@@ -71,7 +71,7 @@ namespace Docunet.Views.TabbedPages
             }
         }
 
-        private sealed partial class ItemTemplateContext
+        private sealed partial class ShowLessItemTemplate
         {
             internal object[] parentValues;
             internal SearchPage root;

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Docunet.Behaviours;
-using Docunet.Models.DordetroData;
 using Docunet.Services.Extras;
 using Docunet.ViewModels.TabbedPages;
-using Docunet.Views.Table;
-using Microsoft.AppCenter.Crashes;
 
 using Prism.Events;
 using Prism.Navigation;
@@ -20,7 +17,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
-using Group = Docunet.Models.DordetroData.Group;
 using ScrollToPosition = Syncfusion.ListView.XForms.ScrollToPosition;
 
 namespace Docunet.Views.TabbedPages

@@ -10,6 +10,7 @@ namespace Docunet.Views.TabbedPages
 	{
 		private sealed partial class ProfileCellTemplate
 		{
+			internal object[] parentValues;
 			internal object LoadDataTemplate()
 			{
 				// The outer grid is looked up by name so that every row can reach the page's

@@ -19,6 +19,7 @@ namespace Docunet.Views.TabbedPages
         public SettingsPage()
         {
             InitializeComponent();
+            ProfilesList.ItemTemplate = new DataTemplate(() => new ProfileCellTemplate { parentValues = new object[] { this } }.LoadDataTemplate());
             if (Device.RuntimePlatform == Device.UWP)
                 Title = "Settings";
 
@@ -102,6 +103,11 @@ namespace Docunet.Views.TabbedPages
         {
             SettingsPageViewModel.HandleTextZoomRequest(e.Value);
         }
+
+		void ProfilesList_ItemTapped(object sender, ItemTappedEventArgs e)
+		{
+			SettingsPageViewModel?.SelectProfileCommand.Execute(e.Item as Dordetro.Core.Model.AppData.UserProfile);
+		}
 
 		void SettingsPageViewModel_HideDocumentCleanup(object sender, EventArgs e)
 		{

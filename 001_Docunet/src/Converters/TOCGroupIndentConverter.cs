@@ -1,0 +1,22 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace Docunet.Converters
+{
+    /// <summary>
+    /// The left margin of a group row in the contents tree by its Level: 16 per level.
+    /// </summary>
+    public class TOCGroupIndentConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return new Thickness(ConverterHelper.ToInt(value) * 16 + 0, 0, 0, 0);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
