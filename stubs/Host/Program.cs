@@ -205,17 +205,21 @@ namespace Docunet.Host
             {
                 text.AppendLine($"{new string(' ', depth * 2)}{element.GetType().Name}{(name != null ? " #" + name : "")}{(shown != null ? ": " + shown : "")}");
             }
+            if (element is TabbedPage tabs)
+            {
+                text.AppendLine($"{new string(' ', depth * 2 + 2)}tabs: {string.Join(" | ", tabs.Children.Select(t => t.Title + (t == tabs.CurrentPage ? "*" : "")))}");
+            }
             if (element is Page page && !(element is ContentPage))
             {
                 foreach (var child in CurrentChildren(page))
                 {
-                    Describe(child, names, depth + 1, text);
+                    Describe(child, child is Page ? Names(child) : names, depth + 1, text);
                 }
                 return;
             }
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
             {
-                Describe(child, names.Count > 0 && child is Page ? Names(child) : MergeNames(names, child), depth + 1, text);
+                Describe(child, child is Page ? Names(child) : MergeNames(names, child), depth + 1, text);
             }
         }
 
@@ -242,7 +246,7 @@ namespace Docunet.Host
                 case Label label:
                     return label.FormattedText?.ToString() ?? label.Text;
                 case Button button:
-                    return "[" + button.Text + "]";
+                    return "[" + (string.IsNullOrEmpty(button.Text) ? (button.ImageSource as FileImageSource)?.File : button.Text) + "]";
                 case Entry entry:
                     return $"'{entry.Text}' ({entry.Placeholder})";
                 case Editor editor:
@@ -281,7 +285,7 @@ namespace Docunet.Host
         private static Dictionary<Element, string> Names(Element root)
         {
             var names = new Dictionary<Element, string>();
-            for (var type = root.GetType(); type != null && type.Assembly != typeof(Element).Assembly; type = type.BaseType)
+            for (var type = root.GetType(); type != null && IsAppType(type); type = type.BaseType)
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
                 {
@@ -294,9 +298,11 @@ namespace Docunet.Host
             return names;
         }
 
+        private static bool IsAppType(Type type) => type.Assembly.GetName().Name == "Docunet" || type.Assembly.GetName().Name == "Dordetro.Core";
+
         private static Dictionary<Element, string> MergeNames(Dictionary<Element, string> names, Element child)
         {
-            if (child is ContentView && child.GetType().Assembly != typeof(Element).Assembly)
+            if (child is ContentView && IsAppType(child.GetType()))
             {
                 foreach (var pair in Names(child))
                 {
@@ -337,8 +343,10 @@ namespace Docunet.Host
                     }
                 }
                 var found = Visible(page).FirstOrDefault(e => names.TryGetValue(e, out var n) && n == nameOrText)
+                    ?? Visible(page).OfType<TabbedPage>().SelectMany(t => t.Children).FirstOrDefault(t => t.Title == nameOrText)
                     ?? Visible(page).FirstOrDefault(e => Shown(e)?.Trim('[', ']') == nameOrText)
-                    ?? Visible(page).FirstOrDefault(e => Shown(e)?.Contains(nameOrText) == true);
+                    ?? Visible(page).FirstOrDefault(e => Shown(e)?.Contains(nameOrText) == true)
+                    ?? Visible(page).FirstOrDefault(e => (e as Page)?.Title == nameOrText);
                 if (found != null)
                 {
                     return found;
@@ -349,6 +357,11 @@ namespace Docunet.Host
 
         private static void Tap(Element element)
         {
+            if (element is Page tab && tab.Parent is TabbedPage tabs)
+            {
+                tabs.CurrentPage = tab;
+                return;
+            }
             if (element is Button button)
             {
                 button.SendClicked();

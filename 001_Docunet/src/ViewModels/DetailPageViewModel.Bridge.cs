@@ -62,12 +62,15 @@ namespace Docunet.ViewModels
 		}
 
 		/// <summary>
-		/// A plain message from the viewer names a bridge event that carries no data; it is handled
-		/// as that event.
+		/// A plain message from the viewer names a bridge event, optionally followed by its data as a
+		/// JSON object ("AnnotationCreated {\"annotation\":...}"); it is handled as that event.
 		/// </summary>
 		private Task HandleInteropHandlerInstruction(InteropHandlerInstruction instruction)
 		{
-			return Handler_Bridge(JsonConvert.SerializeObject(new DordetroActionHandler { Event = instruction.Instruction.Trim() }));
+			var parts = instruction.Instruction.Trim().Split(new[] { ' ' }, 2);
+			var handler = parts.Length > 1 ? JsonConvert.DeserializeObject<DordetroActionHandler>(parts[1]) : new DordetroActionHandler();
+			handler.Event = parts[0];
+			return Handler_Bridge(JsonConvert.SerializeObject(handler));
 		}
 
 		/// <summary>
