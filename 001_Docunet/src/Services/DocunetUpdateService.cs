@@ -53,7 +53,7 @@ namespace Docunet.Services
 	        {
 		        // Only notices read by the current user and not yet synced are sent, so a notice
 		        // is resent until the server confirms it.
-		        IList<CrewNetDocument> notices = persistenceService.GetRecords<CrewNetDocument>(d => d.dateRead != null && d.Owner == userService.CurrentUserId);
+		        IList<CrewNetDocument> notices = persistenceService.GetRecords<CrewNetDocument>(d => d.dateRead != null && !d.noticeSynced && d.Owner == userService.CurrentUserId);
 
 		        // With no connection, nothing is marked synced, so the notices stay pending for a
 		        // later call. The alert is shown only when the caller asks for it and there is
