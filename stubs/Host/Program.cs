@@ -92,9 +92,39 @@ namespace Docunet.Host
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Program), Page.ActionSheetSignalName, (page, arguments) => actionSheet = arguments);
                 app = new App();
                 app.PageAppearing += (sender, page) => EnablePlatform(page);
+                app.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(Application.MainPage)) Show(app.MainPage); };
+                app.ModalPushed += (sender, e) => Show(e.Modal);
+                app.ModalPopped += (sender, e) => e.Modal.SendDisappearing();
                 PopupNavigation.Instance.Pushed += (sender, e) => EnablePlatform(e.Page);
+                Show(app.MainPage);
                 app.SendStart();
             };
+        }
+
+        private static readonly HashSet<TabbedPage> tabbedPages = new HashSet<TabbedPage>();
+
+        /// <summary>
+        /// What the renderers do when they show a page: it and its visible children appear, and a tab switch makes
+        /// the old tab disappear and the new one appear.
+        /// </summary>
+        private static void Show(Page page)
+        {
+            if (page == null)
+            {
+                return;
+            }
+            EnablePlatform(page);
+            if (page is TabbedPage tabs && tabbedPages.Add(tabs))
+            {
+                tabs.PropertyChanging += (sender, e) => { if (e.PropertyName == nameof(TabbedPage.CurrentPage)) tabs.CurrentPage?.SendDisappearing(); };
+                tabs.CurrentPageChanged += (sender, e) => tabs.CurrentPage?.SendAppearing();
+            }
+            page.SendAppearing();
+            if (page is MasterDetailPage masterDetail)
+            {
+                Show(masterDetail.Master);
+                Show(masterDetail.Detail);
+            }
         }
 
         private static void Run(string line)
@@ -217,9 +247,24 @@ namespace Docunet.Host
                 }
                 return;
             }
-            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+            foreach (var child in Children(element))
             {
                 Describe(child, child is Page ? Names(child) : MergeNames(names, child), depth + 1, text);
+            }
+        }
+
+        /// <summary>An element's children; a list view's rows are the cells the renderer would create.</summary>
+        private static List<Element> Children(Element element)
+        {
+            switch (element)
+            {
+                case ListView list:
+                    var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                    return Enumerable.Range(0, cells.Count).Select(i => (Element)cells[i]).ToList();
+                case ViewCell cell:
+                    return new List<Element> { cell.View }.Where(v => v != null).ToList();
+                default:
+                    return ((IElementController)element).LogicalChildren.ToList();
             }
         }
 
@@ -258,7 +303,7 @@ namespace Docunet.Host
                 case CheckBox check:
                     return check.IsChecked ? "checked" : "unchecked";
                 case Picker picker:
-                    return $"{picker.SelectedItem ?? "(none)"} of {picker.Items.Count}";
+                    return $"{(picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "(none)")} of {picker.Items.Count}: {string.Join(" | ", picker.Items)}";
                 case Slider slider:
                     return slider.Value.ToString();
                 case Image image:
@@ -319,7 +364,7 @@ namespace Docunet.Host
                 yield break;
             }
             yield return element;
-            var children = element is Page page && !(element is ContentPage) ? CurrentChildren(page) : ((IElementController)element).LogicalChildren;
+            var children = element is Page page && !(element is ContentPage) ? CurrentChildren(page) : Children(element);
             foreach (var child in children.ToList())
             {
                 foreach (var descendant in Visible(child))
@@ -343,7 +388,7 @@ namespace Docunet.Host
                     }
                 }
                 var found = Visible(page).FirstOrDefault(e => names.TryGetValue(e, out var n) && n == nameOrText)
-                    ?? Visible(page).OfType<TabbedPage>().SelectMany(t => t.Children).FirstOrDefault(t => t.Title == nameOrText)
+                    ?? Visible(page).OfType<TabbedPage>().SelectMany(t => t.Children).FirstOrDefault(t => t.Title == nameOrText || t.GetType().Name == nameOrText)
                     ?? Visible(page).FirstOrDefault(e => Shown(e)?.Trim('[', ']') == nameOrText)
                     ?? Visible(page).FirstOrDefault(e => Shown(e)?.Contains(nameOrText) == true)
                     ?? Visible(page).FirstOrDefault(e => (e as Page)?.Title == nameOrText);
@@ -355,8 +400,30 @@ namespace Docunet.Host
             throw new ArgumentException("nothing on screen is named or shows " + nameOrText);
         }
 
+        /// <summary>The view a finger touches at the element's place: a later sibling in the same grid cell that takes touches.</summary>
+        private static Element OnTop(Element element)
+        {
+            for (var current = element; current?.Parent != null; current = current.Parent)
+            {
+                if (current.Parent is Grid grid && current is View view)
+                {
+                    var siblings = grid.Children.ToList();
+                    int row = Grid.GetRow(view), column = Grid.GetColumn(view);
+                    var over = siblings.Skip(siblings.IndexOf(view) + 1).FirstOrDefault(o => o.IsVisible && !o.InputTransparent
+                        && (o.GestureRecognizers.Count > 0 || o.GetType().GetMethod("SendLongPress") != null)
+                        && Grid.GetRow(o) <= row && row < Grid.GetRow(o) + Grid.GetRowSpan(o) && Grid.GetColumn(o) <= column && column < Grid.GetColumn(o) + Grid.GetColumnSpan(o));
+                    if (over != null)
+                    {
+                        return over;
+                    }
+                }
+            }
+            return element;
+        }
+
         private static void Tap(Element element)
         {
+            element = OnTop(element);
             if (element is Page tab && tab.Parent is TabbedPage tabs)
             {
                 tabs.CurrentPage = tab;
@@ -371,12 +438,19 @@ namespace Docunet.Host
             {
                 if (current is View view)
                 {
-                    var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                    if (tap != null)
+                    var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                    if (taps.Count > 0)
                     {
-                        tap.SendTapped(view);
+                        taps.ForEach(tap => tap.SendTapped(view));
                         return;
                     }
+                }
+                if (current is ListView rows)
+                {
+                    var cells = ((ITemplatedItemsView<Cell>)rows).TemplatedItems;
+                    var index = Enumerable.Range(0, cells.Count).First(i => cells[i].BindingContext == element.BindingContext);
+                    rows.NotifyRowTapped(index, cells[index]);
+                    return;
                 }
                 if (InvokeHook(current, "SendItemTapped", element.BindingContext))
                 {
@@ -388,6 +462,7 @@ namespace Docunet.Host
 
         private static void Hold(Element element)
         {
+            element = OnTop(element);
             for (var current = element; current != null; current = current.Parent)
             {
                 if (InvokeHook(current, "SendLongPress", null) || InvokeHook(current, "SendLongPressed", null) || InvokeHook(current, "SendItemHolding", element.BindingContext))
@@ -425,7 +500,16 @@ namespace Docunet.Host
                 case InputView input:
                     input.Text = text;
                     break;
+                case Slider slider:
+                    slider.Value = double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                    break;
                 default:
+                    var value = element.GetType().GetProperty("Value");
+                    if (value != null && value.PropertyType == typeof(double))
+                    {
+                        value.SetValue(element, double.Parse(text, System.Globalization.CultureInfo.InvariantCulture));
+                        break;
+                    }
                     var inner = Visible(element).OfType<InputView>().FirstOrDefault() ?? throw new ArgumentException("nothing to type into");
                     Type(inner, text);
                     break;
@@ -469,15 +553,16 @@ namespace Docunet.Host
         private static async void Back()
         {
             var top = TopPage;
+            if (top != null && PopupNavigation.Instance.PopupStack.Contains(top))
+            {
+                await PopupNavigation.Instance.PopAsync();
+                return;
+            }
             if (top == null || top.SendBackButtonPressed())
             {
                 return;
             }
-            if (PopupNavigation.Instance.PopupStack.Contains(top))
-            {
-                await PopupNavigation.Instance.PopAsync();
-            }
-            else if (app.MainPage.Navigation.ModalStack.Contains(top))
+            if (app.MainPage.Navigation.ModalStack.Contains(top))
             {
                 await app.MainPage.Navigation.PopModalAsync();
             }

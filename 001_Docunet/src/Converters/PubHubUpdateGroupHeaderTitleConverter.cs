@@ -14,7 +14,7 @@ namespace Docunet.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is IHGroupResponse group ? Labels.GetUpdateGroupHeaderLabel(group) : string.Empty;
+            return value is IHGroupResponse group ? Labels.GetGroupTitle(group) : string.Empty;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -1,18 +1,24 @@
 using System;
 using System.Globalization;
 using Docunet.Model.Documents;
+using Docunet.ViewModels.TabbedPages;
 using Xamarin.Forms;
 
 namespace Docunet.Converters
 {
     /// <summary>
-    /// The title of a row in the contents tree: the item's TableTitle. The parameter (the library
-    /// grid) is not needed.
+    /// The title of a row in the contents tree: the item's TableTitle; for the library's header row
+    /// (bound to the library itself), the title of the open section, else of the open document.
     /// </summary>
     public class TableContentsTitleConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            if (value is DocumentLibraryPageViewModel library)
+            {
+                var state = library.DocunetWebViewService.CurrentTableState;
+                return state.TableTitleHeader ?? state.CurrentSection?.TableTitle ?? state.CurrentDocument?.TableTitle ?? string.Empty;
+            }
             return value is IGroupItem item ? item.TableTitle : value?.ToString() ?? string.Empty;
         }
 

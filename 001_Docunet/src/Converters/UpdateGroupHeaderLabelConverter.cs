@@ -1,30 +1,41 @@
+using System.Collections.Generic;
 using System.Linq;
 using Docunet.Model.Documents;
 
 namespace Docunet.Converters
 {
     /// <summary>
-    /// Header text of a group in the update and install lists: the group's name and how many
-    /// documents it holds, for example "Mandatory Documents (3)".
+    /// Texts of a group header in the update and install trees: the action for the whole group
+    /// ("Install All (3)", "Update All (3)", "Delete All (3)", or "Cancel" while any of its
+    /// documents downloads) and the title with the count, for example "Mandatory Documents (3)".
     /// </summary>
     public class UpdateGroupHeaderLabelConverter : UpdateGroupTitleBase
     {
-        public string GetUpdateGroupHeaderLabel(IHGroupResponse group) => Label(group);
+        public string GetUpdateGroupHeaderLabel(IHGroupResponse group) => Action(group, false);
 
-        public string GetInstallGroupHeaderLabel(IHGroupResponse group) => Label(group);
+        public string GetInstallGroupHeaderLabel(IHGroupResponse group) => Action(group, true);
 
-        private static string Label(IHGroupResponse group)
+        public string GetGroupTitle(IHGroupResponse group) => group == null ? string.Empty : $"{group.Name} ({DocumentsOf(group).Count})";
+
+        private static string Action(IHGroupResponse group, bool installs)
         {
-            if (group == null)
+            var documents = group == null ? new List<IDocumentResponse>() : DocumentsOf(group);
+            if (documents.Count == 0)
             {
                 return string.Empty;
             }
-            return $"{group.Name} ({CountDocuments(group)})";
+            if (documents.Any(d => d.DownloadStarted))
+            {
+                return "Cancel";
+            }
+            var verb = installs ? "Delete" : documents.Any(d => d.Action == "update") ? "Update" : "Install";
+            return $"{verb} All ({documents.Count})";
         }
 
-        private static int CountDocuments(IHGroupResponse group)
+        private static List<IDocumentResponse> DocumentsOf(IHGroupResponse group)
         {
-            return group.Documents.Count(d => !d.NoDocumentsPresent) + group.Groups.Sum(g => CountDocuments(g));
+            return group.Documents.Where(d => !d.NoDocumentsPresent).Cast<IDocumentResponse>()
+                .Concat(group.Groups.SelectMany(g => DocumentsOf(g))).ToList();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Docunet.Selectors
             {
                 item = node.Content;
             }
-            return item is IHGroupResponse ? UpdateGroupTemplate : UpdateItemTemplate;
+            return item is IHGroupResponse && !(item is IDocumentResponse) ? UpdateGroupTemplate : UpdateItemTemplate;
         }
     }
 }

@@ -548,8 +548,12 @@ namespace Docunet.Services
                     response.NotifyInstall();
                     if (done)
                     {
-                        AvailableUpdates.Remove(response);
-                        Device.BeginInvokeOnMainThread(() => Updates.Remove(response));
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            AvailableUpdates.Remove(response);
+                            Updates.Remove(response);
+                            RemoveFromUpdateTree(response);
+                        });
                     }
                     else if (!token.IsCancellationRequested)
                     {
@@ -571,16 +575,47 @@ namespace Docunet.Services
                 if (last)
                 {
                     documentService.ResetDocuments();
-                    AvailableUpdatesCount = AvailableUpdates.Count > 0 ? AvailableUpdates.Count.ToString() : string.Empty;
                     DownloadingUpdates = false;
                     installingUpdates = false;
                     Device.BeginInvokeOnMainThread(() =>
                     {
+                        AvailableUpdatesCount = AvailableUpdates.Count > 0 ? AvailableUpdates.Count.ToString() : string.Empty;
                         InstallingUpdates = false;
                         eventAggregator.GetEvent<PerformDownloadsFinallyEvent>().Publish(HasErrored);
                     });
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes an installed item out of the update tree (and groups left empty), and has the
+        /// page drop its node along the path top-level group, groups, document.
+        /// </summary>
+        private void RemoveFromUpdateTree(IDocumentResponse response)
+        {
+            if (!(response is HDocumentResponse document) || document.UIParent == null)
+            {
+                return;
+            }
+            var path = new List<IHGroupResponse> { document };
+            var node = document.UIParent;
+            node.RemoveDocument(document);
+            while (node is HGroupDocumentResponse group)
+            {
+                path.Insert(0, group);
+                var parent = (IHGroupResponse)group.Parent ?? HAvailableUpdates.FirstOrDefault(t => t.Groups.Contains(group));
+                if (group.Documents.Count == 0 && group.Groups.Count == 0)
+                {
+                    parent?.RemoveGroup(group);
+                }
+                node = parent;
+            }
+            if (node != null)
+            {
+                path.Insert(0, node);
+                eventAggregator.GetEvent<RemoveUpdateNodeEvent>().Publish(path);
+            }
+            HAvailableUpdates.ForEach(top => top.NotifyInstall());
         }
 
         private async Task<bool> InstallOneAsync(IDocumentResponse response, CancellationToken token)

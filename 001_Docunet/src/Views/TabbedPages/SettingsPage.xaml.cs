@@ -101,7 +101,7 @@ namespace Docunet.Views.TabbedPages
 
         void ZoomSlider_ValueChanging(object sender, ValueEventArgs e)
         {
-            SettingsPageViewModel.HandleTextZoomRequest(e.Value);
+            SettingsPageViewModel?.HandleTextZoomRequest(e.Value);
         }
 
 		void ProfilesList_ItemTapped(object sender, ItemTappedEventArgs e)
