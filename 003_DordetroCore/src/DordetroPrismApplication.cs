@@ -56,8 +56,12 @@ namespace Dordetro.Core
         /// </summary>
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            var assemblies = new[] { typeof(DordetroPrismApplication).Assembly, GetType().Assembly }.Distinct().ToArray();
-            var types = assemblies.SelectMany(a => a.GetTypes()).ToArray();
+            RegisterByConvention(containerRegistry, typeof(DordetroPrismApplication).Assembly, GetType().Assembly);
+        }
+
+        public static void RegisterByConvention(IContainerRegistry containerRegistry, params Assembly[] assemblies)
+        {
+            var types = assemblies.Distinct().SelectMany(a => a.GetTypes()).ToArray();
             var classes = types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition).ToArray();
             foreach (var service in types.Where(t => t.IsInterface && !t.IsGenericTypeDefinition))
             {
@@ -78,7 +82,7 @@ namespace Dordetro.Core
                     }
                 }
             }
-            foreach (var page in classes.Where(c => typeof(Page).IsAssignableFrom(c) && c != GetType()))
+            foreach (var page in classes.Where(c => typeof(Page).IsAssignableFrom(c)))
             {
                 containerRegistry.RegisterForNavigation(page, page.Name);
             }

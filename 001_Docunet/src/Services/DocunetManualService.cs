@@ -108,7 +108,7 @@ namespace Docunet.Services
         public async Task<IFile> WriteHighlightPageForDocumentAsync(IDocumentResponse document, string filename, string html, CancellationToken token = default(CancellationToken))
         {
             var folder = await GetRevisionFolderAsync(GetDocument(document.Code, null, document.RevisionId));
-            var file = await folder.CreateFileAsync(filename, CreationCollisionOption.ReplaceExisting, token);
+            var file = await folder.CreateFileAsync(filename.Replace(".html", "_search.html"), CreationCollisionOption.ReplaceExisting, token);
             await file.WriteAllTextAsync(html);
             return file;
         }

@@ -483,7 +483,7 @@ namespace Docunet.Services
 
         public async void TriggerMandatoryReadAndSignDownloads()
         {
-            foreach (var response in Updates.Where(u => !u.NoDocumentsPresent && u.MandatoryRead))
+            foreach (var response in Updates.Where(u => !u.NoDocumentsPresent && u.MandatoryRead && !IsInstalled(u)).ToList())
             {
                 response.DownloadStarted = true;
                 response.NotifyInstall();
@@ -582,6 +582,10 @@ namespace Docunet.Services
                         AvailableUpdatesCount = AvailableUpdates.Count > 0 ? AvailableUpdates.Count.ToString() : string.Empty;
                         InstallingUpdates = false;
                         eventAggregator.GetEvent<PerformDownloadsFinallyEvent>().Publish(HasErrored);
+                        if (IsInstallsActive)
+                        {
+                            DisplayInstalls();
+                        }
                     });
                 }
             }

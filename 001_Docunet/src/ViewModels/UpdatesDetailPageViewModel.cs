@@ -742,6 +742,11 @@ namespace Docunet.ViewModels
             {
                 case nameof(IDocunetUpdateService.InstallingUpdates):
                     RaisePropertyChanged(nameof(FilterUpdatesBlocked));
+                    RaisePropertyChanged(nameof(UpdateHistory));
+                    break;
+                case nameof(CurrentDetailView):
+                    RaisePropertyChanged(e.PropertyName);
+                    RaisePropertyChanged(nameof(UpdateHistory));
                     break;
                 case "SplitMode":
                     RaisePropertyChangeHamburgerIcon();

@@ -76,7 +76,6 @@ namespace Docunet.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            System.Console.Error.WriteLine("DBG OnAppearing vm=" + (UpdatesDetailPageViewModel != null) + " " + GetHashCode());
             if (UpdatesDetailPageViewModel == null) {
                 ViewModelLocationProvider.AutoWireViewModelChanged(this, (v, vm) =>
                 {
@@ -108,7 +107,6 @@ namespace Docunet.Views
         /// </summary>
         protected override void OnDisappearing()
         {
-            System.Console.Error.WriteLine("DBG OnDisappearing " + GetHashCode());
             UpdatesDetailPageViewModel?.EventAggregator.GetEvent<RemoveUpdateNodeEvent>()
                 .Unsubscribe(RemoveNode);
             UpdatesDetailPageViewModel?.EventAggregator.GetEvent<NewGenDeviceEvent>().Unsubscribe(HandleNewGenDevice);
@@ -177,7 +175,6 @@ namespace Docunet.Views
         /// </summary>
         private void RemoveNode(List<IHGroupResponse> deletePathway)
         {
-            System.Console.Error.WriteLine("DBG RemoveNode " + string.Join("/", deletePathway.Select(p => p.Name)) + " nodes=" + UpdatesTreeView?.Nodes.Count + " " + GetHashCode());
             TreeViewNode temp = null;
             foreach (var topLevelNode in UpdatesTreeView.Nodes)
             {

@@ -93,27 +93,7 @@ namespace Docunet.Tests.App
 
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            var types = new[] { typeof(DordetroPrismApplication).Assembly, typeof(Docunet.App).Assembly }.SelectMany(a => a.GetTypes()).ToArray();
-            var classes = types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition).ToArray();
-            foreach (var service in types.Where(t => t.IsInterface && !t.IsGenericTypeDefinition))
-            {
-                var implementations = classes.Where(c => service.IsAssignableFrom(c)).ToArray();
-                var roots = implementations.Where(c => !service.IsAssignableFrom(c.BaseType)).ToArray();
-                var implementation = implementations.FirstOrDefault(c => c.Name == service.Name.Substring(1)) ?? (roots.Length == 1 ? roots[0] : null);
-                if (implementation != null && (service.Name.EndsWith("Service") || service.Namespace.Contains(".Services")))
-                {
-                    containerRegistry.RegisterSingleton(service, implementation);
-                }
-                else if (implementations.Length == 0)
-                {
-                    var platform = typeof(DependencyService).GetMethod(nameof(DependencyService.Get)).MakeGenericMethod(service)
-                        .Invoke(null, new object[] { DependencyFetchTarget.GlobalInstance });
-                    if (platform != null)
-                    {
-                        containerRegistry.RegisterInstance(service, platform);
-                    }
-                }
-            }
+            DordetroPrismApplication.RegisterByConvention(containerRegistry, typeof(DordetroPrismApplication).Assembly, typeof(Docunet.App).Assembly);
         }
 
         protected override void OnInitialized()
