@@ -101,11 +101,12 @@ namespace Docunet.Host
             };
         }
 
+        private static readonly HashSet<NavigationPage> navigationPages = new HashSet<NavigationPage>();
         private static readonly HashSet<TabbedPage> tabbedPages = new HashSet<TabbedPage>();
 
         /// <summary>
-        /// What the renderers do when they show a page: it and its visible children appear, and a tab switch makes
-        /// the old tab disappear and the new one appear.
+        /// What the renderers do when they show a page: it and its visible children appear; a tab switch makes the old
+        /// tab disappear and the new one appear; a push or pop in a navigation page does the same for its pages.
         /// </summary>
         private static void Show(Page page)
         {
@@ -118,6 +119,28 @@ namespace Docunet.Host
             {
                 tabs.PropertyChanging += (sender, e) => { if (e.PropertyName == nameof(TabbedPage.CurrentPage)) tabs.CurrentPage?.SendDisappearing(); };
                 tabs.CurrentPageChanged += (sender, e) => tabs.CurrentPage?.SendAppearing();
+            }
+            if (page is NavigationPage navigation && navigationPages.Add(navigation))
+            {
+                navigation.Pushed += (sender, e) =>
+                {
+                    var stack = navigation.Navigation.NavigationStack;
+                    if (stack.Count > 1)
+                    {
+                        stack[stack.Count - 2].SendDisappearing();
+                    }
+                    EnablePlatform(e.Page);
+                    e.Page.SendAppearing();
+                };
+                navigation.Popped += (sender, e) => { e.Page.SendDisappearing(); navigation.CurrentPage?.SendAppearing(); };
+                navigation.PoppedToRoot += (sender, e) =>
+                {
+                    foreach (var popped in ((PoppedToRootEventArgs)e).PoppedPages)
+                    {
+                        popped.SendDisappearing();
+                    }
+                    navigation.CurrentPage?.SendAppearing();
+                };
             }
             page.SendAppearing();
             if (page is MasterDetailPage masterDetail)
@@ -237,7 +260,7 @@ namespace Docunet.Host
             }
             if (element is TabbedPage tabs)
             {
-                text.AppendLine($"{new string(' ', depth * 2 + 2)}tabs: {string.Join(" | ", tabs.Children.Select(t => t.Title + (t == tabs.CurrentPage ? "*" : "")))}");
+                text.AppendLine($"{new string(' ', depth * 2 + 2)}tabs: {string.Join(" | ", tabs.Children.Select(t => t.Title + (t == tabs.CurrentPage ? "*" : "") + Badge(t)))}");
             }
             if (element is Page page && !(element is ContentPage))
             {
@@ -283,6 +306,12 @@ namespace Docunet.Host
             }
         }
 
+        private static string Badge(Page tab)
+        {
+            var badge = tab.GetValue(Docunet.Views.Badge.TabBadge.BadgeTextProperty) as string;
+            return string.IsNullOrEmpty(badge) ? "" : $" ({badge})";
+        }
+
         /// <summary>What a person sees of an element: its text or value.</summary>
         private static string Shown(Element element)
         {
@@ -314,7 +343,7 @@ namespace Docunet.Host
                     return $"web view {web.LoadedSource ?? web.Source}";
             }
             var type = element.GetType();
-            foreach (var property in new[] { "Text", "IsOn", "Value", "BadgeText", "ItemsSource" })
+            foreach (var property in new[] { "Text", "IsOn", "Value", "Progress", "BadgeText", "ItemsSource" })
             {
                 var info = type.GetProperty(property);
                 if (info != null && type.Namespace != "Xamarin.Forms")

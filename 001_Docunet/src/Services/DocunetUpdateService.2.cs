@@ -577,13 +577,16 @@ namespace Docunet.Services
                     documentService.ResetDocuments();
                     DownloadingUpdates = false;
                     installingUpdates = false;
-                    Device.BeginInvokeOnMainThread(() =>
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
                         AvailableUpdatesCount = AvailableUpdates.Count > 0 ? AvailableUpdates.Count.ToString() : string.Empty;
                         InstallingUpdates = false;
                         eventAggregator.GetEvent<PerformDownloadsFinallyEvent>().Publish(HasErrored);
+                        // The installs page fades its list out and shows "Reloading installs";
+                        // the new list brings it back once the fade is over.
                         if (IsInstallsActive)
                         {
+                            await Task.Delay(500);
                             DisplayInstalls();
                         }
                     });

@@ -2150,6 +2150,8 @@ namespace Docunet.Services
                     HasNextPage = pageSequence < currentTabHistory.PageCount - 1;
                     HasPreviousPage = pageSequence != 0;
                     DisplayPageInformation = currentTabHistory.GetDocument().IsPdf;
+                    // As in HighlightPageWithSearchData: the table follows the shown page, which also sets its document.
+                    UpdateSectionsTable(currentTabHistory as TabHistory);
                     // Assigned again because the follow step can replace or clear the selection.
                     SearchResults.SelectedTableItem = searchResult;
                     RaisePropertyChanged(nameof(PageCountLabel));
