@@ -260,7 +260,7 @@ namespace Docunet.Host
             }
             if (element is TabbedPage tabs)
             {
-                text.AppendLine($"{new string(' ', depth * 2 + 2)}tabs: {string.Join(" | ", tabs.Children.Select(t => t.Title + (t == tabs.CurrentPage ? "*" : "") + Badge(t)))}");
+                text.AppendLine($"{new string(' ', depth * 2 + 2)}tabs: {string.Join(" | ", tabs.Children.Select(t => (string.IsNullOrEmpty(t.Title) ? $"<{t.GetType().Name}>" : t.Title) + (t == tabs.CurrentPage ? "*" : "") + Badge(t)))}");
             }
             if (element is Page page && !(element is ContentPage))
             {

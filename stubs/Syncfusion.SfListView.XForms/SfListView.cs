@@ -281,12 +281,16 @@ namespace Syncfusion.ListView.XForms
                     rows.Children.Add(CreateRowView(GroupHeaderTemplate, item));
                     continue;
                 }
-                if (newViews.ContainsKey(item) || !oldViews.TryGetValue(item, out View view))
+                // A null item gets a new row each time: it cannot be a key.
+                if (item == null || newViews.ContainsKey(item) || !oldViews.TryGetValue(item, out View view))
                 {
                     view = CreateRowView(ItemTemplate, item);
                     appeared.Add(item);
                 }
-                newViews[item] = view;
+                if (item != null)
+                {
+                    newViews[item] = view;
+                }
                 SizeRow(view, item, row);
                 rows.Children.Add(view);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using Docunet.Model.Documents;
 using Docunet.ViewModels.TabbedPages;
 using Xamarin.Forms;
@@ -8,7 +9,8 @@ namespace Docunet.Converters
 {
     /// <summary>
     /// The title of a row in the contents tree: the item's TableTitle; for the library's header row
-    /// (bound to the library itself), the title of the open section, else of the open document.
+    /// (bound to the library itself), the title of the section whose children are listed, else of
+    /// the open document.
     /// </summary>
     public class TableContentsTitleConverter : IValueConverter
     {
@@ -16,8 +18,14 @@ namespace Docunet.Converters
         {
             if (value is DocumentLibraryPageViewModel library)
             {
+                // Listed child sections carry their parent's title; root sections carry "Go Back".
+                var parentTitle = (library.DocunetWebViewService.TableSections?.FirstOrDefault() as TableContentSection)?.ParentTitle;
+                if (!string.IsNullOrEmpty(parentTitle) && parentTitle != "Go Back")
+                {
+                    return parentTitle;
+                }
                 var state = library.DocunetWebViewService.CurrentTableState;
-                return state.TableTitleHeader ?? state.CurrentSection?.TableTitle ?? state.CurrentDocument?.TableTitle ?? string.Empty;
+                return state.TableTitleHeader ?? state.CurrentDocument?.TableTitle ?? string.Empty;
             }
             return value is IGroupItem item ? item.TableTitle : value?.ToString() ?? string.Empty;
         }

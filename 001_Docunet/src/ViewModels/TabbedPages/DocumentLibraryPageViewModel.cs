@@ -588,7 +588,7 @@ namespace Docunet.ViewModels.TabbedPages
 
         /// <summary>
         /// Goes one level up: from child sections to the level of their parent, then to the root
-        /// sections, then back to the library.
+        /// sections (already listed when the current section is a root one), then back to the library.
         /// </summary>
         private void HandleTableBack()
         {
@@ -602,7 +602,7 @@ namespace Docunet.ViewModels.TabbedPages
                 showingChildSections = false;
                 docunetWebViewService.DisplayDocumentSectionsOnTable(false);
             }
-            else if (tableState.HasSection)
+            else if (tableState.HasParentForSection)
             {
                 tableState.CurrentSection = null;
                 docunetWebViewService.DisplayRootDocumentSectionsOnTable(false);
