@@ -353,8 +353,10 @@ namespace Docunet.Views
         private async void HandleApplicationUriScheme(URISchemeInformation scheme)
         {
             // This polls every 10 ms until storage is ready, because the document lookups below
-            // need it. The Yield lets the UI thread keep running between checks.
-            while (!MasterPageViewModel.StorageService.Initialised)
+            // need it, and until the previous tabs are restored, so that the restore (which opens
+            // the branding when the newest tab has no position) does not cover the link's new tab.
+            // The Yield lets the UI thread keep running between checks.
+            while (!MasterPageViewModel.StorageService.Initialised || MasterPageViewModel.TabService.Tabs.Count() == 0)
             {
                 await Task.Yield();
                 await Task.Delay(10);
