@@ -111,14 +111,14 @@ namespace WebView
 
         /// <summary>
         /// Runs a script in the page: the script is recorded, and its result is the value the
-        /// device stand-in queued for it (null when none is queued).
+        /// device stand-in queued for it; with none queued, the script evaluated to nothing and the result is empty.
         /// </summary>
         public Task<string> InjectJavascriptAsync(string script)
         {
             lock (gate)
             {
                 injectedScripts.Add(script);
-                return Task.FromResult(scriptResults.Count > 0 ? scriptResults.Dequeue() : null);
+                return Task.FromResult(scriptResults.Count > 0 ? scriptResults.Dequeue() : string.Empty);
             }
         }
 

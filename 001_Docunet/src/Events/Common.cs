@@ -60,7 +60,6 @@ namespace Docunet.Events
     public class NavigateToProfileEvent : PubSubEvent<UserProfile> { }
     public class NewGenDeviceEvent : PubSubEvent { }
     public class NextHighlightSearchEvent : PubSubEvent { }
-    public class NotifyScriptReceived : PubSubEvent<string> { }
     public class OnScrollEndedEvent : PubSubEvent { }
     public class OnScrollEvent : PubSubEvent { }
     public class OnStartupCompleteEvent : PubSubEvent { }

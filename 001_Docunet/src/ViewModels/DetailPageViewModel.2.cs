@@ -783,7 +783,7 @@ namespace Docunet.ViewModels
             LoggerFacade.NewLineAdded -= LoggingService_NewLineAdded;
             EventAggregator.GetEvent<HandleTextZoomEvent>().Unsubscribe(HandleTextZoom);
             EventAggregator.GetEvent<HandleNightModeChangedEvent>().Unsubscribe(HandleNightModeChanged);
-            EventAggregator.GetEvent<WebView.Events.NotifyScriptReceived>().Unsubscribe(HandleActionHandler);
+            EventAggregator.GetEvent<NotifyScriptReceived>().Unsubscribe(HandleActionHandler);
             EventAggregator.GetEvent<ClosePopupEvent>().Unsubscribe(ClosePopup);
             EventAggregator.GetEvent<DefaultPdfScaleEvent>().Unsubscribe(DefaultPdfScale);
             EventAggregator.GetEvent<PinorUnpinLeftPaneEvent>().Unsubscribe(PinOrUnpinLeftPane);

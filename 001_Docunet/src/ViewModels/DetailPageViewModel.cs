@@ -755,7 +755,7 @@ namespace Docunet.ViewModels {
 
             this.EventAggregator.GetEvent<HandleNightModeChangedEvent>().Subscribe(HandleNightModeChanged);
 
-            this.EventAggregator.GetEvent<WebView.Events.NotifyScriptReceived>().Subscribe(HandleActionHandler);
+            this.EventAggregator.GetEvent<NotifyScriptReceived>().Subscribe(HandleActionHandler);
             this.EventAggregator.GetEvent<ClosePopupEvent>().Subscribe(ClosePopup);
             this.EventAggregator.GetEvent<DefaultPdfScaleEvent>().Subscribe(DefaultPdfScale);
             this.EventAggregator.GetEvent<PinorUnpinLeftPaneEvent>().Subscribe(PinOrUnpinLeftPane);

@@ -105,7 +105,7 @@ namespace Dordetro.Core.Views
             // The credentials are treated as present only when the injected script produced an
             // object with "key". Other loads, such as the form itself or a failed read, leave the
             // page unchanged.
-            if (json != null && json.Contains("key"))
+            if (json.Contains("key"))
             {
                 AuthenticationPageViewModel.SettingsVisible = false;
 
