@@ -61,6 +61,7 @@ namespace Docunet.Services
         private ObservableCollection<IDocumentResponse> updates = new ObservableCollection<IDocumentResponse>();
         private ObservableCollection<IHGroupResponse> hUpdates = new ObservableCollection<IHGroupResponse>();
         private ObservableCollection<IHGroupResponse> hInstalls = new ObservableCollection<IHGroupResponse>();
+        private ObservableCollection<IHGroupResponse> allInstalls = new ObservableCollection<IHGroupResponse>();
         private List<HDocumentResponse> currentFiltered = new List<HDocumentResponse>();
         private List<HDocumentResponse> currentInstallFiltered = new List<HDocumentResponse>();
         private string availableUpdatesCount = string.Empty;
@@ -398,7 +399,32 @@ namespace Docunet.Services
             var top = new HTopLevelGroupResponse(name ?? "Installed Documents", true);
             top.AddGroupRange(groups);
             top.AddDocumentRange(documents);
-            return new ObservableCollection<IHGroupResponse> { top };
+            return allInstalls = new ObservableCollection<IHGroupResponse> { top };
+        }
+
+        /// <summary>
+        /// A copy of the tree holding only the documents that pass the filter, and the groups above
+        /// them; the documents are the tree's own, the groups copies.
+        /// </summary>
+        private ObservableCollection<IHGroupResponse> FilterTree(IEnumerable<IHGroupResponse> tree, Func<object, bool> filter, bool installsActive)
+        {
+            var filtered = new ObservableCollection<IHGroupResponse>();
+            foreach (var top in tree)
+            {
+                var copy = new HTopLevelGroupResponse(top.Name, installsActive);
+                copy.AddGroupRange(top.Groups.Select(g => FilterGroup(g, filter)).Where(g => g != null).ToList());
+                copy.AddDocumentRange(top.Documents.Where(d => filter(d)).ToList());
+                filtered.Add(copy);
+            }
+            return filtered;
+        }
+
+        private HGroupDocumentResponse FilterGroup(HGroupDocumentResponse group, Func<object, bool> filter)
+        {
+            var copy = new HGroupDocumentResponse { Id = group.Id, Owner = group.Owner, JSON = group.JSON, Parent = group.Parent, id = group.id };
+            group.Documents.Where(d => filter(d)).ToList().ForEach(copy.AddDocument);
+            group.Groups.Select(g => FilterGroup(g, filter)).Where(g => g != null).ToList().ForEach(copy.AddGroup);
+            return copy.Documents.Count + copy.Groups.Count > 0 ? copy : null;
         }
 
         public List<HDocumentResponse> GetFilteredUpdates()
@@ -408,6 +434,8 @@ namespace Docunet.Services
 
         public void HandleUpdateFilterCommand()
         {
+            HUpdates = string.IsNullOrEmpty(UpdateFilter) ? new ObservableCollection<IHGroupResponse>(HAvailableUpdates) : FilterTree(HAvailableUpdates, FilterUpdates, false);
+            HInstalls = string.IsNullOrEmpty(InstallFilter) ? allInstalls : FilterTree(allInstalls, FilterInstalls, true);
             var found = IsInstallsActive ? currentInstallFiltered.Count(FilterInstalls) : currentFiltered.Count(FilterUpdates);
             ShowNoDocuments = currentFiltered.Count(FilterUpdates) == 0;
             ShowNoInstallDocuments = currentInstallFiltered.Count(FilterInstalls) == 0;
@@ -576,7 +604,6 @@ namespace Docunet.Services
                 {
                     documentService.ResetDocuments();
                     DownloadingUpdates = false;
-                    installingUpdates = false;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         AvailableUpdatesCount = AvailableUpdates.Count > 0 ? AvailableUpdates.Count.ToString() : string.Empty;
@@ -652,6 +679,11 @@ namespace Docunet.Services
                 var installed = await docunetManualService.InstallDocumentAsync(response, file, token);
                 response.Report(new DownloadBytesProgress(true, !installed));
                 return installed;
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
+            {
+                response.Report(new DownloadBytesProgress(token));
+                return false;
             }
             catch (Exception e)
             {

@@ -606,11 +606,23 @@ namespace Docunet.ViewModels
             }
         }
 
+        private string historyFilter;
+        public string HistoryFilter
+        {
+            get { return historyFilter; }
+            set
+            {
+                SetProperty(ref historyFilter, value);
+                RaisePropertyChanged(nameof(UpdateHistory));
+            }
+        }
+
         public IList<DocumentUpdateHistory> UpdateHistory
         {
             get
             {
-                return docunetManualService.UpdateHistory;
+                var filter = HistoryFilter ?? string.Empty;
+                return docunetManualService.UpdateHistory.Where(h => (h.TableTitle + " " + h.TableDetail + " " + h.UpdateReason).ToLower().Contains(filter.ToLower())).ToList();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using Docunet.Model.Documents;
 using Docunet.Services;
 using Dordetro.Core.Model.AppData;
 using Dordetro.Core.Services;
+using Dordetro.Core.Services.Interfaces;
 using PCLStorage;
 using Prism.Events;
 using Xunit;
@@ -166,6 +168,42 @@ namespace Docunet.Tests.App
             var mandatory = (HTopLevelGroupResponse)rig.Updates.HUpdates[0];
             Assert.Equal("Flight Operations", mandatory.Groups.Single().Name);
             Assert.Equal("OPS-001", mandatory.FlattenedDocuments.Single().Code);
+        }
+
+        [Fact]
+        public async Task FilterNarrowsTheUpdateTreeAndAnEmptyFilterShowsAll()
+        {
+            using var rig = new AppRig();
+            rig.StartServer();
+            await rig.Updates.GetAllUpdates();
+            string[] Shown() => rig.Updates.HUpdates.Cast<HTopLevelGroupResponse>().SelectMany(t => t.FlattenedDocuments).Select(d => d.Code).OrderBy(c => c).ToArray();
+
+            rig.Updates.UpdateFilter = "quick";
+            rig.Updates.UpdateFilterCommand.Execute();
+            Assert.Equal(new[] { "QRH-001" }, Shown());
+
+            rig.Updates.UpdateFilter = string.Empty;
+            rig.Updates.UpdateFilterCommand.Execute();
+            Assert.Equal(new[] { "CAB-001", "OPS-001", "QRH-001" }, Shown());
+        }
+
+        [Fact]
+        public async Task CancelledDownloadEndsAsACancelNotAnError()
+        {
+            var device = ServicesDevice.Start();
+            device.Get<IDocunetWebViewService>().IsUpdatesActive = true;
+            var updates = (DocunetUpdateService)device.Get<IDocunetUpdateService>();
+            var offer = new HDocumentResponse { JSON = "{\"code\":\"OPS-001\",\"revisionId\":\"r1\",\"action\":\"add\"}", DownloadStarted = true };
+            var tokens = device.Get<ITokenService>();
+            tokens.GetTokenSource(offer).Cancel();
+
+            var user = device.Get<IUserService>().CurrentUser;
+            user.MobileEndPoint = "http://127.0.0.1:9";
+
+            await updates.InstallUpdates(user, new List<IDocumentResponse> { offer }, null, tokens);
+
+            Assert.Equal("Cancelling", offer.DownloadProgressText);
+            Assert.False(updates.HasErrored);
         }
 
         [Fact]
