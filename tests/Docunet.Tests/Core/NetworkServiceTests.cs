@@ -62,6 +62,7 @@ namespace Docunet.Tests.Core
                 var (requestLine, headers) = await exchange;
 
                 Assert.Equal(UserUtils.UserRegistered.No, status);
+                Assert.True(status == UserUtils.UserRegistered.NotRegistered, "the import reads a refused user as not registered");
                 Assert.Equal("GET /rest/device/details/dev-7/docunet HTTP/1.1", requestLine);
                 var signed = "http://127.0.0.77/rest/device/details/dev-7/docunet" + user.Timestamp;
                 var expected = Convert.ToBase64String(new HMACSHA1(Encoding.Latin1.GetBytes("secret-key")).ComputeHash(Encoding.Latin1.GetBytes(signed)));

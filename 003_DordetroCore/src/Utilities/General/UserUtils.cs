@@ -10,9 +10,9 @@ namespace Dordetro.Core.Utilities.General
             Yes,
             No,
             DontKnow,
-            NetworkError,
-            NotRegistered,
-            Unregistered
+            NetworkError = DontKnow,
+            NotRegistered = No,
+            Unregistered = No
         }
     }
 }
