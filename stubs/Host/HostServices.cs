@@ -4,13 +4,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Docunet.Droid.Native;
 using Docunet.Internal;
+using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
 using Docunet.Native;
 using Docunet.Services;
 using Dordetro.Core.Model.AppData;
 using Dordetro.Core.Services.Interfaces;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PCLStorage;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -130,23 +135,63 @@ namespace Docunet.Host
         }
     }
 
-    /// <summary>No earlier app was installed on this device, so there is nothing to import.</summary>
+    /// <summary>
+    /// What a previous application left under $HOME/previous-docunet: profile.json (username, session,
+    /// hub_end_point, mobile_end_point), documents.json (its document list) and its manual files under manuals/.
+    /// </summary>
     public class HostImportAdapter : IDocunetImportAdapter
     {
-        public bool CanImportFromPreviousApplication() => false;
+        private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "previous-docunet");
+
+        private static JObject Profile => JObject.Parse(File.ReadAllText(Path.Combine(Folder, "profile.json")));
+
+        public bool CanImportFromPreviousApplication() => File.Exists(Path.Combine(Folder, "profile.json"));
 
         public void DeleteOldData(bool all)
         {
+            File.Delete(Path.Combine(Folder, "profile.json"));
+            File.Delete(Path.Combine(Folder, "documents.json"));
+            if (all)
+            {
+                Directory.Delete(Folder, true);
+            }
         }
 
-        public Task<IEnumerable<IDocumentResponse>> GetExistingDocumentResponses(IFolder documentsFolder, Func<bool, long, string, Task> progress) =>
-            Task.FromResult<IEnumerable<IDocumentResponse>>(new List<IDocumentResponse>());
+        /// <summary>The previous application's rows, handed on as the app's document responses (same property names).</summary>
+        public Task<IEnumerable<IDocumentResponse>> GetExistingDocumentResponses(IFolder documentsFolder, Func<bool, long, string, Task> progress)
+        {
+            var responses = new List<IDocumentResponse>();
+            foreach (var old in JsonConvert.DeserializeObject<List<ImportDocumentRespones>>(File.ReadAllText(Path.Combine(Folder, "documents.json"))))
+            {
+                var response = new DocumentResponse();
+                foreach (var property in typeof(ImportDocumentRespones).GetProperties())
+                {
+                    typeof(DocumentResponse).GetProperty(property.Name).SetValue(response, property.GetValue(old));
+                }
+                responses.Add(response);
+            }
+            return Task.FromResult<IEnumerable<IDocumentResponse>>(responses);
+        }
 
-        public Task MoveManualData(IFolder documentsFolder, Func<bool, long, string, Task> progress) => Task.CompletedTask;
+        /// <summary>Moves the manual files into the documents folder, keeping their paths under manuals/.</summary>
+        public async Task MoveManualData(IFolder documentsFolder, Func<bool, long, string, Task> progress)
+        {
+            var manuals = Directory.CreateDirectory(Path.Combine(Folder, "manuals"));
+            var files = manuals.GetFiles("*", SearchOption.AllDirectories);
+            await progress(true, files.Sum(f => f.Length), null);
+            foreach (var file in files)
+            {
+                var target = Path.Combine(documentsFolder.Path, Path.GetRelativePath(manuals.FullName, file.FullName));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                file.MoveTo(target, true);
+                await progress(false, file.Length, file.Name);
+            }
+        }
 
-        public (string username, string session, string hubEndPoint) GetLegacyUserProfile() => (null, null, null);
+        public (string username, string session, string hubEndPoint) GetLegacyUserProfile() =>
+            ((string)Profile["username"], (string)Profile["session"], (string)Profile["hub_end_point"]);
 
-        public string GetPreviousMobileEndPoint() => null;
+        public string GetPreviousMobileEndPoint() => (string)Profile["mobile_end_point"];
     }
 
     public class HostNoSleepService : INoSleepService
