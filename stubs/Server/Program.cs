@@ -5,7 +5,8 @@
 // in the data folder (Library.cs) packed into .vff archives (VffPacker.cs).
 // Options: --urls "http://127.0.0.1:5080[;https://127.0.0.1:5443]" (an https address gets a
 // self-signed certificate made at start and written as PEM to --cert, default
-// <temp>/docunet-server-cert.pem), --data DIR (default: the samples folder beside this file).
+// <temp>/docunet-server-cert.pem; --cert-names NAME[,NAME] adds host names to it), --data DIR
+// (default: the samples folder beside this file).
 using System.IO.Compression;
 using System.Net;
 using System.Runtime.CompilerServices;
@@ -311,6 +312,10 @@ X509Certificate2 MakeCertificate(string pemFile)
     var names = new SubjectAlternativeNameBuilder();
     names.AddIpAddress(IPAddress.Loopback);
     names.AddDnsName("localhost");
+    foreach (var name in (builder.Configuration["cert-names"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+    {
+        names.AddDnsName(name);
+    }
     request.CertificateExtensions.Add(names.Build());
     request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
     using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
