@@ -129,6 +129,8 @@ namespace Docunet.Tests.App
             {
                 await Updates.InstallUpdates(Users.CurrentUser, slot, null, new TokenService(new LoggerFacade()));
             }
+            // The installed offer leaves the lists on the main thread.
+            TestDevice.Main.Invoke(() => { });
         }
 
         private static string RepoRoot()
