@@ -192,6 +192,7 @@ namespace Docunet.ViewModels.TabbedPages
             this.TextScaleSliderIndex = DocunetConfiguration.TextSize;
             this.NightMode = DocunetConfiguration.NightMode;
             this.MaxTabWidth = DocunetConfiguration.MaxTabWidth;
+            this.EnableScroll = DocunetConfiguration.EnableScroll;
             this.IsTagApplied = DocunetConfiguration.SelectedTags.Count > 0;
 
             this.tagService.OnSaveTagChanges += TagService_OnSaveTagChanges;
