@@ -248,12 +248,12 @@ namespace Docunet.Services
                 {
                     if (!string.IsNullOrEmpty(anchor))
                     {
-                        var section = database.Query<TableContentSection>($"select * from toc_section where toc_section.anchor is '{Escape(anchor)}' limit 1").FirstOrDefault();
+                        var section = database.Query<TableContentSection>("select * from toc_section where toc_section.anchor is ? limit 1", anchor).FirstOrDefault();
                         if (section != null)
                         {
                             return new DocumentLocation(section);
                         }
-                        var anchorRow = database.Query<AnchorTable>($"select * from anchor_table where anchor_table.anchor is '{Escape(anchor)}' limit 1").FirstOrDefault();
+                        var anchorRow = database.Query<AnchorTable>("select * from anchor_table where anchor_table.anchor is ? limit 1", anchor).FirstOrDefault();
                         if (anchorRow != null)
                         {
                             return new DocumentLocation { Anchor = anchorRow.Anchor, FileName = anchorRow.Filename };
@@ -265,10 +265,5 @@ namespace Docunet.Services
                 }
             });
         }
-
-        /// <summary>
-        /// The SQLite wrapper takes only SQL text, so values are quoted as the other readers do.
-        /// </summary>
-        private static string Escape(string value) => value.Replace("'", "''");
     }
 }

@@ -392,33 +392,28 @@ namespace Docunet.Services
         #endregion
 
         #region Manual index
-        private IList<T> QueryManual<T>(IDocument document, string sql)
+        private IList<T> QueryManual<T>(IDocument document, string sql, params object[] args)
         {
             using (var database = new SQLiteConnection(storageService.GetAbsolutePathOfManualSqLite(document.Code, document.RevisionId), typeof(T).Name))
             {
-                return database.Query<T>(sql) ?? new List<T>();
+                return database.Query<T>(sql, args) ?? new List<T>();
             }
         }
 
-        /// <summary>
-        /// The SQLite wrapper takes only SQL text, so values are quoted as the other readers do.
-        /// </summary>
-        private static string Quote(string value) => "'" + (value ?? string.Empty).Replace("'", "''") + "'";
-
         public PageTable GetPageFromIndex(IDocument document, long index)
         {
-            return QueryManual<PageTable>(document, "select * from page_table where page_table.page_seq = " + index.ToString(CultureInfo.InvariantCulture) + " limit 1").FirstOrDefault();
+            return QueryManual<PageTable>(document, "select * from page_table where page_table.page_seq = ? limit 1", index).FirstOrDefault();
         }
 
         public AnchorTable GetAnchorFromIndexPDF(IDocument document, long index)
         {
             var page = GetPageFromIndex(document, index);
-            return page == null ? null : QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.filename is " + Quote(page.FileName) + " limit 1").FirstOrDefault();
+            return page == null ? null : QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.filename is ? limit 1", page.FileName ?? string.Empty).FirstOrDefault();
         }
 
         public AnchorTable GetAnchorTableFromAnchor(string anchor, IDocument document)
         {
-            return QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.anchor is " + Quote(anchor) + " limit 1").FirstOrDefault();
+            return QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.anchor is ? limit 1", anchor ?? string.Empty).FirstOrDefault();
         }
 
         public AnchorTable GetFirstAnchorTable(IDocument document)
@@ -430,12 +425,12 @@ namespace Docunet.Services
 
         public string GetAnchorFromFile(IDocument document, string fileName)
         {
-            return QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.filename is " + Quote(fileName) + " limit 1").FirstOrDefault()?.Anchor;
+            return QueryManual<AnchorTable>(document, "select * from anchor_table where anchor_table.filename is ? limit 1", fileName ?? string.Empty).FirstOrDefault()?.Anchor;
         }
 
         public Task<string> LookUpTitle(IDocument currentDocument, string sectionId)
         {
-            return Task.Run(() => QueryManual<TableContentSection>(currentDocument, "select * from toc_section where toc_section.anchor is " + Quote(sectionId) + " limit 1").FirstOrDefault()?.Title);
+            return Task.Run(() => QueryManual<TableContentSection>(currentDocument, "select * from toc_section where toc_section.anchor is ? limit 1", sectionId ?? string.Empty).FirstOrDefault()?.Title);
         }
         #endregion
 
