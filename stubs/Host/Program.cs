@@ -1,7 +1,7 @@
 // Device stand-in (program DocunetHost): plays MainActivity's part — sets up the platform, registers the platform's
 // services, starts the app — and is the screen and the finger: it reads typed commands on stdin and prints what is
-// on screen. Commands: screen, tap NAME|TEXT, hold NAME|TEXT, type NAME TEXT, select NAME INDEX|TEXT, toggle NAME,
-// back, answer BUTTON, js MESSAGE, jsresult VALUE, push, sleep, resume, wait SECONDS, quit.
+// on screen. Commands: screen, tap NAME|TEXT|@N, hold NAME|TEXT|@N, type NAME TEXT, select NAME INDEX|TEXT,
+// drag NAME FROM TO, toggle NAME, back, answer BUTTON, js MESSAGE, jsresult VALUE, push, sleep, resume, wait SECONDS, quit.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,6 +27,7 @@ namespace Docunet.Host
         private static App app;
         private static AlertArguments alert;
         private static ActionSheetArguments actionSheet;
+        private static List<Element> onScreen = new List<Element>();
 
         public static int Main(string[] args)
         {
@@ -174,6 +175,10 @@ namespace Docunet.Host
                     var selected = argument.Split(' ', 2);
                     main.Invoke(() => Select(Find(selected[0]), selected.Length > 1 ? selected[1] : "0"));
                     break;
+                case "drag":
+                    var dragged = argument.Split(' ');
+                    main.Invoke(() => Drag(Find(dragged[0]), int.Parse(dragged[1]), int.Parse(dragged[2])));
+                    break;
                 case "toggle":
                     main.Invoke(() => Toggle(Find(argument)));
                     break;
@@ -230,6 +235,7 @@ namespace Docunet.Host
         private static string Screen()
         {
             var text = new System.Text.StringBuilder();
+            onScreen = new List<Element>();
             foreach (var page in Pages())
             {
                 text.AppendLine($"[{page.GetType().Name}] {page.Title}");
@@ -256,7 +262,8 @@ namespace Docunet.Host
             names.TryGetValue(element, out var name);
             if (shown != null || name != null)
             {
-                text.AppendLine($"{new string(' ', depth * 2)}{element.GetType().Name}{(name != null ? " #" + name : "")}{(shown != null ? ": " + shown : "")}");
+                onScreen.Add(element);
+                text.AppendLine($"{new string(' ', depth * 2)}@{onScreen.Count - 1} {element.GetType().Name}{(name != null ? " #" + name : "")}{(shown != null ? ": " + shown : "")}");
             }
             if (element is TabbedPage tabs)
             {
@@ -403,9 +410,14 @@ namespace Docunet.Host
             }
         }
 
-        /// <summary>The element named so, or showing that text, on the top page first.</summary>
+        /// <summary>The element named so, or showing that text, on the top page first; @N is the element at position N of `screen`.</summary>
         private static Element Find(string nameOrText)
         {
+            if (nameOrText.StartsWith("@") && int.TryParse(nameOrText.Substring(1), out var position))
+            {
+                Screen();
+                return position < onScreen.Count ? onScreen[position] : throw new ArgumentException("nothing on screen at " + nameOrText);
+            }
             foreach (var page in Pages().Reverse())
             {
                 var names = new Dictionary<Element, string>();
@@ -559,6 +571,17 @@ namespace Docunet.Host
             {
                 throw new ArgumentException("nothing to select from");
             }
+        }
+
+        /// <summary>A list's row dragged from one displayed position and dropped at another.</summary>
+        private static void Drag(Element element, int from, int to)
+        {
+            var list = element as Syncfusion.ListView.XForms.SfListView;
+            if (list?.AllowDragAndDrop != true)
+            {
+                throw new ArgumentException("nothing to drag in");
+            }
+            list.SendItemDragged(list.DataSource.DisplayItems[from], to);
         }
 
         private static void Toggle(Element element)
