@@ -364,7 +364,7 @@ namespace Docunet.ViewModels
 
 								Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(() =>
 								{
-                                    NavigationService.NavigateAsync(new Uri($"DetailPage", UriKind.Relative));
+                                    OnReferenceClick(handler);
 								});
 							}
 						}

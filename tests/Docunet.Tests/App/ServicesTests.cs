@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.AppData.Layout;
@@ -90,6 +91,23 @@ namespace Docunet.Tests.App
             Assert.True(await position.UserNavigatesHistory(tab.GetPostionforHistoricDelta(1)));
             Assert.Equal("p2.html", screen.Shown);
             Assert.False(screen.Failed);
+        }
+
+        [Fact]
+        public async Task AReferenceFromThePageOpensTheLinkedPageOfTheSameDocument()
+        {
+            var device = ServicesDevice.Start();
+            var document = device.Install("MAN1", "1", "[]", "p1.html", "p2.html");
+            var viewModel = device.Get<DetailPageViewModel>();
+            var position = device.Get<ICurrentDocumentPositionService>();
+            var screen = new Screen();
+            position.SetPageDisplayer(screen);
+            await position.UserOpensDocument(document);
+
+            await viewModel.Handler_Bridge("{\"event\":\"ActionHandler\",\"type\":\"reference\",\"json\":{\"Page\":\"p2.html\",\"Id\":\"a1\"}}");
+
+            Assert.True(SpinWait.SpinUntil(() => screen.Shown == "p2.html", 5000));
+            Assert.Equal("MAN1", position.CurrentActiveTab.CurrentPosition.GetDocument().Code);
         }
 
         [Fact]
