@@ -8,9 +8,9 @@
 //   bytes 13..20 size of the embedded index SQLite, big-endian int64
 //   bytes 21..31 zero
 //   from 32      entries, each a zlib stream (RFC 1950, what SharpZipLib's InflaterInputStream reads):
-//                pages and assets, then manual.sqlite, fts.sqlite, content.sqlite
+//                pages and assets, a PDF's page thumbnails, then manual.sqlite, fts.sqlite, content.sqlite
 //   at offset    the index SQLite, stored as is (not compressed): table vff_index listing every entry
-// content.sqlite holds the same vff_index rows for the pages, assets, manual.sqlite and fts.sqlite.
+// content.sqlite holds the same vff_index rows for the pages, assets, thumbnails, manual.sqlite and fts.sqlite.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -24,6 +24,9 @@ namespace DocunetServer
         private record Entry(string Name, int Offset, int Compressed, int Uncompressed);
 
         private record Section(string Anchor, string Parent, string Title, string File, long SortKey, bool HasChildren);
+
+        /// <summary>A blank 1x1 white PNG: the placeholder thumbnail of a PDF page (there is no PDF renderer here).</summary>
+        private static readonly byte[] BlankThumbnail = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==");
 
         public static byte[] Pack(DocumentSource source)
         {
@@ -98,6 +101,11 @@ namespace DocunetServer
                 {
                     Add(name, Read(name));
                 }
+                // One thumbnail per PDF page, thumbnails/1.png for the first, as the app's thumbnail strip counts and loads them.
+                for (var i = 1; i <= pdfTexts.Count; i++)
+                {
+                    Add($"thumbnails/{i}.png", BlankThumbnail);
+                }
 
                 var manual = Path.Combine(temp.FullName, "manual.sqlite");
                 WriteManual(manual, m, pages, sections, files, Read);
@@ -110,7 +118,7 @@ namespace DocunetServer
                     {
                         var section = sections.FirstOrDefault(s => s.File == pages[i]) ?? sections.LastOrDefault(s => pages.IndexOf(s.File) >= 0 && pages.IndexOf(s.File) < i);
                         var html = Encoding.UTF8.GetString(Read(pages[i]));
-                        Insert(db, "fts", ("title", section?.Title ?? TitleOf(html, pages[i])), ("body", TextOf(html)), ("toc_id", section?.Anchor), ("page_seq", (long)(i + 1)));
+                        Insert(db, "fts", ("title", section?.Title ?? TitleOf(html, pages[i])), ("body", TextOf(html)), ("toc_id", section?.Anchor), ("page_seq", (long)i));
                     }
                 });
                 Add("fts.sqlite", File.ReadAllBytes(fts));
@@ -156,7 +164,7 @@ namespace DocunetServer
                 var referenced = new HashSet<string>();
                 for (var i = 0; i < pages.Count; i++)
                 {
-                    Insert(db, "page_table", ("page_seq", (long)(i + 1)), ("filename", pages[i]));
+                    Insert(db, "page_table", ("page_seq", (long)i), ("filename", pages[i]));
                     var html = Encoding.UTF8.GetString(read(pages[i]));
                     var owner = sections.FirstOrDefault(s => s.File == pages[i])?.Anchor;
                     foreach (Match id in Regex.Matches(html, "\\bid\\s*=\\s*\"([^\"]+)\""))

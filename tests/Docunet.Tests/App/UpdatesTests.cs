@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
+using Docunet.Model.Layout;
 using Docunet.Services;
 using Dordetro.Core.Model.AppData;
 using Dordetro.Core.Services;
@@ -185,6 +186,25 @@ namespace Docunet.Tests.App
             Assert.Equal("Flight Operations", rig.Documents.GetHGroupResponses().Single().Name);
             Assert.Contains(rig.Documents.GetUpdateHistory(), h => h.Code == "OPS-001");
             Assert.DoesNotContain(rig.Updates.AvailableUpdates, u => u.Code == "OPS-001");
+        }
+
+        [Fact]
+        public async Task PackedPdfPagesCountFromZeroWithOneThumbnailEach()
+        {
+            using var rig = new AppRig();
+            rig.StartServer();
+            await rig.Updates.GetAllUpdates();
+            await rig.Install("QRH-001");
+            var document = rig.Documents.GetSavedHDocuments().Single();
+
+            Assert.Equal(new[] { "page-1.html", "page-2.html", null }, new long[] { 0, 1, 2 }.Select(i => rig.Manual.GetPageFromIndex(document, i)?.FileName));
+            using (var content = new Docunet.External.SQLiteConnection(rig.Storage.GetAbsolutePathOfContentSqLite("QRH-001", document.RevisionId)))
+            {
+                Assert.Equal(2, content.GetRowCount("vff_index where vff_index.vff_filename like 'thumbnails%'"));
+            }
+            var thumbnails = new[] { new PDFThumbnail(1, "QRH-001"), new PDFThumbnail(2, "QRH-001") }.ToList();
+            await rig.Manual.ExpandThumbnailVffDataAsync(document, thumbnails);
+            Assert.All(thumbnails, t => Assert.NotNull(rig.Manual.LoadThumbnail(document, t).Result));
         }
 
         [Fact]
