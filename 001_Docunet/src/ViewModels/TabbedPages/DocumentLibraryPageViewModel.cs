@@ -219,9 +219,9 @@ namespace Docunet.ViewModels.TabbedPages
 
         // Values of the document information popup, read from the document whose contents are shown.
         public string DocumentTitle => CurrentDocument?.TableTitle;
-        public string RevisionInfo => CurrentDocument?.RevisionId;
+        public string RevisionInfo => CurrentDocument?.Response?.RevisionText;
         public string Code => CurrentDocument?.Code;
-        public string UpdateReason => CurrentDocument?.TableDetail;
+        public string UpdateReason => CurrentDocument?.Response?.UpdateReason;
         public string Tag => (CurrentDocument as HDocument)?.Tags;
 
         /// <summary>
