@@ -302,6 +302,7 @@ namespace Docunet.ViewModels
                 thumbnails.Add(new PDFThumbnail(i, document.Code));
             }
 
+            await LoadPdfThumbnailAsync(thumbnails);
             PdfThumbnails = thumbnails;
             // The document is stored after the list is replaced, so PrepareThumbnails can compare
             // against it on the next call.
