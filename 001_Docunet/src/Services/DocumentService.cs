@@ -236,7 +236,7 @@ namespace Docunet.Services
             {
                 if (document.IsCrewNet())
                 {
-                    return new DocumentLocation { Anchor = document.Code, FileName = "noticeID_" + document.Code + ".pdf" };
+                    return new DocumentLocation { Anchor = document.Code, FileName = document.Response.UpdateFileName };
                 }
                 if (document.IsBranding())
                 {
