@@ -57,6 +57,7 @@ namespace Docunet.Services
         private readonly ITabService tabService;
         private readonly SemaphoreSlim queueGate = new SemaphoreSlim(1, 1);
         private readonly object installGate = new object();
+        private readonly HashSet<IDocumentResponse> activeDownloads = new HashSet<IDocumentResponse>();
 
         private ObservableCollection<IDocumentResponse> updates = new ObservableCollection<IDocumentResponse>();
         private ObservableCollection<IHGroupResponse> hUpdates = new ObservableCollection<IHGroupResponse>();
@@ -526,7 +527,7 @@ namespace Docunet.Services
         {
             lock (installGate)
             {
-                if (DownloadDistribution.Any(slot => slot.Contains(response)))
+                if (activeDownloads.Contains(response) || DownloadDistribution.Any(slot => slot.Contains(response)))
                 {
                     return;
                 }
@@ -557,22 +558,34 @@ namespace Docunet.Services
                     IDocumentResponse response;
                     lock (installGate)
                     {
-                        response = distribution.FirstOrDefault();
+                        // A row started while installs run was not queued (PerformDownloads queues
+                        // only when nothing installs): an emptied queue takes it up, once.
+                        response = distribution.FirstOrDefault() ?? Updates.ToList().FirstOrDefault(u =>
+                            u.NoDocumentsPresent == false && u.DownloadStarted && !activeDownloads.Contains(u) && !DownloadDistribution.Any(slot => slot.Contains(u)));
                         if (response == null)
                         {
                             break;
                         }
                         distribution.Remove(response);
+                        activeDownloads.Add(response);
                     }
 
                     if (!response.DownloadStarted)
                     {
+                        lock (installGate)
+                        {
+                            activeDownloads.Remove(response);
+                        }
                         continue;
                     }
 
                     var token = tokens.GetTokenSource(response).Token;
                     var done = await InstallOneAsync(response, token);
                     response.DownloadStarted = false;
+                    lock (installGate)
+                    {
+                        activeDownloads.Remove(response);
+                    }
                     response.NotifyInstall();
                     if (done)
                     {

@@ -229,6 +229,21 @@ namespace Docunet.Tests.App
         }
 
         [Fact]
+        public async Task ADocumentStartedWhileAnotherInstallsEndsInstalledToo()
+        {
+            using var rig = new AppRig();
+            rig.StartServer();
+            await rig.Updates.GetAllUpdates();
+
+            var running = rig.Install("OPS-001");
+            // Started meanwhile: PerformDownloads queues nothing while an install runs.
+            rig.Updates.AvailableUpdates.First(u => u.Code == "CAB-001").DownloadStarted = true;
+            await running;
+
+            Assert.Equal(new[] { "CAB-001", "OPS-001" }, rig.Documents.GetSavedHDocuments().Select(d => d.Code).OrderBy(c => c));
+        }
+
+        [Fact]
         public async Task PackedPdfPagesCountFromZeroWithOneThumbnailEach()
         {
             using var rig = new AppRig();
