@@ -38,11 +38,12 @@ namespace Docunet.Services
         private readonly IManualService manualService;
         private readonly IDataExpansionService dataExpansionService;
         private readonly IUpdateHistoryService updateHistoryService;
+        private readonly ITagService tagService;
         private DocunetWebViewService webViewService;
 
         public DocunetManualService(IPersistenceService persistenceService, ILoggingService loggingService, IUserService userService,
             IStorageService storageService, INetworkService networkService, IDocumentService documentService, IManualService manualService,
-            IDataExpansionService dataExpansionService, IUpdateHistoryService updateHistoryService)
+            IDataExpansionService dataExpansionService, IUpdateHistoryService updateHistoryService, ITagService tagService)
         {
             this.persistenceService = persistenceService;
             this.loggingService = loggingService;
@@ -53,6 +54,7 @@ namespace Docunet.Services
             this.manualService = manualService;
             this.dataExpansionService = dataExpansionService;
             this.updateHistoryService = updateHistoryService;
+            this.tagService = tagService;
         }
 
         public DocunetWebViewService DocunetWebViewService { set => webViewService = value; }
@@ -251,18 +253,18 @@ namespace Docunet.Services
         }
 
         /// <summary>
-        /// The asked revision when installed; otherwise the effective one, with Effective true.
+        /// The asked revision when installed, otherwise the effective one. Effective is true when
+        /// the code is in the library but the selected tags hide it, as the library list does; the
+        /// document is then null.
         /// </summary>
         public (IDocument Document, bool Effective) GetDocumentWithEffectiveRevisionID(string code, string owner = null, string revisionId = null)
         {
             var asked = revisionId == null ? null : GetDocument(code, owner, revisionId);
-            if (asked != null)
-            {
-                return (asked, false);
-            }
             var revisions = documentService.Documents.Where(d => d.Code == code).ToList();
             var effective = GetEffectiveRevisionId(revisions);
-            return (revisions.FirstOrDefault(d => d.RevisionId == effective), true);
+            var document = asked ?? revisions.FirstOrDefault(d => d.RevisionId == effective);
+            var hidden = revisions.Count > 0 && tagService.SelectedTags.Count > 0 && !(document is HDocument tagged && tagService.CheckIfTagsSelected(tagged.TagList.ToArray()));
+            return (hidden ? null : document, hidden);
         }
 
         public IList<IDocument> GetDocumentsByFilter(IDocument document, int selectedFilter)

@@ -12,6 +12,7 @@ using Dordetro.Core.Interfaces;
 using Dordetro.Core.Services.Interfaces;
 using Realms;
 using Xunit;
+using Forms = Xamarin.Forms;
 using Old = Docunet.Model.OldRealmData;
 
 namespace Docunet.Tests.App
@@ -108,6 +109,22 @@ namespace Docunet.Tests.App
 
             Assert.True(SpinWait.SpinUntil(() => screen.Shown == "p2.html", 5000));
             Assert.Equal("MAN1", position.CurrentActiveTab.CurrentPosition.GetDocument().Code);
+        }
+
+        [Fact]
+        public async Task AReferenceFromThePageToACodeNotInstalledSaysItIsNotInTheLibrary()
+        {
+            var device = ServicesDevice.Start();
+            device.Install("MAN1", "1");
+            var viewModel = device.Get<DetailPageViewModel>();
+            string alert = null;
+            Forms.MessagingCenter.Subscribe<Forms.Page, Forms.Internals.AlertArguments>(this, Forms.Page.AlertSignalName, (page, arguments) => alert = arguments.Message);
+            device.MainPage = new Forms.ContentPage { IsPlatformEnabled = true };
+
+            await viewModel.Handler_Bridge("{\"event\":\"ActionHandler\",\"type\":\"reference\",\"json\":{\"Code\":\"ZZZ-999\",\"Id\":\"intro\"}}");
+
+            Assert.True(SpinWait.SpinUntil(() => alert != null, 5000));
+            Assert.Equal("The destination document ZZZ-999 is not in your library", alert);
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace Docunet.Tests.App
             var manual = new ManualService(persistence, logger, history, Users, Storage);
             Documents = new DocumentService(persistence, logger, Users, Storage, manual);
             var expansion = new DataExpansionService(logger, Documents, Storage);
-            Manual = new DocunetManualService(persistence, logger, Users, Storage, Network, Documents, manual, expansion, history);
+            Manual = new DocunetManualService(persistence, logger, Users, Storage, Network, Documents, manual, expansion, history, new TagService(logger));
             Updates = new DocunetUpdateService(events, logger, persistence, Users, Network, Storage, null, new TokenService(logger), null,
                 Documents, Manual, new TabService(persistence, logger, Users));
         }
