@@ -318,6 +318,8 @@ namespace Docunet.ViewModels
                                         ? "User is not registered with UserNet"
                                         : "Unable to confirm User registation.\nCheck you have a network connection.";
 
+                // The licence check saved its answer straight to the store; the user list is read again.
+                userService.UpdateProfile(newUserProfile);
                 await HandleImportErrorAsync(userErrorMessage);
                 ImportCancelled = true;
                 return;
