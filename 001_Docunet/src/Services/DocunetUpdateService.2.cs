@@ -567,16 +567,11 @@ namespace Docunet.Services
                             break;
                         }
                         distribution.Remove(response);
-                        activeDownloads.Add(response);
-                    }
-
-                    if (!response.DownloadStarted)
-                    {
-                        lock (installGate)
+                        if (!response.DownloadStarted)
                         {
-                            activeDownloads.Remove(response);
+                            continue;
                         }
-                        continue;
+                        activeDownloads.Add(response);
                     }
 
                     var token = tokens.GetTokenSource(response).Token;
