@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Dordetro.Core.Utilities.Unsafe;
@@ -141,9 +142,9 @@ namespace Docunet.External
                         case SQLiteColumnType.SQLITE_INTEGER:
                             {
                                 string name = UnsafeUtils.StringFromNativeUTF8(Commons.ext_sqlite3_column_name(_statement, i));
-                                // Read as a 32-bit int, so integer values outside that range do
-                                // not survive the read.
-                                int value = Commons.ext_sqlite3_column_int(_statement, i);
+                                // Read through the text form so the full 64-bit integer range
+                                // survives the read.
+                                long value = long.Parse(UnsafeUtils.StringFromNativeUTF8(Commons.ext_sqlite3_column_text(_statement, i)), CultureInfo.InvariantCulture);
                                 // Column names become JSON property names; a repeated name in one
                                 // row makes JObject.Add throw.
                                 jsonElement.Add(name, value);

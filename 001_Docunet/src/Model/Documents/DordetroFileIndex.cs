@@ -15,7 +15,7 @@ namespace Docunet.Model.Documents
         [JsonProperty("vff_archive_file")]
         public string VFFArchiveFile { get; set; }
         [JsonProperty("vff_offset")]
-        public int VFFOffset { get; set; }
+        public long VFFOffset { get; set; }
         [JsonProperty("vff_compressed_length")]
         public int VFFCompressedLength { get; set; }
         [JsonProperty("vff_uncompressed_length")]
