@@ -55,7 +55,7 @@ namespace Docunet.Model.Documents
                     decimal downloadMB = response.BytesReceived / 1024;
                     response.TotalBytes = progress.TotalBytes;
                     decimal totalMB = response.TotalBytes / 1024;
-                    string downloadText = string.Empty;
+                    string downloadText = response.DownloadProgressText;
 
                     if (progress.IsClear)
                     {
