@@ -1,6 +1,8 @@
 using Docunet.Model.AppData.Documents;
 using Docunet.Model.Documents;
+using System;
 using System.Collections.Generic;
+using Docunet.Services;
 
 namespace Docunet.Extensions
 {
@@ -32,6 +34,28 @@ namespace Docunet.Extensions
         /// update.
         /// </summary>
         public static string GetContentVFFFileName(this IDocumentResponse response) => IsBranding(response) ? "branding.vff" : response.UpdateFileName;
+        /// <summary>
+        /// Subscribes to OnTextSizeChanged holding the listener only weakly, so the long-lived
+        /// service does not keep discarded rows alive; the handler removes itself once the
+        /// listener is gone. onChanged must not capture the listener.
+        /// </summary>
+        public static void SubscribeTextSizeWeakly<T>(this ILayoutService layoutService, T listener, Action<T, object, double> onChanged) where T : class
+        {
+            var weakListener = new WeakReference<T>(listener);
+            EventHandler<double> handler = null;
+            handler = (sender, size) =>
+            {
+                if (weakListener.TryGetTarget(out T target))
+                {
+                    onChanged(target, sender, size);
+                }
+                else
+                {
+                    layoutService.OnTextSizeChanged -= handler;
+                }
+            };
+            layoutService.OnTextSizeChanged += handler;
+        }
 
 
     }

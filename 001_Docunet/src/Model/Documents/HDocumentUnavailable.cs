@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Docunet.Model.AppData.Documents;
+using Docunet.Extensions;
 using Docunet.Services;
 using Prism;
 using Dordetro.Core.Model.Downloader;
@@ -170,9 +171,8 @@ namespace Docunet.Model.Documents
                     // Resolved from the Prism container on first use, so the application and its
                     // container must exist before this row is created.
                     layoutService = (ILayoutService)PrismApplicationBase.Current.Container.Resolve(typeof(ILayoutService));
-                    // The handler keeps this row reachable from the layout service for as long as
-                    // the service lives; it is never unsubscribed.
-                    layoutService.OnTextSizeChanged += LayoutService_OnTextSizeChanged;
+                    // The handler holds this row only weakly, so the service does not keep it alive.
+                    layoutService.SubscribeTextSizeWeakly(this, (row, sender, size) => row.LayoutService_OnTextSizeChanged(sender, size));
                 }
                 return layoutService;
             }

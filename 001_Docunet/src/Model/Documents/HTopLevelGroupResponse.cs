@@ -1,5 +1,6 @@
 using Docunet.Converters;
 using Docunet.Model.AppData.Documents;
+using Docunet.Extensions;
 using Docunet.Services;
 using Prism.Mvvm;
 using Prism.Unity;
@@ -162,9 +163,9 @@ namespace Docunet.Model.Documents
                         layoutService.ResetLayout();
                     }
 
-                    // Subscribed once per instance; the service keeps a reference to this object
-                    // through the handler.
-                    layoutService.OnTextSizeChanged += LayoutService_OnTextSizeChanged;
+                    // Subscribed once per instance; the handler holds this object only weakly, so
+                    // the service does not keep discarded groups alive.
+                    layoutService.SubscribeTextSizeWeakly(this, (group, sender, size) => group.LayoutService_OnTextSizeChanged(sender, size));
                 }
 
                 return layoutService;

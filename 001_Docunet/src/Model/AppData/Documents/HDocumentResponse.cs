@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
+using Docunet.Extensions;
 using Docunet.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -721,8 +722,8 @@ namespace Docunet.Model.AppData.Documents
 
         /// <summary>
         /// Resolved lazily from the Prism container on first use. If the configuration is missing,
-        /// the layout is reset first so TextSize can be read. The handler is subscribed once, and
-        /// the service then holds a reference to this entry.
+        /// the layout is reset first so TextSize can be read. The handler is subscribed once and
+        /// holds this entry only weakly.
         /// </summary>
         private ILayoutService LayoutService
         {
@@ -734,7 +735,7 @@ namespace Docunet.Model.AppData.Documents
                         (ILayoutService) Prism.PrismApplicationBase.Current.Container.Resolve(typeof(ILayoutService));
                     if (layoutService.DocunetConfiguration == null)
                         layoutService.ResetLayout();
-                    layoutService.OnTextSizeChanged += LayoutService_OnTextSizeChanged;
+                    layoutService.SubscribeTextSizeWeakly(this, (entry, sender, size) => entry.LayoutService_OnTextSizeChanged(sender, size));
                 }
 
                 return layoutService;

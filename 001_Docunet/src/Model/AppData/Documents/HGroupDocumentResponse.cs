@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Docunet.Model.DataInterfaces;
 using Docunet.Model.Documents;
+using Docunet.Extensions;
 using Docunet.Services;
 using Dordetro.Core.Model.AppData;
 using Newtonsoft.Json.Linq;
@@ -169,7 +170,7 @@ namespace Docunet.Model.AppData.Documents
                     {
                         layoutService.ResetLayout();
                     }
-                    layoutService.OnTextSizeChanged += (sender, size) => TextScaleFactor = size;
+                    layoutService.SubscribeTextSizeWeakly(this, (group, sender, size) => group.TextScaleFactor = size);
                 }
                 return layoutService;
             }
