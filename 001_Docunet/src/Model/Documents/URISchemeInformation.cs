@@ -349,6 +349,11 @@ namespace Docunet.Model.Documents
 
                 var Split = URISchemeArray[2].Split(new char[] { '#' });
 
+                if (Split.Length == 1 && !string.IsNullOrEmpty(Split[0]))
+                {
+                    return Split[0];                                //The Item at position 2
+                }
+
                 if (Split.Length == 2)
 
                 {
