@@ -51,10 +51,10 @@ namespace Docunet.Model.Documents
 		public bool HasSection => CurrentSection != null;
 
         /// <summary>
-        /// Parent defaults to an empty string rather than null, so this stays true for top-level
-        /// sections parsed from JSON.
+        /// Parent defaults to an empty string rather than null, so an empty Parent counts as no
+        /// parent for top-level sections parsed from JSON.
         /// </summary>
-        public bool HasParentForSection => HasSection && CurrentSection.Parent != null;
+        public bool HasParentForSection => HasSection && !string.IsNullOrEmpty(CurrentSection.Parent);
 
         public bool SectionHasChildren => HasSection && CurrentSection.HasChildren;
 
