@@ -275,8 +275,8 @@ namespace Docunet.Services
                 }
 
                 annotate.ext_libannotate_dispose(state);
-                // Only the flag is cleared; state keeps its old pointer, so a second Dispose calls
-                // the native dispose again.
+                // The pointer is cleared with the flag, so a second Dispose does nothing.
+                state = IntPtr.Zero;
                 stateValid = false;
             }
         }
