@@ -45,6 +45,8 @@ namespace Docunet.Services
 
         private int requestsInQueue = 0;
 
+        private bool restoringAfterBrandingFailure = false;
+
         private CancellationTokenSource cancelTakenSource = null;
 
         private readonly List<CancellationToken> requests = new List<CancellationToken>();
@@ -275,8 +277,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
 
                 // Returns true on the timeout and cancellation branches as well, so callers cannot
@@ -321,8 +321,7 @@ namespace Docunet.Services
 
         /// <summary>
         /// Same as UserFollowsLink but adds no history entry and does not save the current location
-        /// first. RestoreLastLocation on failure therefore uses whatever snapshot the previous
-        /// request left behind.
+        /// first; its callers save it and restore it when this returns false.
         /// </summary>
         public async Task<bool> UserFollowsLinkDoNotCreateHistory(IDocument document, string fileName, string anchor, string state = "")
         {
@@ -367,8 +366,6 @@ namespace Docunet.Services
                     }
 
                     ReleaseDisplayControl();
-
-                    await RestoreLastLocation();
                 }
                 else
                 {
@@ -383,8 +380,6 @@ namespace Docunet.Services
                 {
                     await PageDisplayer.DisplayPageTimeoutMessage();
                 }
-
-                ReleaseDisplayControl();
             }
 
             return false;
@@ -472,8 +467,6 @@ namespace Docunet.Services
                 {
                     await PageDisplayer.DisplayPageTimeoutMessage();
                 }
-
-                ReleaseDisplayControl();
             }
 
             return false;
@@ -548,8 +541,6 @@ namespace Docunet.Services
                 {
                     await PageDisplayer.DisplayPageTimeoutMessage();
                 }
-
-                ReleaseDisplayControl();
             }
 
             return false;
@@ -602,6 +593,7 @@ namespace Docunet.Services
                     {
                         loggingService.LogWithExtra("Follow link in new tab cancelled", new Dictionary<string, string>() { { "document", searchResult.ReferencedDocument.ToString() } }, Category.Info, Priority.Medium);
                         ReleaseDisplayControl();
+                        return false;
                     }
                 }
                 else
@@ -611,11 +603,10 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
+                    return false;
                 }
 
-                // Reached on a cancelled request and on a failed display alike. On a cancelled
-                // request the semaphore has already been released just above, so this second
-                // release raises its count.
+                // Reached only on a failed display, while the semaphore is still held.
                 ReleaseDisplayControl();
 
                 await RestoreLastLocation();
@@ -692,6 +683,7 @@ namespace Docunet.Services
                     {
                         loggingService.LogWithExtra("Follow link in new tab cancelled", new Dictionary<string, string>() { { "document", document.ToString() } }, Category.Info, Priority.Medium);
                         ReleaseDisplayControl();
+                        return false;
                     }
                 }
                 else
@@ -701,6 +693,7 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
+                    return false;
                 }
 
                 ReleaseDisplayControl();
@@ -785,8 +778,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
 
                 return false;
@@ -797,6 +788,7 @@ namespace Docunet.Services
 
                 // CurrentActiveTab must be set here; this path does not create a tab or take the
                 // display semaphore.
+                SaveCurrentLocation();
                 CurrentActiveTab.SetHistoricPostionToCurrent(historicLocation);
                 CurrentTabPositionChanged?.Invoke(this, new EventArgs());
 
@@ -884,8 +876,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -960,8 +950,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -983,7 +971,7 @@ namespace Docunet.Services
 
         /// <summary>
         /// sameDoc is computed before CurrentDocument is replaced and selects the in-document
-        /// display path. CurrentDocument must not be null here, since Equals is called on it.
+        /// display path. A null CurrentDocument counts as a different document.
         /// </summary>
         public async Task<bool> UserOpensDocumentAtAnchor(IDocument document, string fileName, string anchor)
         {
@@ -1012,7 +1000,7 @@ namespace Docunet.Services
                                 badAnchor = result.AnchorNotFound;
                             }
 
-                            var sameDoc = CurrentDocument.Equals(document);
+                            var sameDoc = CurrentDocument != null && CurrentDocument.Equals(document);
                             CheckIfRevisionNoticesLabelShouldBeReset(document);
                             CurrentDocument = document;
                             CurrentAnchor = anchor;
@@ -1060,8 +1048,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -1142,8 +1128,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -1220,9 +1204,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
-
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -1307,8 +1288,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
@@ -1329,8 +1308,8 @@ namespace Docunet.Services
 
         /// <summary>
         /// Adds a tab with one history entry but never shows it or touches the active tab, the
-        /// semaphore or the request queue. The catch blocks still release the semaphore, which
-        /// raises its count since it was not taken here.
+        /// semaphore or the request queue. The catch blocks do not release the semaphore, since it
+        /// was not taken here.
         /// </summary>
         public async Task<bool> OpenDocumentWithOutShowingIt(IDocument document)
         {
@@ -1356,13 +1335,11 @@ namespace Docunet.Services
             }
             catch (TabService.TooManyTabsException ex)
             {
-                ReleaseDisplayControl();
                 loggingService.LogException(ex, "OpenDocumentWithOutShowingIt failed");
                 await RestoreLastLocation(true);
             }
             catch (Exception ex)
             {
-                ReleaseDisplayControl();
                 loggingService.LogException(ex, "OpenDocumentWithOutShowingIt failed");
                 await RestoreLastLocation();
             }
@@ -1438,8 +1415,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (Exception ex)
@@ -1607,10 +1582,9 @@ namespace Docunet.Services
         }
 
         /// <summary>
-        /// Release is wrapped because several paths call it even when the semaphore was not
-        /// acquired (for example after a timeout). With an initial count of 1 and no maximum given,
-        /// an extra Release raises the count instead of throwing, which would let two displays run
-        /// at once afterwards; exceptions are only logged.
+        /// Release is called only on paths that acquired the semaphore: with an initial count of 1
+        /// and no maximum given, an extra Release raises the count instead of throwing, which would
+        /// let two displays run at once afterwards; exceptions are only logged.
         /// </summary>
         private void ReleaseDisplayControl()
         {
@@ -1745,7 +1719,18 @@ namespace Docunet.Services
                         }
                         ReleaseDisplayControl();
 
-                        await RestoreLastLocation();
+                        if (!restoringAfterBrandingFailure)
+                        {
+                            restoringAfterBrandingFailure = true;
+                            try
+                            {
+                                await RestoreLastLocation();
+                            }
+                            finally
+                            {
+                                restoringAfterBrandingFailure = false;
+                            }
+                        }
                     }
                     else
                     {
@@ -1760,8 +1745,6 @@ namespace Docunet.Services
                     {
                         await PageDisplayer.DisplayPageTimeoutMessage();
                     }
-
-                    ReleaseDisplayControl();
                 }
             }
             catch (TabService.TooManyTabsException ex)
