@@ -219,8 +219,8 @@ namespace Docunet.Services
                 tempFolder = await folder.WalkAndReturnFolderAsync(row.VFFFileName, token);
             }
 
-            // OpenIfExists keeps an existing file, so without overwrite the new bytes are written
-            // over the old ones from offset zero.
+            // OpenIfExists keeps an existing file; its stream is emptied before the new bytes are
+            // written.
             var tmp = await tempFolder.CreateFileAsync(row.VFFFileNameWithoutFolder, CreationCollisionOption.OpenIfExists);
 
             if (overwrite)
@@ -252,6 +252,7 @@ namespace Docunet.Services
                     using (var iis = new InflaterInputStream(fileStream))
                     using (var st = await tmp.OpenAsync(FileAccess.ReadAndWrite))
                     {
+                        st.SetLength(0);
                         // Copies exactly VFFUncompressedLength bytes, because the entries sit one
                         // after another in one archive and the stream cannot tell where one ends.
                         iis.CopyStream(st, row.VFFUncompressedLength);
