@@ -1419,7 +1419,7 @@ namespace Docunet.Services
 
             IsUpdateHistoryActive = "UpdateHistory".Equals(CurrentDetailView);
             IsInstallsActive = "ViewInstalls".Equals(CurrentDetailView);
-            IsManageProfilesActive = "ManageProfiles".Equals(CurrentDetailView);
+            IsManageProfilesActive = "ManageProfiles".Equals(detail);
 
 
             var showScrim = !IsUpdatesActive && !IsInstallsActive && !IsUpdateHistoryActive;
