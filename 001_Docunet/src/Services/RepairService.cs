@@ -435,7 +435,7 @@ namespace Docunet.Services
                 if (groups.Count >= 2)
                 {
                     // Merge into one
-                    MergeGroups(groups);
+                    await MergeGroups(groups);
                 }
             }
 
@@ -480,7 +480,7 @@ namespace Docunet.Services
             persistenceService.DeleteRecord(group);
         }
 
-        private void MergeGroups(List<HGroupDocumentResponse> groups)
+        private async Task MergeGroups(List<HGroupDocumentResponse> groups)
         {
             try
             {
@@ -495,15 +495,15 @@ namespace Docunet.Services
 
                     // Bring up documents
                     MergeGroups(deepest, group);
-                    // DeleteGroup is not awaited, so its body runs only up to its first await
-                    // before the loop continues; any exception it raises later is not observed
-                    // here.
-                    DeleteGroup(group);
+                    // DeleteGroup is awaited before the loop continues, so any exception it raises
+                    // is observed here.
+                    await DeleteGroup(group);
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                loggingService.LogException(ex, "Error MergeGroups");
             }
         }
 
