@@ -97,11 +97,11 @@ namespace Docunet.Services
                         }
 
                         //And now move it to the physical file we will use for searching
-                        IFile dataFile = await storage.LocalStorageDirectory.CreateFileAsync("icudata.dat", CreationCollisionOption.ReplaceExisting);
-                        await temp.MoveAsync(dataFile.Path, NameCollisionOption.ReplaceExisting);
+                        string dataFilePath = PortablePath.Combine(storage.LocalStorageDirectory.Path, "icudata.dat");
+                        await temp.MoveAsync(dataFilePath, NameCollisionOption.ReplaceExisting);
 
                         // The ICU data path must be set before the engine is initialised.
-                        searchProvider.ext_setup_data(dataFile.Path);
+                        searchProvider.ext_setup_data(dataFilePath);
                         searchProvider.ext_libsearch_init(0);
                     }
                 }
