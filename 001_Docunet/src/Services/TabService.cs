@@ -401,11 +401,17 @@ namespace Docunet.Services
         public void UpdateTabCurrentPageIndex(Tab tab, long index)
         {
             tabAccessControl.Wait();
-            // IsDirty is set only here, when the page index of the current position changes.
-            tab.CurrentPosition.PageIndex = index;
-            tab.IsDirty = true;
-            WriteTabObjectToDatabase(tab);
-            tabAccessControl.Release();
+            try
+            {
+                // IsDirty is set only here, when the page index of the current position changes.
+                tab.CurrentPosition.PageIndex = index;
+                tab.IsDirty = true;
+                WriteTabObjectToDatabase(tab);
+            }
+            finally
+            {
+                tabAccessControl.Release();
+            }
         }
 
         public void UpdateTabLastActve(Tab tab)
@@ -419,34 +425,46 @@ namespace Docunet.Services
         public void UpdateTabStateInfo(Tab tab, long pageCount, long pageIndex, string state)
         {
             tabAccessControl.Wait();
-            // Changes the current position's entry and saves only that history record, not the tab
-            // record.
-            ITabHistoryRecord history = tab.CurrentPosition;
-            history.PageCount = pageCount;
-            history.PageIndex = pageIndex;
-            history.State = state;
-            SaveHistory(history as TabHistory);
-            tabAccessControl.Release();
+            try
+            {
+                // Changes the current position's entry and saves only that history record, not the
+                // tab record.
+                ITabHistoryRecord history = tab.CurrentPosition;
+                history.PageCount = pageCount;
+                history.PageIndex = pageIndex;
+                history.State = state;
+                SaveHistory(history as TabHistory);
+            }
+            finally
+            {
+                tabAccessControl.Release();
+            }
         }
 
         public bool CloseDocumentTabIfOpen(string code, string revisionId)
         {
             tabAccessControl.Wait();
             var res = false;
-            // Compares both code and revision; the null-conditional chain skips tabs with no
-            // current position or document. ToList below takes a copy so tabs can be removed while
-            // looping.
-            var tabs = Tabs.Where(t => t?.CurrentPosition?.GetDocument()?.Code == code
-                   && t?.CurrentPosition?.GetDocument()?.RevisionId == revisionId);
-            foreach (var tab in tabs.ToList())
+            try
             {
-                Tabs.Remove(tab);
-                tab.IsDeleted = true;
-                // A failed delete throws here before the lock is released.
-                RemoveTabFromDatabase(tab);
-                res = true;
+                // Compares both code and revision; the null-conditional chain skips tabs with no
+                // current position or document. ToList below takes a copy so tabs can be removed while
+                // looping.
+                var tabs = Tabs.Where(t => t?.CurrentPosition?.GetDocument()?.Code == code
+                       && t?.CurrentPosition?.GetDocument()?.RevisionId == revisionId);
+                foreach (var tab in tabs.ToList())
+                {
+                    Tabs.Remove(tab);
+                    tab.IsDeleted = true;
+                    // A failed delete throws here; the lock is still released below.
+                    RemoveTabFromDatabase(tab);
+                    res = true;
+                }
             }
-            tabAccessControl.Release();
+            finally
+            {
+                tabAccessControl.Release();
+            }
             return res;
         }
 
