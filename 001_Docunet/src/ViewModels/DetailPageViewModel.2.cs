@@ -690,7 +690,7 @@ namespace Docunet.ViewModels
             // sent to the page. A missing step at either stage leaves the filter unset.
             if (userService.CurrentUser.FilterTypePairs.Count > 0)
             {
-                var filter = CurrentTab.CurrentPosition.GetDocument().Response.FilterType;
+                var filter = tab.CurrentPosition.GetDocument().Response.FilterType;
                 if (filter != null)
                 {
                     var found = userService.CurrentUser.FilterTypePairs.ContainsKey(filter);
