@@ -412,18 +412,8 @@ namespace Docunet.ViewModels
             }
             else
             {
-                // After a timeout this release runs even though this call never took the
-                // semaphore; if the semaphore is already at its maximum count, the throw is caught
-                // and logged.
+                // After a timeout nothing is released, since this call never took the semaphore.
                 LoggerFacade.Log("Failed to acquire semaphore to handle action", Category.Debug, Priority.Medium);
-                try
-                {
-                    eventControl.Release();
-                }
-                catch (Exception e)
-                {
-                    LoggerFacade.LogException(e, "The event control was not released");
-                }
             }
         }
 

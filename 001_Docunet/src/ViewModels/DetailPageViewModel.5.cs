@@ -369,7 +369,6 @@ namespace Docunet.ViewModels
             {
                 EventAggregator.GetEvent<ShowWebView>().Publish();
                 LoggerFacade.Log("Unable to aquire semaphore to display page", Category.Debug, Priority.Medium);
-                pageControl.Release();
                 return false;
             }
 
