@@ -70,10 +70,28 @@ namespace Docunet.ViewModels
             this.docunetManualService = docunetManualService;
             this.docunetUpdateService = docunetUpdateService;
 
-            // The command starts the async work without awaiting it, so exceptions from these
-            // tasks are not observed by the command.
-            CreateProfileCommand = new DelegateCommand(() => { CreateNewProfileAsync().ConfigureAwait(false); });
-            ImportProfileCommand = new DelegateCommand(() => { ImportProfileAsync().ConfigureAwait(false); });
+            // The command awaits the async work through RunImportStepAsync, which logs and shows
+            // any exception and restores the selection screen.
+            CreateProfileCommand = new DelegateCommand(async () => await RunImportStepAsync(CreateNewProfileAsync));
+            ImportProfileCommand = new DelegateCommand(async () => await RunImportStepAsync(ImportProfileAsync));
+        }
+
+        private async Task RunImportStepAsync(Func<Task> step)
+        {
+            try
+            {
+                await step();
+            }
+            catch (Exception ex)
+            {
+                loggerFacade.Log(ex.ToString(), Category.Exception, Priority.High);
+                ImportingData = false;
+                ShowImportProgress = false;
+                WaitingForConnection = false;
+                ImportProgressLabel = string.Empty;
+                DisplayUserSelection = true;
+                await HandleImportErrorAsync(ex.Message);
+            }
         }
 
         public string ImportProgressLabel
@@ -170,6 +188,7 @@ namespace Docunet.ViewModels
             DisplayUserSelection = false;
             ImportingData = true;
 
+            ImportCancelled = false;
             await GetUserProfileAndLoginAsync().ConfigureAwait(true);
 
             // The profile step sets ImportCancelled on failure and has already shown the error, so
