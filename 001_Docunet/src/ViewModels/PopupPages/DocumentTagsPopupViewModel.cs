@@ -296,9 +296,11 @@ namespace Docunet.ViewModels.PopupPages
             {
                 if (param == "Select")
                 {
-                    // Adding a tag that is already selected adds a duplicate, because Add does not
-                    // check for existing entries.
-                    LocalSelectedTags.Add(tag);
+                    // Add does not check for existing entries, so tags already selected are skipped.
+                    if (!LocalSelectedTags.Contains(tag))
+                    {
+                        LocalSelectedTags.Add(tag);
+                    }
                 }
                 else
                 {
