@@ -118,9 +118,9 @@ namespace Docunet.ViewModels.TabbedPages
                 this.Profiles = this.persistenceService.GetAllRecords<UserProfile, IUserProfileRecord>()
                     .OrderByDescending(u => this.userService.CurrentUser.DeviceID.Equals(u.DeviceID))
                    .ToList();
-                // Zoom levels are built here too, after Profiles, so the zoom list is also empty
+                // Zoom levels are queued to the main thread from here, after Profiles, so the zoom list is also empty
                 // until the background task runs.
-                BuildZoomLevels(this.layoutService.NightMode);
+                MainThread.BeginInvokeOnMainThread(() => BuildZoomLevels(this.layoutService.NightMode));
             });
 
             this.FullscreenRequestCommand = new DelegateCommand<SfSwitch>(this.ToggleFullscreen);
@@ -246,9 +246,9 @@ namespace Docunet.ViewModels.TabbedPages
 
         public bool CanDelete
         {
-            // Deleting needs at least one profile and network access. Profiles must already be
-            // loaded, because Any() is called on it directly.
-            get { return Profiles.Any() && ConnectionAvailable; }
+            // Deleting needs at least one profile and network access. Before Profiles is
+            // loaded, deleting is not offered.
+            get { return Profiles != null && Profiles.Any() && ConnectionAvailable; }
         }
 
         public bool CanChangeTheme
@@ -588,6 +588,12 @@ namespace Docunet.ViewModels.TabbedPages
             var profiles = this.persistenceService.GetAllRecords<UserProfile, IUserProfileRecord>()
                     .OrderByDescending(u => this.userService.CurrentUser.DeviceID.Equals(u.DeviceID))
                    .ToList();
+            // The constructor's background load may not have set Profiles yet.
+            if (this.Profiles == null)
+            {
+                this.Profiles = profiles;
+                return;
+            }
             this.Profiles.Clear();
             foreach (var profile in profiles)
             {
@@ -649,44 +655,52 @@ namespace Docunet.ViewModels.TabbedPages
             // confirmation dialog. Every branch below ends at the lines that restore it.
             this.CanResetCrewNet = false;
             this.ResetCrewNetButtonText = ResetCrewNetRunningLabel;
-
-            if (this.networkService.CheckConnectivity())
+            try
             {
-                var condfirmResetCrewNet = await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "Are you sure you want to reset CrewNet?", "Reset", "Cancel");
-                if (condfirmResetCrewNet)
+                if (this.networkService.CheckConnectivity())
                 {
-                    // Existing notices are deleted before the fresh download starts. If the
-                    // download then fails, the library stays empty and the user sees the "did not
-                    // download" message.
-                    var noticesRemovedCount = await this.docunetUpdateService.ResetCrewNetDocuments();
-
-                    this.LoggerFacade.LogWithExtra("CrewNet reset delete completed", new Dictionary<string, string> { { "notices Removed", noticesRemovedCount.ToString() } });
-
-                    var resetCrewNetDownloadResult = await this.docunetUpdateService.GetCrewnetUpdatesAsync(true);
-
-                    if (resetCrewNetDownloadResult)
+                    var condfirmResetCrewNet = await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "Are you sure you want to reset CrewNet?", "Reset", "Cancel");
+                    if (condfirmResetCrewNet)
                     {
-                        // The reported count is whatever is saved after the download, not the
-                        // number received by this call.
-                        var noticesDownloadedCount = this.documentService.GetSavedCrewNetDocuments().Count;
+                        // Existing notices are deleted before the fresh download starts. If the
+                        // download then fails, the library stays empty and the user sees the "did not
+                        // download" message.
+                        var noticesRemovedCount = await this.docunetUpdateService.ResetCrewNetDocuments();
 
-                        this.LoggerFacade.LogWithExtra("CrewNet reset download completed", new Dictionary<string, string> { { "notices Downloaded", noticesDownloadedCount.ToString() } });
+                        this.LoggerFacade.LogWithExtra("CrewNet reset delete completed", new Dictionary<string, string> { { "notices Removed", noticesRemovedCount.ToString() } });
 
-                        await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "CrewNet reset completed.", "Dismiss");
-                    }
-                    else
-                    {
-                        await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "CrewNet reset did not download notices.", "Dismiss");
+                        var resetCrewNetDownloadResult = await this.docunetUpdateService.GetCrewnetUpdatesAsync(true);
+
+                        if (resetCrewNetDownloadResult)
+                        {
+                            // The reported count is whatever is saved after the download, not the
+                            // number received by this call.
+                            var noticesDownloadedCount = this.documentService.GetSavedCrewNetDocuments().Count;
+
+                            this.LoggerFacade.LogWithExtra("CrewNet reset download completed", new Dictionary<string, string> { { "notices Downloaded", noticesDownloadedCount.ToString() } });
+
+                            await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "CrewNet reset completed.", "Dismiss");
+                        }
+                        else
+                        {
+                            await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "CrewNet reset did not download notices.", "Dismiss");
+                        }
                     }
                 }
+                else
+                {
+                    await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "DocuNet needs to be online in order to reset CrewNet.", "Dismiss");
+                }
             }
-            else
+            catch (Exception ex)
             {
-                await this.pageDialogService.DisplayAlertAsync(ResetCrewNetLabel, "DocuNet needs to be online in order to reset CrewNet.", "Dismiss");
+                this.LoggerFacade.LogException(ex, "Error resetting CrewNet");
             }
-
-            this.CanResetCrewNet = true;
-            this.ResetCrewNetButtonText = ResetCrewNetLabel;
+            finally
+            {
+                this.CanResetCrewNet = true;
+                this.ResetCrewNetButtonText = ResetCrewNetLabel;
+            }
         }
 
         private async Task SelectDocumentTagsAsync()
