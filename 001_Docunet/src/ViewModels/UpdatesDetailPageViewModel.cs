@@ -193,6 +193,7 @@ namespace Docunet.ViewModels
             this.docunetUpdateService.NoUpdatesFoundAfterFilter += DocunetUpdateService_NoUpdatesFoundAfterFilter;
             this.docunetUpdateService.UpdatesFoundAfterFilter += DocunetUpdateService_UpdatesFoundAfterFilter;
             this.docunetUpdateService.SendingQueuedMessages += DocunetUpdateService_SendingQueuedMessages;
+            this.docunetUpdateService.SendingQueuedMessage += DocunetUpdateService_SendingQueuedMessage;
             this.docunetUpdateService.PendingMessageChanged += DocunetUpdateService_PendingMessageChanged;
             LoggerFacade.NewLineAdded += LoggerFacade_NewLineAdded;
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
@@ -722,6 +723,7 @@ namespace Docunet.ViewModels
             this.docunetUpdateService.NoUpdatesFoundAfterFilter -= DocunetUpdateService_NoUpdatesFoundAfterFilter;
             this.docunetUpdateService.UpdatesFoundAfterFilter -= DocunetUpdateService_UpdatesFoundAfterFilter;
             this.docunetUpdateService.SendingQueuedMessages -= DocunetUpdateService_SendingQueuedMessages;
+            this.docunetUpdateService.SendingQueuedMessage -= DocunetUpdateService_SendingQueuedMessage;
             this.docunetUpdateService.PendingMessageChanged -= DocunetUpdateService_PendingMessageChanged;
             LoggerFacade.NewLineAdded -= LoggerFacade_NewLineAdded;
 
