@@ -49,8 +49,7 @@ namespace Docunet.ViewModels
             // DocunetConfiguration can only be null at the very first app launch, then it will always have a config at this point.
             TextScaleFactor = layoutService.DocunetConfiguration == null ? 1 : layoutService.DocunetConfiguration.TextSize;
 
-            // This handler is never unsubscribed in Destroy, so the logging service keeps every
-            // view model alive.
+            // This handler stays subscribed until Destroy runs.
             LoggerFacade.DebugOptionChanged += LoggerFacade_DebugOptionChanged;
         }
 
@@ -177,6 +176,7 @@ namespace Docunet.ViewModels
         public virtual void Destroy()
         {
             layoutService.OnTextSizeChanged -= LayoutService_OnTextSizeChanged;
+            LoggerFacade.DebugOptionChanged -= LoggerFacade_DebugOptionChanged;
         }
 
         protected void RaiseRequireRedraw()
