@@ -147,8 +147,8 @@ namespace Docunet.ViewModels
         }
         public void Clear()
         {
-            // SetResult throws if the task is already complete, e.g. after a load finished.
-            completionTask.SetResult(true);
+            // TrySetResult, since the task may already be complete, e.g. after a load finished.
+            completionTask.TrySetResult(true);
         }
         public Task<bool> ResultAsync()
         {
