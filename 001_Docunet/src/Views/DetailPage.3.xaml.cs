@@ -50,7 +50,9 @@ namespace Docunet.Views
 							await this.DetailPageViewModel.ResetCurrentThumbnails();
 						}
 
-						if (this.DetailPageViewModel.PdfThumbnails.Count > this.DetailPageViewModel.PageIndex && this.ThumbnailContainer.SelectedItem !=
+						if (this.DetailPageViewModel.PdfThumbnails.Count > this.DetailPageViewModel.PageIndex &&
+							this.DetailPageViewModel.PdfThumbnails.Count > (int) this.DetailPageViewModel.CurrentPositionPageIndex &&
+							this.ThumbnailContainer.SelectedItem !=
 							this.DetailPageViewModel.PdfThumbnails[(int) this.DetailPageViewModel.CurrentPositionPageIndex])
 						{
 							this.ThumbnailContainer.SelectedItem =
