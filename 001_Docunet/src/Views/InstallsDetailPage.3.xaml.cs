@@ -49,7 +49,7 @@ namespace Docunet.Views
                 WidthRequest = 5
             };
             Grid.SetColumn(priorityBar, 0);
-            priorityBar.SetBinding(VisualElement.BackgroundColorProperty, new Binding("MandatoryOptionalColour", source: grid));
+            priorityBar.SetBinding(VisualElement.BackgroundColorProperty, new Binding("BindingContext.MandatoryOptionalColour", source: grid));
             grid.Children.Add(priorityBar);
 
             var titleStack = new StackLayout
