@@ -182,13 +182,24 @@ namespace Docunet.Views.TabbedPages
         public ISubscription<ProjectChangedViewModel> ProjectChangedViewModelToken { get; set; }
         public ViewType ViewType => Docunet.ViewType.DocumentLibraryPage;
         /// <summary>
-        /// Only the project subscription is released here; the static handler events attached in
-        /// the constructor stay attached.
+        /// Releases the project subscription and detaches the static handler events attached in
+        /// the constructor.
         /// </summary>
         public void Destroy()
         {
             if (ProjectChangedViewModelToken != null)
                 TopicEventAggregator.UnSubscribe(ProjectChangedViewModelToken);
+            EventCollectionChangedHandler.Register -= EventCollectionChangedHandlerRegister;
+            EventCollectionChangedHandler.UnRegister -= EventCollectionChangedHandlerUnRegister;
+            TermBoundaryChoreography.Register -= EventCollectionChangedHandlerRegister;
+            TermBoundaryChoreography.UnRegister -= EventCollectionChangedHandlerUnRegister;
+            SelectedLibrariesHandler.Register -= EventCollectionChangedHandlerRegister;
+            SelectedLibrariesHandler.UnRegister -= EventCollectionChangedHandlerUnRegister;
+            ViewStateHandler.UnRegister -= EventCollectionChangedHandlerRegister;
+            ViewStateHandler.UnRegister -= EventCollectionChangedHandlerUnRegister;
+            ProjectFilterChangedHandler.ProjectFilterChanged -= ProjectPropertyChanged;
+            OverviewBoundaryChangedHandler.OverviewPageFilterRegistered -= OnOverviewChange;
+            OverviewBoundaryChangedHandler.OverviewPageFilterDeRegistered -= OnOverviewClose;
         }
     }
 }
