@@ -28,14 +28,14 @@ namespace Docunet.Views.TabbedPages
                         var ye = ys.GetEnumerator();
                         int comparison = 0;
                         // The loop stops at the first part that differs or when the shorter key
-                        // runs out, so "3-2" and "3-2-1" compare as equal.
+                        // runs out; if all shared parts match, the shorter key sorts first.
                         while (comparison == 0 && xe.MoveNext() && ye.MoveNext())
                         {
                             var xi = xe.Current;
                             var yi = ye.Current;
                             comparison = xi.CompareTo(yi);
                         }
-                        return comparison;
+                        return comparison != 0 ? comparison : xs.Count.CompareTo(ys.Count);
                     }
                 }
                 // Anything that is not a pair of GroupResult values compares as equal.
