@@ -104,7 +104,7 @@ namespace Docunet.Views
                 Grid.SetColumn(masterTapArea, 1);
                 Grid.SetColumnSpan(masterTapArea, 2);
                 var showMasterTap = new TapGestureRecognizer();
-                showMasterTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("ShowMasterCommand", source: detailContainer));
+                showMasterTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: detailContainer));
                 masterTapArea.GestureRecognizers.Add(showMasterTap);
                 // Added before the install label, so the label stays on top and its own tap still
                 // reaches the install command.

@@ -92,7 +92,7 @@ namespace Docunet.Views
         onIdiom.Tablet = false;
         ((BindableObject) boxView).SetValue(VisualElement.IsVisibleProperty, (object) (bool) onIdiom);
         TapGestureRecognizer tapGestureRecognizer1 = new TapGestureRecognizer();
-        ((BindableObject) tapGestureRecognizer1).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("ShowMasterCommand", source: FindReference("DetailContainer")));
+        ((BindableObject) tapGestureRecognizer1).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: FindReference("DetailContainer")));
         boxView.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer1);
         grid.Children.Add((View) boxView);
 
