@@ -22,11 +22,11 @@ namespace Docunet.Droid.Externals
          private static extern int sqlite3_initialize();
 
          /// <summary>
-         /// The handle comes back through the out parameter; no result code is returned, so failure
-         /// has to be detected from the handle.
+         /// The handle comes back through the out parameter and a result code is returned; on failure
+         /// the wrapper closes the handle and hands back a null one.
          /// </summary>
          [DllImport(ImportName, CallingConvention = CallingConvention.Cdecl)]
-         private static extern void sqlite3_open_v2(string filepath, 
+         private static extern int sqlite3_open_v2(string filepath, 
                                                     out IntPtr db, 
                                                     int flags, 
                                                     string vfsModule);
@@ -156,7 +156,15 @@ namespace Docunet.Droid.Externals
         /// Flag value 2 is SQLite's READWRITE without CREATE, so opening a database file that does
         /// not exist fails instead of creating it; a null vfs selects the default.
         /// </summary>
-        public void ext_sqlite3_open_v2(string filepath, out IntPtr db) => sqlite3_open_v2(filepath, out db, 2, null);
+        public void ext_sqlite3_open_v2(string filepath, out IntPtr db)
+        {
+            if (sqlite3_open_v2(filepath, out db, 2, null) != 0)
+            {
+                if (db != IntPtr.Zero)
+                    sqlite3_close_v2(db);
+                db = IntPtr.Zero;
+            }
+        }
 
         public void ext_sqlite3_prepare_v2(IntPtr db, string query, int nByte, out IntPtr statement, out IntPtr tail) => sqlite3_prepare_v2(db, query, nByte, out statement, out tail);
 
