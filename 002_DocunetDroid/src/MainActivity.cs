@@ -119,10 +119,9 @@ namespace Docunet.Droid
 
             if (uri != null)
             {
-                // The Android Uri text is parsed again as System.Uri. Text it cannot parse throws
-                // here, inside OnCreate.
-                var systemUri = new System.Uri(uri.ToString());
-                if (!string.IsNullOrEmpty(uri.ToString()))
+                // The Android Uri text is parsed again as System.Uri. Text it cannot parse is
+                // skipped.
+                if (!string.IsNullOrEmpty(uri.ToString()) && System.Uri.TryCreate(uri.ToString(), UriKind.Absolute, out var systemUri))
                 {
                     var singleton = URISchemeSingleton.GetInstance();
                     // The link is kept in a shared singleton so the Forms app can read it after it
@@ -268,23 +267,30 @@ namespace Docunet.Droid
 
             // Hub registration here runs only when a token was stored earlier under this key.
             var knownToken = await Xamarin.Essentials.SecureStorage.GetAsync("channeltoken");
-            if (!string.IsNullOrEmpty(knownToken))
+            try
             {
-                (App.Current as App).NotificationClient = new Microsoft.Azure.NotificationHubs.NotificationHubClient((App.Current as App).HubConnectionString, (App.Current as App).HubName);
-                var reg = await (App.Current as App).NotificationClient.CreateFcmNativeRegistrationAsync(knownToken, new string[] { (App.Current as App).InstallationId, "docunet" });
-                Android.Util.Log.Debug(TAG, "Successful registration of ID " + reg.RegistrationId);
-                // Tags are set on the returned registration and written back, so the hub stores
-                // them.
-                reg.Tags = new SortedSet<string>() { (App.Current as App).InstallationId, "docunet" };
-                await (App.Current as App).NotificationClient.CreateOrUpdateRegistrationAsync(reg);
+                if (!string.IsNullOrEmpty(knownToken))
+                {
+                    (App.Current as App).NotificationClient = new Microsoft.Azure.NotificationHubs.NotificationHubClient((App.Current as App).HubConnectionString, (App.Current as App).HubName);
+                    var reg = await (App.Current as App).NotificationClient.CreateFcmNativeRegistrationAsync(knownToken, new string[] { (App.Current as App).InstallationId, "docunet" });
+                    Android.Util.Log.Debug(TAG, "Successful registration of ID " + reg.RegistrationId);
+                    // Tags are set on the returned registration and written back, so the hub stores
+                    // them.
+                    reg.Tags = new SortedSet<string>() { (App.Current as App).InstallationId, "docunet" };
+                    await (App.Current as App).NotificationClient.CreateOrUpdateRegistrationAsync(reg);
 
-                Microsoft.Azure.NotificationHubs.Installation deviceInstallation = new Microsoft.Azure.NotificationHubs.Installation();
-                deviceInstallation.InstallationId = (App.Current as App).InstallationId;
-                deviceInstallation.Platform = Microsoft.Azure.NotificationHubs.NotificationPlatform.Fcm;
-                deviceInstallation.PushChannel = CHANNELID;
-                deviceInstallation.Tags = new string[] { (App.Current as App).InstallationId, "docunet" };
+                    Microsoft.Azure.NotificationHubs.Installation deviceInstallation = new Microsoft.Azure.NotificationHubs.Installation();
+                    deviceInstallation.InstallationId = (App.Current as App).InstallationId;
+                    deviceInstallation.Platform = Microsoft.Azure.NotificationHubs.NotificationPlatform.Fcm;
+                    deviceInstallation.PushChannel = knownToken;
+                    deviceInstallation.Tags = new string[] { (App.Current as App).InstallationId, "docunet" };
 
-                await (App.Current as App).NotificationClient.CreateOrUpdateInstallationAsync(deviceInstallation);
+                    await (App.Current as App).NotificationClient.CreateOrUpdateInstallationAsync(deviceInstallation);
+                }
+            }
+            catch (Exception ex)
+            {
+                Android.Util.Log.Debug(TAG, "Hub registration failed: " + ex.Message);
             }
             (App.Current as App).InstallationId = await Xamarin.Essentials.SecureStorage.GetAsync("__NHInstallationId");
         }

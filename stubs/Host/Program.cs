@@ -85,9 +85,9 @@ namespace Docunet.Host
                 App.ScreenWidth = (int)(display.Width / display.Density);
                 App.ScreenHeight = (int)(display.Height / display.Density);
                 var link = args.SkipWhile(a => a != "--link").Skip(1).FirstOrDefault();
-                if (link != null)
+                if (link != null && Uri.TryCreate(link, UriKind.Absolute, out var linkUri))
                 {
-                    URISchemeSingleton.GetInstance().UriScheme = new Uri(link);
+                    URISchemeSingleton.GetInstance().UriScheme = linkUri;
                 }
                 MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Program), Page.AlertSignalName, (page, arguments) => alert = arguments);
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Program), Page.ActionSheetSignalName, (page, arguments) => actionSheet = arguments);
