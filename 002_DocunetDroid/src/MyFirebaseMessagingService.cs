@@ -78,19 +78,26 @@ namespace Docunet.Droid
 
     async void SendRegistrationToServer(string token)
     {
-      // The token is saved before any hub call, so it stays stored even if registration fails.
-      await Xamarin.Essentials.SecureStorage.SetAsync("pushtoken", token);
-      (App.Current as App).NotificationClient = new NotificationHubClient((App.Current as App).HubConnectionString, (App.Current as App).HubName);
-      List<string> tags = new List<string>();
+      try
+      {
+        // The token is saved before any hub call, so it stays stored even if registration fails.
+        await Xamarin.Essentials.SecureStorage.SetAsync("pushtoken", token);
+        (App.Current as App).NotificationClient = new NotificationHubClient((App.Current as App).HubConnectionString, (App.Current as App).HubName);
+        List<string> tags = new List<string>();
 
-      // The first registration carries no tags; tags are added once the installation id is known.
-      var reg = await (App.Current as App).NotificationClient.CreateFcmNativeRegistrationAsync(token, tags.ToArray());
-      Android.Util.Log.Debug(TAG, "Successful registration of ID " + reg.RegistrationId);
-      //Registration successful
-      await DetermineInstallationId("docunet_viewer_droid");
+        // The first registration carries no tags; tags are added once the installation id is known.
+        var reg = await (App.Current as App).NotificationClient.CreateFcmNativeRegistrationAsync(token, tags.ToArray());
+        Android.Util.Log.Debug(TAG, "Successful registration of ID " + reg.RegistrationId);
+        //Registration successful
+        await DetermineInstallationId(token);
 
-      reg.Tags = new SortedSet<string>() { (App.Current as App).InstallationId, "docunet" };
-      await (App.Current as App).NotificationClient.CreateOrUpdateRegistrationAsync(reg);
+        reg.Tags = new SortedSet<string>() { (App.Current as App).InstallationId, "docunet" };
+        await (App.Current as App).NotificationClient.CreateOrUpdateRegistrationAsync(reg);
+      }
+      catch (System.Exception ex)
+      {
+        Log.Warn(TAG, "Unable to register for push notifications " + ex.Message);
+      }
     }
 
     async System.Threading.Tasks.Task DetermineInstallationId(string channel)
