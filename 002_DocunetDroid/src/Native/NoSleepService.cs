@@ -36,12 +36,12 @@ namespace Docunet.Droid.Native
         private bool IsActive()
         {
             bool? keepScreenOn = null;
-            // The task is not awaited, so when called off the main thread the flag may still be
-            // null on return and Release then reads it as false.
+            // The task is waited on, so the flag has been read on the main thread before it is
+            // returned, even when called off the main thread.
             MainThread.InvokeOnMainThreadAsync(() =>
             {
                 keepScreenOn = Xamarin.Essentials.Platform.CurrentActivity.Window?.Attributes?.Flags.HasFlag(WindowManagerFlags.KeepScreenOn);
-            });
+            }).Wait();
             // A missing window or unread flag counts as inactive.
             return keepScreenOn ?? false;
         }
