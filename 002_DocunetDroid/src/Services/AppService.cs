@@ -82,9 +82,8 @@ namespace Docunet.Droid.Services
             // the app's own path.
             var bytes = File.ReadAllBytes(path);
 
-            // DirectoryDownloads is only the folder name, so this path is relative to the process
-            // working directory, not the public Downloads folder.
-            var externalPath = Path.Combine(Android.OS.Environment.DirectoryDownloads, file.Name);
+            // The copy goes to the app's Downloads folder on external storage, an absolute path.
+            var externalPath = Path.Combine(Android.App.Application.Context.GetExternalFilesDir(Android.OS.Environment.DirectoryDownloads).AbsolutePath, file.Name);
 
             File.WriteAllBytes(externalPath, bytes);
             Java.IO.File file2 = new Java.IO.File(externalPath);
@@ -198,8 +197,10 @@ namespace Docunet.Droid.Services
                         var file = new Java.IO.File(externalPath);
                         file.SetReadable(true);
 
-                        // A file URI is used here on every API level, unlike OpenFile.
-                        var uri = Android.Net.Uri.FromFile(file);
+                        // As in OpenFile, a file URI before Nougat and a FileProvider URI from Nougat on.
+                        var uri = Build.VERSION.SdkInt < BuildVersionCodes.N
+                            ? Android.Net.Uri.FromFile(file)
+                            : FileProvider.GetUriForFile(Android.App.Application.Context, "com.dordetro.docunet.provider", file);
 
                         email.PutExtra(Intent.ExtraStream, uri);
 
@@ -208,11 +209,6 @@ namespace Docunet.Droid.Services
                         // only NewTask stays set.
                         email.SetFlags(ActivityFlags.ClearTop);
                         email.SetFlags(ActivityFlags.NewTask);
-
-                        // Installs a default VM policy, which drops any file-URI exposure check so
-                        // the file URI above can be sent on Nougat and later.
-                        StrictMode.VmPolicy.Builder builder = new StrictMode.VmPolicy.Builder();
-                        StrictMode.SetVmPolicy(builder.Build());
 
                         Android.App.Application.Context.StartActivity(email);
                         result = (true, "");
