@@ -20,9 +20,9 @@ namespace Docunet.Droid.Services
             if (ContextCompat.CheckSelfPermission(Android.App.Application.Context, Android.Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted)
             {
 
-                // The application context is cast to Activity here; this only succeeds if that
-                // context really is an Activity, otherwise the cast throws.
-                if (ActivityCompat.ShouldShowRequestPermissionRationale((Activity)(object)Android.App.Application.Context, Manifest.Permission.WriteExternalStorage))
+                // The current foreground Activity is used for the rationale check and the request.
+                Activity activity = CrossCurrentActivity.Current.Activity;
+                if (ActivityCompat.ShouldShowRequestPermissionRationale(activity, Manifest.Permission.WriteExternalStorage))
                 {
                     // The explanation is awaited first so the system prompt appears only after the
                     // user closes it.
@@ -37,7 +37,7 @@ namespace Docunet.Droid.Services
                 };
 
                 // Request code 1 identifies this request in the permission result callback.
-                ActivityCompat.RequestPermissions((Activity)(object)Android.App.Application.Context, permissions, 1);
+                ActivityCompat.RequestPermissions(activity, permissions, 1);
             }
 
         }
