@@ -37,8 +37,8 @@ namespace Dordetro.Core.Cron
             CronScheduler.CreateDefaultScheduler();
 
         /// <summary>
-        /// One source per instance and never replaced, so once cancelled the loop cannot be
-        /// restarted on the same scheduler.
+        /// Source for the loop's cancellation; replaced with a fresh one when a stopped
+        /// scheduler is started again.
         /// </summary>
         private CancellationTokenSource TokenSource = new CancellationTokenSource();
 
@@ -264,10 +264,16 @@ namespace Dordetro.Core.Cron
                 throw new SchedulerAlreadyRunningException();
             }
 
-            // LongRunning asks for a dedicated thread for the loop. If the token is already
-            // cancelled the task never runs, yet IsRunning is still set below.
+            // A stopped scheduler gets a fresh token so the loop can run again.
+            if (this.TokenSource.IsCancellationRequested)
+            {
+                this.TokenSource = new CancellationTokenSource();
+            }
+
+            // LongRunning asks for a dedicated thread for the loop. The loop itself watches the
+            // token, so a stop requested before it starts still lets it end and clear IsRunning.
             Task.Factory.StartNew(this.IterateForeverAsync,
-                this.TokenSource.Token,
+                CancellationToken.None,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
             // Set after StartNew, so a second RequestStart throws even while the loop is still
@@ -285,24 +291,22 @@ namespace Dordetro.Core.Cron
         {
             while (true)
             {
+                // Cancellation is seen at the top of each poll, asleep or not, so stopping can take
+                // up to one PollingFrequency.
+                if (this.TokenSource.IsCancellationRequested)
+                {
+                    this.IsRunning = false;
+
+                    return;
+                }
+
                 // Sleeping is static, so Sleep and Resume pause or wake every scheduler instance
-                // at once. While asleep, cancellation is not noticed and the loop keeps delaying.
+                // at once. While asleep, the loop keeps delaying.
                 if (!CronScheduler.Sleeping)
                 {
-                    // Cancellation is only seen at the top of a poll, so stopping can take up to
-                    // one PollingFrequency.
-                    if (this.TokenSource.IsCancellationRequested)
-                    {
-                        this.IsRunning = false;
-
-                        return;
-                    }
-
                     // Attempt
                     try
                     {
-                        var fired = false;
-
                         // A snapshot, so the loop does not enumerate a dictionary that AddTask or
                         // RemoveTask change at the same time. A task removed after the snapshot
                         // makes the lookup below throw, which ends this poll.
@@ -316,18 +320,9 @@ namespace Dordetro.Core.Cron
                                 if (conditions.CheckCondition())
                                 {
                                     entry.Value?.Invoke();
-                                    fired = true;
                                     break;
                                 }
                             }
-
-                            // At most one task fires per poll. Tasks later in the dictionary wait
-                            // for a poll where no earlier task fires.
-                            if (fired)
-                            {
-                                break;
-                            }
-
                         }
                     }
                     catch (Exception)
@@ -383,9 +378,8 @@ namespace Dordetro.Core.Cron
             this.RequestStop();
             this.RemoveAllTasks();
 
-            // Blocks the caller, spinning until the loop exits, for up to one polling interval. If
-            // the loop is asleep, or was never started, IsRunning may not turn false and this
-            // never returns.
+            // Blocks the caller, spinning until the loop exits, for up to one polling interval,
+            // asleep or not. If the loop was never started, IsRunning is already false.
             SpinWait.SpinUntil(
                 () => !this.IsRunning
             );
