@@ -58,9 +58,11 @@ namespace Dordetro.Core.Extensions
 
             while (totalBytesRead < length)
             {
-                // A stream that ends early returns 0 from Read forever, so this loop never exits
-                // if fewer than length bytes remain.
-                totalBytesRead += stream.Read(buffer, (int)totalBytesRead, Convert.ToInt32(length - totalBytesRead));
+                // A stream that ends early stops the loop, leaving the rest of the buffer zeroed.
+                int read = stream.Read(buffer, (int)totalBytesRead, Convert.ToInt32(length - totalBytesRead));
+                if (read == 0)
+                    break;
+                totalBytesRead += read;
             }
             return buffer;
         }
@@ -167,16 +169,16 @@ namespace Dordetro.Core.Extensions
         /// <returns>The UTC epoch time in seconds</returns>
         public static long GetUTCEpochTime(this DateTime dateTime)
         {
-            // The dateTime argument is ignored and the current UTC time is used.
-            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
+            // The dateTime argument is converted to UTC; an unspecified kind is treated as local.
+            return (long)(dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
         }
 
         /// <param name="dateTime"></param>
         /// <returns>The UTC epoch time in milliseconds</returns>
         public static long GetUTCEpochTimeMS(this DateTime dateTime)
         {
-            // The dateTime argument is ignored, as in GetUTCEpochTime.
-            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds;
+            // The dateTime argument is converted to UTC, as in GetUTCEpochTime.
+            return (long)(dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds;
         }
     }
 }
