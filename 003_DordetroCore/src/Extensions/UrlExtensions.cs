@@ -39,19 +39,20 @@ namespace Dordetro.Core.Extensions
 
         private static Dictionary<string, string> GetParameters(string str)
         {
-            // Splits on '=' only, so "a=1&b=2" gives pairs (a, "1&b") and (2 is dropped); an odd
-            // trailing piece is ignored.
-            string[] splitParams = str.Split(new [] { '=' });
+            // Splits on '&' into pairs, then each pair on its first '='; a piece without '=' is
+            // ignored.
+            string[] splitParams = str.Split(new [] { '&' });
             var parameters = new Dictionary<string, string>();
-            for (int i = 0; i != splitParams.Length; i += 2)
+            for (int i = 0; i != splitParams.Length; i++)
             {
-                if (i + 1 >= splitParams.Length)
+                string[] pair = splitParams[i].Split(new [] { '=' }, 2);
+                if (pair.Length < 2)
                 {
-                    break;
+                    continue;
                 }
 
                 // Add throws if the same key appears twice.
-                parameters.Add(splitParams[i], splitParams[i + 1]);
+                parameters.Add(WebUtility.UrlDecode(pair[0]), WebUtility.UrlDecode(pair[1]));
             }
 
             return parameters;
@@ -62,13 +63,12 @@ namespace Dordetro.Core.Extensions
             var builder = new StringBuilder($"{url}?");
             foreach (var parameter in parameters)
             {
-                // Keys and values are HTML-encoded, not URL-encoded.
-                builder.Append($"{WebUtility.HtmlEncode(parameter.Key)}={WebUtility.HtmlEncode(parameter.Value)}&");
+                // Keys and values are URL-encoded.
+                builder.Append($"{WebUtility.UrlEncode(parameter.Key)}={WebUtility.UrlEncode(parameter.Value)}&");
             }
-            // Removes the trailing '&'; with no parameters there is none, and LastIndexOf returns
-            // -1, so Remove throws.
+            // Removes the trailing '&'; with no parameters the url is returned without a '?'.
             int lastindex = builder.ToString().LastIndexOf('&');
-            return builder.Remove(lastindex, 1).ToString();
+            return parameters.Count == 0 ? url : builder.Remove(lastindex, 1).ToString();
         }
     }
 }
