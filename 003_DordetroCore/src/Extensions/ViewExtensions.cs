@@ -35,12 +35,17 @@ namespace Dordetro.Core.Extensions
         public static double TotalYPosition(this View view) => view.Y + view.TranslationY;
 
         /// <summary>
-        /// The transform ignores progress, so each frame sets the final margin and there is no
-        /// gradual change.
+        /// The transform interpolates from the current margin to the target margin by progress.
         /// </summary>
         public static Task<bool> MarginTo(this VisualElement self, double left, double top, double right, double bottom, Action<Thickness> callback, uint length = 250, Easing easing = null)
         {
-            Func<double, Thickness> transform = t => new Thickness(left, top, right, bottom);
+            var view = self as View;
+            var start = view != null ? view.Margin : new Thickness();
+            Func<double, Thickness> transform = t => new Thickness(
+                start.Left + t * (left - start.Left),
+                start.Top + t * (top - start.Top),
+                start.Right + t * (right - start.Right),
+                start.Bottom + t * (bottom - start.Bottom));
             return MarginAnimation(self, "MarginTo", transform, callback, length, easing);
         }
 
