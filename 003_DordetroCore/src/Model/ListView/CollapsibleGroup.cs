@@ -25,7 +25,15 @@ namespace Dordetro.Core.Model.ListView
         {
             get => _collapsed;
 
-            set => HandleCollapse(value);
+            set
+            {
+                // Only a change of state is handled, so expanding twice does not show the items
+                // twice.
+                if (_collapsed != value)
+                {
+                    HandleCollapse(value);
+                }
+            }
         }
 
         public CollapsibleGroup(TK key)
@@ -55,8 +63,8 @@ namespace Dordetro.Core.Model.ListView
         }
 
         /// <summary>
-        /// Expanding appends every backing item without clearing first, so setting Collapsed to
-        /// false twice shows each item twice.
+        /// Expanding appends every backing item without clearing first, so it runs only when the
+        /// group is collapsed or new.
         /// </summary>
         private void HandleCollapse(bool value)
         {
