@@ -227,7 +227,7 @@ namespace Dordetro.Core.Services
             {
                 LoggerFacade.Log($"Submitting data to {uri}", category: Prism.Logging.Category.Debug, priority: Prism.Logging.Priority.Low);
                 var client = await GetClientWithHeadersAsync(uri, user: user).ConfigureAwait(true) ;
-                var dresponse = await AttemptWithClientAsync(client, HttpMethod.Post, uri, values, token, timeoutSeconds: 120);
+                var dresponse = await AttemptWithClientAsync(client, HttpMethod.Post, uri, values, token, user, timeoutSeconds: 120);
                 if (dresponse?.StatusCode == HttpStatusCode.OK)
                 {
                     var file = await PerformStreamAsync(dresponse, token, reporter).ConfigureAwait(true);
@@ -649,18 +649,19 @@ namespace Dordetro.Core.Services
         private async Task<HttpClient> GetClientWithHeadersAsync(string uri, HttpContent content = null, UserProfile user = null, DownloadRetryException retryException = null)
         {
             // The client is built once and cached in a static field, so every header added here
-            // (including the Range header on a retry) stays on all later requests until
-            // InstalllationId is set or ResetNetworkForNewUser clears the field. Headers from
-            // GlobalHeaders are read only at build time; changing GlobalHeaders later has no
-            // effect on an existing client.
-            if (sharedClient == null)
+            // stays on all later requests until InstalllationId is set or ResetNetworkForNewUser
+            // clears the field. A retry builds its own uncached client carrying the Range header.
+            // Headers from GlobalHeaders are read only at build time; changing GlobalHeaders later
+            // has no effect on an existing client.
+            var client = sharedClient;
+            if (client == null || retryException != null)
             {
                 HttpClientHandler handler = new HttpClientHandler()
                 {
                     AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
                 };
 
-                sharedClient = new HttpClient(handler);
+                client = new HttpClient(handler);
 
                 if (user == null)
                 {
@@ -669,26 +670,26 @@ namespace Dordetro.Core.Services
 
                 // One request id is generated per client build, not per request, so all calls made
                 // through the same cached client carry the same VA-REQ-ID.
-                sharedClient.DefaultRequestHeaders.Add("VA-REQ-ID", Guid.NewGuid().ToString());
+                client.DefaultRequestHeaders.Add("VA-REQ-ID", Guid.NewGuid().ToString());
 
 
-                sharedClient.DefaultRequestHeaders.Add("VA-DEVICE-TYPE", PlatformUtils.DeviceType);
+                client.DefaultRequestHeaders.Add("VA-DEVICE-TYPE", PlatformUtils.DeviceType);
 
                 if (Device.RuntimePlatform == Device.iOS)
                 {
-                    sharedClient.DefaultRequestHeaders.Add("VA-BUNDLE-IDENTIFIER", PlatformUtils.BundleIdentifier);
+                    client.DefaultRequestHeaders.Add("VA-BUNDLE-IDENTIFIER", PlatformUtils.BundleIdentifier);
                 }
 
-                sharedClient.DefaultRequestHeaders.Add("VA-DEVICE-TYPE", PlatformUtils.DeviceType);
-                sharedClient.DefaultRequestHeaders.Add("Accept-Encoding", "gzip");
+                client.DefaultRequestHeaders.Add("VA-DEVICE-TYPE", PlatformUtils.DeviceType);
+                client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip");
 
-                sharedClient.DefaultRequestHeaders.Add("VA-PUSH-ID", InstalllationId);
-                sharedClient.DefaultRequestHeaders.Add("VA-APP-PRODUCT", DordetroService.CurrentApplication.ApplicationName);
-                sharedClient.DefaultRequestHeaders.Add("VA-APP-ID", $"com.dordetro.{DordetroService.CurrentApplication.ApplicationName}");
-                sharedClient.DefaultRequestHeaders.Add("VA-APP-APN", $"com.dordetro.{DordetroService.CurrentApplication.ApplicationName}.notify");
-                sharedClient.DefaultRequestHeaders.Add("VA-APP-AUTHENTICATOR", "1.0.0");
-                sharedClient.DefaultRequestHeaders.Add("X-VA-CLIENT-IP", "TBA");
-                sharedClient.DefaultRequestHeaders.Add("USER-AGENT", "N/A");
+                client.DefaultRequestHeaders.Add("VA-PUSH-ID", InstalllationId);
+                client.DefaultRequestHeaders.Add("VA-APP-PRODUCT", DordetroService.CurrentApplication.ApplicationName);
+                client.DefaultRequestHeaders.Add("VA-APP-ID", $"com.dordetro.{DordetroService.CurrentApplication.ApplicationName}");
+                client.DefaultRequestHeaders.Add("VA-APP-APN", $"com.dordetro.{DordetroService.CurrentApplication.ApplicationName}.notify");
+                client.DefaultRequestHeaders.Add("VA-APP-AUTHENTICATOR", "1.0.0");
+                client.DefaultRequestHeaders.Add("X-VA-CLIENT-IP", "TBA");
+                client.DefaultRequestHeaders.Add("USER-AGENT", "N/A");
 
                 if (retryException != null)
                 {
@@ -696,15 +697,20 @@ namespace Dordetro.Core.Services
                     // written to the temp file, e.g. 3145728 bytes read gives "bytes=3145728-".
                     // The server is expected to answer 206 PartialContent, which GetFileAsync
                     // accepts.
-                    sharedClient.DefaultRequestHeaders.Add("Range", $"bytes={retryException.BytesRead}-");
+                    client.DefaultRequestHeaders.Add("Range", $"bytes={retryException.BytesRead}-");
                 }
 
                 foreach (var header in GlobalHeaders)
                 {
-                    sharedClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                }
+
+                if (retryException == null)
+                {
+                    sharedClient = client;
                 }
             }
-            return sharedClient;
+            return client;
         }
 
         public HttpClient GetHttpClient(UserProfile user) => GetClientWithHeadersAsync(null, null, user).Result;
@@ -864,8 +870,12 @@ namespace Dordetro.Core.Services
                 LoggerFacade.Log($"Submitting data to {uri}", category: Prism.Logging.Category.Debug, priority: Prism.Logging.Priority.Low);
                 var client = await GetClientWithHeadersAsync(uri, user: user).ConfigureAwait(true);
                 HttpResponseMessage response = await AttemptWithClientContentAsync(client, HttpMethod.Post, uri, content, token);
-                // A null response (no connectivity or all attempts failed) is not checked here,
-                // and a non-success status returns the error body as a string instead of throwing.
+                // A null response (no connectivity or all attempts failed) throws, while a
+                // non-success status returns the error body as a string instead of throwing.
+                if (response == null)
+                {
+                    throw new HttpResponseException(response);
+                }
                 if (response.IsSuccessStatusCode)
                 {
                     return await PerformToStringAsync(response).ConfigureAwait(true);
