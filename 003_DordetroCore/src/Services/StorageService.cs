@@ -47,6 +47,7 @@ namespace Dordetro.Core.Services
         private readonly IPageDialogService PageDialogService;
 
         private int _initialisedBackValue = 0;
+        private volatile bool _initFailed = false;
         public bool Initialised
         {
             // CompareExchange with equal comparand and value never changes the field; it only
@@ -146,6 +147,7 @@ namespace Dordetro.Core.Services
         {
             try
             {
+                _initFailed = false;
                 LoggerFacade.Log("Init Storage Service", Category.Info, Priority.Medium);
                 var appName = DordetroService.CurrentApplication.ApplicationName;
                 CommonStorageDirectory = await RootStorageDirectory.CreateFolderAsync(appName, CreationCollisionOption.OpenIfExists);
@@ -186,6 +188,7 @@ namespace Dordetro.Core.Services
             }
             catch(Exception e)
             {
+                _initFailed = true;
                 LoggerFacade.LogException(e, "Failed to initialise storage service");
             }
         }
@@ -490,13 +493,14 @@ namespace Dordetro.Core.Services
         public async Task<IFolder> GetContextualFolderAsync(IFolder folder,
                                                             CancellationToken token = default(CancellationToken))
         {
-            // Blocks a pool thread until Init sets the flag; if Init failed, this wait never ends.
+            // Blocks a pool thread until Init sets the flag; if Init failed, this throws.
             if (Initialised == false)
             {
                 await Task.Run(() =>
                 {
-                    SpinWait.SpinUntil(() => Initialised == true);
+                    SpinWait.SpinUntil(() => Initialised == true || _initFailed);
                 });
+                if (Initialised == false) throw new Exception("Unable to get Contextual folder as storage service failed to initialise");
             }
             
             if (folder == null) throw new Exception("Unable to get Contextual folder as input folder is null");
@@ -520,8 +524,9 @@ namespace Dordetro.Core.Services
             {
                 await Task.Run(() =>
                 {
-                    SpinWait.SpinUntil(() => Initialised == true);
+                    SpinWait.SpinUntil(() => Initialised == true || _initFailed);
                 });
+                if (Initialised == false) throw new Exception("Unable to get Contextual folder as storage service failed to initialise");
             }
 
             return await folder.CreateFolderAsync(DeviceID, CreationCollisionOption.OpenIfExists, token);
