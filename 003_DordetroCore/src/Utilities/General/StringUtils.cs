@@ -77,10 +77,9 @@ namespace Dordetro.Core.Utilities.General
 
         public static string MakeRelativePath(string fromPath, string toPath)
         {
-            string[] split = toPath.Split(Separator);
             string relativeAttempt = new Uri(fromPath).MakeRelativeUri(new Uri(toPath)).OriginalString;
 
-            return relativeAttempt.Replace(split[split.Length - 1], "");
+            return relativeAttempt.Substring(0, relativeAttempt.LastIndexOf('/') + 1);
         }
     }
 }
