@@ -65,11 +65,14 @@ namespace Dordetro.Core.Utilities.Thread
 
         private static SingleThreadHelper GetInstanceForMember(string name)
         {
-            if (!instanceDictionary.ContainsKey(name))
+            lock (instanceDictionary)
             {
-                instanceDictionary.Add(name, new SingleThreadHelper());
+                if (!instanceDictionary.ContainsKey(name))
+                {
+                    instanceDictionary.Add(name, new SingleThreadHelper());
+                }
+                return instanceDictionary[name];
             }
-            return instanceDictionary[name];
         }
 
         public Task<bool> WaitToContinue([CallerMemberName] string name = null)
@@ -80,13 +83,16 @@ namespace Dordetro.Core.Utilities.Thread
 
             // With an empty queue the call is released at once. It is still enqueued, and stays at
             // the head until its Dispose.
-            if (waitingItems.Count == 0)
+            lock (waitingItems)
             {
-                //signaled right away
-                tcs.SetResult(!tcs.IsCancelled());
-            }
+                if (waitingItems.Count == 0)
+                {
+                    //signaled right away
+                    tcs.SetResult(!tcs.IsCancelled());
+                }
 
-            waitingItems.Enqueue(tcs);
+                waitingItems.Enqueue(tcs);
+            }
             return tcs.Task;
         }
 
@@ -96,14 +102,23 @@ namespace Dordetro.Core.Utilities.Thread
         /// </summary>
         public void Dispose()
         {
-            if (waitingItems.Count > 0)
+            CancellableTaskCompletionSource<bool> next = null;
+            lock (waitingItems)
             {
-                waitingItems.Dequeue();
+                if (waitingItems.Count > 0)
+                {
+                    waitingItems.Dequeue();
+                }
+
+                if (waitingItems.Count > 0)
+                {
+                    next = waitingItems.Peek();
+                }
             }
 
-            if (waitingItems.Count > 0)
+            if (next != null)
             {
-                waitingItems.Peek().SetResult(!waitingItems.Peek().IsCancelled());
+                next.SetResult(!next.IsCancelled());
             }
         }
     }
