@@ -53,7 +53,7 @@ namespace Dordetro.Core.Utilities.Web
                 if (property.GetCustomAttribute<JsonPropertyAttribute>(true) != null)
                 {
                     string key = property.GetCustomAttribute<JsonPropertyAttribute>(true).PropertyName;
-                    string value = property.GetValue(jsonObject) as string;
+                    string value = property.GetValue(jsonObject) as string ?? "";
 
                     properties.Add(key, value);
                 }
