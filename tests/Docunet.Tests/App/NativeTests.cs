@@ -126,13 +126,14 @@ namespace Docunet.Tests.App
             using (var database = new SQLiteConnection(device.Get<IStorageService>().GetAbsolutePathOfManualSqLite("MAN1", "1")))
             {
                 database.Execute("insert into toc_section values('a2', 'a1', 'Section 2', 'p2.html', 2, 1)");
+                database.Execute("insert into toc_section values('a3', 'a1', 'Section 3', 'p2.html', 5000000000, 0)");
 
                 var pages = database.Query<PageTable>("select * from page_table order by page_seq");
                 Assert.Equal(new[] { (1L, "p1.html"), (2L, "p2.html") }, pages.Select(p => (p.PageSequence, p.FileName)));
                 var sections = database.Query<TableContentSection>("select * from toc_section where filename = ? order by sort_key", "p2.html");
-                Assert.Equal(new[] { ("a1", null, "Section 1", 1L, false), ("a2", "a1", "Section 2", 2L, true) },
+                Assert.Equal(new[] { ("a1", null, "Section 1", 1L, false), ("a2", "a1", "Section 2", 2L, true), ("a3", "a1", "Section 3", 5000000000L, false) },
                     sections.Select(s => (s.Anchor, s.Parent, s.Title, s.SortKey, s.HasChildren)));
-                Assert.Equal(3, database.GetRowCount("toc_section"));
+                Assert.Equal(4, database.GetRowCount("toc_section"));
             }
         }
 

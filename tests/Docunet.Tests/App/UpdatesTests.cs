@@ -310,6 +310,13 @@ namespace Docunet.Tests.App
 
             Assert.False(await rig.Manual.InstallDocumentAsync(offer, file));
             Assert.Empty(rig.Documents.GetSavedHDocuments());
+
+            // A download cut short of the 32-byte header is refused too, not waited on.
+            File.WriteAllBytes(file.Path, bytes.Take(10).ToArray());
+            var install = Task.Run(() => rig.Manual.InstallDocumentAsync(offer, file));
+            Assert.Same(install, await Task.WhenAny(install, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.False(await install);
+            Assert.Empty(rig.Documents.GetSavedHDocuments());
         }
 
         [Fact]
