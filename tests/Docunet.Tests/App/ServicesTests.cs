@@ -92,6 +92,13 @@ namespace Docunet.Tests.App
             Assert.True(await position.UserNavigatesHistory(tab.GetPostionforHistoricDelta(1)));
             Assert.Equal("p2.html", screen.Shown);
             Assert.False(screen.Failed);
+
+            // With nothing current, as at a start, opening at an anchor shows that page.
+            position.ClearCurrentState();
+            var open = position.UserOpensDocumentAtAnchor(document, "p1.html", "a1");
+            Assert.Same(open, await Task.WhenAny(open, Task.Delay(TimeSpan.FromSeconds(20))));
+            Assert.True(await open);
+            Assert.Equal("p1.html", screen.Shown);
         }
 
         [Fact]
