@@ -38,7 +38,7 @@ namespace Docunet.Views
 		{
 			NavigationPage.SetHasNavigationBar(this, false);
 			InitializeComponent();
-			// The tab and breadcrumb rows are built in code (DetailPage.cs, DetailPage.5).
+			// The tab and breadcrumb rows are built in code (DetailPage.cs, DetailPage.BreadcrumbTemplate.cs).
 			TabList.ItemTemplate = new DataTemplate(LoadTabTemplate);
 			BreadcrumbList.ItemTemplate = CreateBreadcrumbTemplate();
 

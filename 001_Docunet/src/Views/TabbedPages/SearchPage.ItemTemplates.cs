@@ -51,7 +51,7 @@ namespace Docunet.Views.TabbedPages
         }
 
         /// <summary>
-        /// The search result row of SearchPage.2.xaml in code: a holdable box under the title whose
+        /// The search result row of SearchPage.SearchGrid.xaml in code: a holdable box under the title whose
         /// tap or short press selects the result and whose long press offers it in a new tab.
         /// </summary>
         private sealed class SearchItemTemplateUwpLoader
