@@ -33,7 +33,7 @@ using Microsoft.AppCenter.Analytics;
 using Syncfusion.XForms.Buttons;
 using Syncfusion.Data;
 using Syncfusion.SfRangeSlider.XForms;
-using Syncfusion.SfComboBox.XForms;
+using Syncfusion.XForms.ComboBox;
 using Microsoft.Azure.NotificationHubs;
 using Newtonsoft.Json;
 using Microsoft.AppCenter.Crashes;

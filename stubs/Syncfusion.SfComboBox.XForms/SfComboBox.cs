@@ -29,10 +29,3 @@ namespace Syncfusion.XForms.ComboBox
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
     }
 }
-
-namespace Syncfusion.SfComboBox.XForms
-{
-    internal static class ComboBoxNamespace
-    {
-    }
-}

@@ -202,10 +202,3 @@ namespace Syncfusion.XForms.ListView
         public double TextSize { get => (double)GetValue(TextSizeProperty); set => SetValue(TextSizeProperty, value); }
     }
 }
-
-namespace Syncfusion.SfListView.XForms
-{
-    internal static class ListViewNamespace
-    {
-    }
-}

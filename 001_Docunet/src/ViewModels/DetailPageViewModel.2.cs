@@ -20,7 +20,7 @@ using Newtonsoft.Json;
 using Prism.Events;
 using Prism.Logging;
 using Prism.Navigation;
-using Syncfusion.SfTreeView.XForms;
+using Syncfusion.XForms.TreeView;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -36,7 +36,7 @@ using Prism.Navigation;
 using Prism.Services;
 using Prism.Logging;
 
-using SFList = Syncfusion.SfListView.XForms;
+using SFList = Syncfusion.ListView.XForms;
 using Range = Syncfusion.SfRangeSlider.XForms;
 using Syncfusion.XForms.Buttons;
 using System.IO;
