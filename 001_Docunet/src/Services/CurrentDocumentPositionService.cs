@@ -1,3 +1,4 @@
+using Docunet.Constants;
 using Docunet.Extensions;
 using Docunet.Model.AppData.Layout;
 using Docunet.Model.DataInterfaces;
@@ -195,7 +196,7 @@ namespace Docunet.Services
             var ct = JoinQueueToDisplay();
             if (string.IsNullOrEmpty(lastKnownPosition?.SearchPhrase))
             {
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -328,7 +329,7 @@ namespace Docunet.Services
             var badAnchor = false;
 
             var ct = JoinQueueToDisplay();
-            if (await displayControl.WaitAsync(10000))
+            if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
             {
                 LeaveQueueToDisplay();
 
@@ -395,7 +396,7 @@ namespace Docunet.Services
             var badAnchor = false;
 
             var ct = JoinQueueToDisplay();
-            if (await displayControl.WaitAsync(10000))
+            if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
             {
                 LeaveQueueToDisplay();
 
@@ -484,7 +485,7 @@ namespace Docunet.Services
             var badAnchor = false;
 
             var ct = JoinQueueToDisplay();
-            if (await displayControl.WaitAsync(10000))
+            if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
             {
                 LeaveQueueToDisplay();
 
@@ -559,7 +560,7 @@ namespace Docunet.Services
                 loggingService.LogWithExtra("Follow search in new tab", new Dictionary<string, string>() { { "document", searchResult.ReferencedDocument.ToString() } }, Category.Info, Priority.Medium);
 
                 var ct = JoinQueueToDisplay();
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -640,7 +641,7 @@ namespace Docunet.Services
                 loggingService.LogWithExtra("Follow link in new tab", new Dictionary<string, string>() { { "document", document.ToString() } }, Category.Info, Priority.Medium);
 
                 var ct = JoinQueueToDisplay();
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -731,7 +732,7 @@ namespace Docunet.Services
                 var ct = JoinQueueToDisplay();
                 loggingService.LogWithExtra("Navigate History", new Dictionary<string, string>() { { "document", historicLocation.GetDocument().ToString() } }, Category.Info, Priority.Medium);
 
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -817,7 +818,7 @@ namespace Docunet.Services
             {
                 var ct = JoinQueueToDisplay();
                 loggingService.Log("open branding in new tab", Category.Info, Priority.Medium);
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -904,7 +905,7 @@ namespace Docunet.Services
             {
                 loggingService.LogWithExtra("open document", new Dictionary<string, string>() { { "document", document.ToString() } }, Category.Info, Priority.Medium);
                 var ct = JoinQueueToDisplay();
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
                     if (!ct.IsCancellationRequested)
@@ -982,7 +983,7 @@ namespace Docunet.Services
                 loggingService.LogWithExtra("open doc at Anchor", new Dictionary<string, string>() { { "document", document.ToString() }, { "anchor", anchor }, { "filename", fileName } }, Category.Info, Priority.Medium);
 
                 var ct = JoinQueueToDisplay();
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -1075,7 +1076,7 @@ namespace Docunet.Services
                 var ct = JoinQueueToDisplay();
                 loggingService.LogWithExtra("Open Doc at Anchor in new tab", new Dictionary<string, string>() { { "document", document.ToString() } }, Category.Info, Priority.Medium);
 
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -1157,7 +1158,7 @@ namespace Docunet.Services
                 loggingService.LogWithExtra("open link in new tab", new Dictionary<string, string>() { { "document", document.ToString() } }, Category.Info, Priority.Medium);
                 var ct = JoinQueueToDisplay();
 
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -1234,7 +1235,7 @@ namespace Docunet.Services
 
                 var ct = JoinQueueToDisplay();
 
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -1361,7 +1362,7 @@ namespace Docunet.Services
 
                 var ct = JoinQueueToDisplay();
 
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
@@ -1678,7 +1679,7 @@ namespace Docunet.Services
             {
                 var ct = JoinQueueToDisplay();
                 loggingService.Log("open branding in current tab", Category.Info, Priority.Medium);
-                if (await displayControl.WaitAsync(10000))
+                if (await displayControl.WaitAsync(DocunetConstants.PAGEDISPLAYTIMEOUT))
                 {
                     LeaveQueueToDisplay();
 
