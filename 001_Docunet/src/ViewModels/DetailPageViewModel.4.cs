@@ -285,7 +285,7 @@ namespace Docunet.ViewModels
                     {
                         // A right click opens a new tab, capped at 20 tabs; at the cap a message
                         // is shown instead.
-                        if (Tabs.Count < 20)
+                        if (Tabs.Count < DocunetConstants.MAXTABCOUNT)
                         {
                             await positionService.UserFollowsLinkInNewTab(document, filename, anchor);
                             await docunetWebViewService.LoadAudienceAsync(document, docunetWebViewService.DefaultAudienceKey);

@@ -1,3 +1,4 @@
+using Docunet.Constants;
 using Docunet.Events;
 using Docunet.Events.Layout;
 using Docunet.Events.Updates;
@@ -187,7 +188,7 @@ namespace Docunet.ViewModels {
             get {
                 // Twenty or more tabs switch to the disabled image. The value is computed on each
                 // read, so bindings refresh only when a change for AddTabButtonImage is raised.
-                if (Tabs.Count < 20) {
+                if (Tabs.Count < DocunetConstants.MAXTABCOUNT) {
                     return AddTabButtonImageSource;
                 } else {
                     return AddTabButtonImageDisabledSource;

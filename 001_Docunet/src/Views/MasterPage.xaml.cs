@@ -1,4 +1,5 @@
 using Docunet.Behaviours;
+using Docunet.Constants;
 using Docunet.Custom;
 using Docunet.Events;
 using Docunet.Events.Layout;
@@ -455,7 +456,7 @@ namespace Docunet.Views
 
                         // Once 20 tabs are open, the document is shown in the library instead of
                         // in a new tab.
-                        if (MasterPageViewModel.TabService.Tabs.Count() >= 20) // Limit this to 20 tabs to prevent a crash
+                        if (MasterPageViewModel.TabService.Tabs.Count() >= DocunetConstants.MAXTABCOUNT) // Limit this to 20 tabs to prevent a crash
                         {
                             if (string.IsNullOrEmpty(readAnchor))
                             {
