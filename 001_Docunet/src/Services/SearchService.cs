@@ -13,6 +13,7 @@ using Dordetro.Core.Extensions;
 using Dordetro.Core.Utilities.Unsafe;
 using Dordetro.Core.Model.ListView;
 using System.Linq;
+using Docunet.Constants;
 using Docunet.Extensions;
 using Docunet.Services.Extras;
 using Docunet.Native;
@@ -479,12 +480,12 @@ namespace Docunet.Services
                     // Filter 0 always allows 50 more than already shown, plus one probe row whose
                     // presence shows that more exist. With nResults 0 that is 51; with nResults 51
                     // it is 102.
-                    return nResults + 50 + 1;
+                    return nResults + DocunetConstants.MORESEARCHRESULTSTOADD + 1;
                 case 1:
                 case 2:
                     // Filters 1 and 2 start small and then grow by 50. A first page is 0 + 5 + 1 =
                     // 6, and the next request with nResults 6 is 6 + 50 + 1 = 57.
-                    return nResults + (nResults == 0 ? 5 : 50) + 1;
+                    return nResults + (nResults == 0 ? DocunetConstants.MINSEARCHRESULTSTOSHOW : DocunetConstants.MORESEARCHRESULTSTOADD) + 1;
                 default:
                     // Any other filter yields -1, which is also what gets passed to the native
                     // search as its limit.
