@@ -1,3 +1,4 @@
+using Docunet.Constants;
 using Docunet.Events;
 using Docunet.Events.Layout;
 using Docunet.Events.Table;
@@ -1030,13 +1031,13 @@ namespace Docunet.Services
 
                 switch (selectedFilter)
                 {
-                    case 0:
+                    case DocumentScope.Doc:
                         data.SearchType = "MANUAL";
                         break;
-                    case 1:
+                    case DocumentScope.Group:
                         data.SearchType = "GROUP";
                         break;
-                    case 2:
+                    case DocumentScope.Position:
                         data.SearchType = "ALL";
                         break;
                 }

@@ -476,13 +476,13 @@ namespace Docunet.Services
         {
             switch (selectedFilter)
             {   
-                case 0:
+                case DocumentScope.Doc:
                     // Filter 0 always allows 50 more than already shown, plus one probe row whose
                     // presence shows that more exist. With nResults 0 that is 51; with nResults 51
                     // it is 102.
                     return nResults + DocunetConstants.MORESEARCHRESULTSTOADD + 1;
-                case 1:
-                case 2:
+                case DocumentScope.Group:
+                case DocumentScope.Position:
                     // Filters 1 and 2 start small and then grow by 50. A first page is 0 + 5 + 1 =
                     // 6, and the next request with nResults 6 is 6 + 50 + 1 = 57.
                     return nResults + (nResults == 0 ? DocunetConstants.MINSEARCHRESULTSTOSHOW : DocunetConstants.MORESEARCHRESULTSTOADD) + 1;
