@@ -1,4 +1,5 @@
 using Docunet.Behaviours;
+using Docunet.Converters;
 using Docunet.Events.Table;
 using Docunet.Model.Documents;
 using Docunet.Model;
@@ -240,7 +241,7 @@ namespace Docunet.Views.TabbedPages
             // The expander column is hidden and given an empty template; expanding is done by
             // tapping the whole node, as set by ExpandActionTarget.Node.
             hTableContents.ExpanderWidth = 0;
-            hTableContents.Indentation = 16;
+            hTableContents.Indentation = TreeWidthConverter.Indentation;
             hTableContents.IsAnimationEnabled = false;
             hTableContents.ExpandActionTarget = ExpandActionTarget.Node;
             hTableContents.SelectionMode = Syncfusion.XForms.TreeView.SelectionMode.Extended;
