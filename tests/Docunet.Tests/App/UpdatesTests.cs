@@ -24,7 +24,7 @@ namespace Docunet.Tests.App
 {
     /// <summary>
     /// The server stand-in on a free port with a copy of the samples, and the app's update services
-    /// built with their real dependencies over a stored, licensed profile (DESIGN section 8).
+    /// built with their real dependencies over a stored, licensed profile.
     /// </summary>
     public sealed class AppRig : IDisposable
     {
