@@ -87,8 +87,9 @@ namespace Docunet.Services
 
             if (deleteDb)
             {
-                // The file is looked up in the common storage folder itself, not in the device-id
-                // subfolder that the store path is built from.
+                // The file is looked up in the device-id subfolder of the common storage folder
+                // (created if missing), where the store lives; with no device id set, in the
+                // common storage folder itself.
                 IFolder commonFolder = await storageService.GetContextualFolderAsync(storageService.CommonStorageDirectory);
 
                 ExistenceCheckResult exists = await commonFolder.CheckExistsAsync("annotations.sqlite");
