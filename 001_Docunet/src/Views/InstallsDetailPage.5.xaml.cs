@@ -9,7 +9,7 @@ namespace Docunet.Views
 {
     public partial class InstallsDetailPage : ContentPage, IDestructible
     {
-        private sealed partial class bf
+        private sealed partial class InstallTreeGroupTemplateLoader
         {
             internal object[] parentValues;
             /// <summary>

@@ -24,7 +24,7 @@ namespace Docunet.Views
         public InstallsDetailPage()
         {
             InitializeComponent();
-            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new bf { parentValues = new object[] { this } }.LoadDataTemplate());
+            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new InstallTreeGroupTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate());
             HUpdatesDataSelector.UpdateItemTemplate = new DataTemplate(LoadDataTemplate);
             InstallTreeView.RefreshView(false);
 

@@ -10,7 +10,7 @@ namespace Docunet.Views
 {
     public partial class UpdatesDetailPage : ContentPage, IDestructible
     {
-        private sealed partial class cb
+        private sealed partial class UpdateHistoryItemTemplateLoader
         {
             internal object[] parentValues;
             internal object LoadDataTemplate()

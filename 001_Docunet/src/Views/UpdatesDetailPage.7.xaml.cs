@@ -3,7 +3,7 @@ using Xamarin.Forms.Internals;
 
 namespace Docunet.Views {
     public partial class UpdatesDetailPage : global::Xamarin.Forms.ContentPage, Prism.Navigation.IDestructible {
-        private sealed partial class bw {
+        private sealed partial class NoInstallsItemTemplateLoader {
             internal object[] parentValues;
             internal object LoadDataTemplate() {
                 var noInstallsItemLayout = new Grid();

@@ -8,7 +8,7 @@ namespace Docunet.Views
 {
   public partial class UpdatesDetailPage : ContentPage, IDestructible
   {
-    private sealed partial class bx
+    private sealed partial class UpdateTreeGroupTemplateLoader
     {
       internal object[] parentValues;
       /// <summary>

@@ -30,9 +30,9 @@ namespace Docunet.Views
         {
             NavigationPage.SetHasNavigationBar(this, false);
             InitializeComponent();
-            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new bx { parentValues = new object[] { this } }.LoadDataTemplate());
+            HUpdatesDataSelector.UpdateGroupTemplate = new DataTemplate(() => new UpdateTreeGroupTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate());
             HUpdatesDataSelector.UpdateItemTemplate = new DataTemplate(LoadDataTemplate);
-            UpdateHistoryListView.ItemTemplate = new DataTemplate(() => new cb { parentValues = new object[] { this } }.LoadDataTemplate());
+            UpdateHistoryListView.ItemTemplate = new DataTemplate(() => new UpdateHistoryItemTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate());
             UpdatesTreeView.RefreshView(false);
             if (Device.RuntimePlatform == Device.iOS && Device.Idiom == TargetIdiom.Phone) {
                 DependencyService.Get<IOrientationHandler>().ForcePortrait();

@@ -11,7 +11,7 @@ namespace Docunet.Views.TabbedPages
 {
     public partial class AnnotationsPage : ContentPage, Behaviours.IActiveAware, Prism.Navigation.IDestructible
     {
-        private sealed partial class cg
+        private sealed partial class AnnotationItemTemplateLoader
         {
             internal object[] parentValues;
             /// <summary>

@@ -6,7 +6,7 @@ namespace Docunet.Views.TabbedPages
 {
     public partial class AnnotationsPage : ContentPage, Docunet.Behaviours.IActiveAware, Prism.Navigation.IDestructible
     {
-        private sealed partial class ck
+        private sealed partial class RightSwipeToDeleteTemplateLoader
         {
             internal object[] parentValues;
             internal object LoadDataTemplate()

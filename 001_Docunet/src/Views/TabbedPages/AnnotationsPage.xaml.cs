@@ -40,9 +40,9 @@ namespace Docunet.Views.TabbedPages
         public AnnotationsPage()
         {
             InitializeComponent();
-            AnnotationResultsDataControl.ItemTemplate = new DataTemplate(() => new cg { parentValues = new object[] { this } }.LoadDataTemplate());
+            AnnotationResultsDataControl.ItemTemplate = new DataTemplate(() => new AnnotationItemTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate());
             LeftSwipeNewTabTemplate = CreateAnnotationSwipeTemplate();
-            RightSwipeToDeleteTemplate = new DataTemplate(() => new ck { parentValues = new object[] { this } }.LoadDataTemplate());
+            RightSwipeToDeleteTemplate = new DataTemplate(() => new RightSwipeToDeleteTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate());
             AnnotationResultsDataControl.LeftSwipeTemplate = LeftSwipeNewTabTemplate;
             AnnotationResultsDataControl.RightSwipeTemplate = RightSwipeToDeleteTemplate;
 

@@ -9,7 +9,7 @@ namespace Docunet.Views.TabbedPages
 {
     public partial class DocumentLibraryPage : ContentPage, IActiveAware, IDestructible
     {
-        private sealed partial class de
+        private sealed partial class ContentSectionTemplateLoader
         {
             internal object[] parentValues;
 

@@ -45,7 +45,7 @@ namespace Docunet.Views.TabbedPages
             var groupTemplate = new DataTemplate(LoadTreeGroupTemplate);
             TOCGroupHeaderSelector = new ItemTypeTemplateSelector(item => item is IGroup ? groupTemplate : documentTemplate);
 
-            var contentTemplate = new DataTemplate(new de { parentValues = new object[] { this } }.LoadDataTemplate);
+            var contentTemplate = new DataTemplate(new ContentSectionTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate);
             var noticeTemplate = CreateNoticeTemplate();
             TableSections.ItemTemplate = new ItemTypeTemplateSelector(item => item is TabData ? noticeTemplate : contentTemplate);
             TableSections.HeaderTemplate = new DataTemplate(LoadTableHeaderTemplate);

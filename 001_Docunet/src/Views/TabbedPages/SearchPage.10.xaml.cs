@@ -19,7 +19,7 @@ using Xamarin.Forms.Xaml;
 
 namespace Docunet.Views.TabbedPages {
     public partial class SearchPage : global::Xamarin.Forms.ContentPage, global::Docunet.Behaviours.IActiveAware, global::Prism.Navigation.IDestructible {
-        private sealed partial class ea {
+        private sealed partial class LeftSwipeNewTabTemplateLoader {
             internal object[] parentValues;
             internal SearchPage root;
 
@@ -94,7 +94,7 @@ namespace Docunet.Views.TabbedPages {
                 __namespaceResolver4.Add("sfs", "clr-namespace:Syncfusion.XForms.Buttons;assembly=Syncfusion.Buttons.XForms");
                 __namespaceResolver4.Add("syncEffectsView", "clr-namespace:Syncfusion.XForms.EffectsView;assembly=Syncfusion.Core.XForms");
                 __namespaceResolver4.Add("vcc", "clr-namespace:Dordetro.Core.Converters;assembly=Dordetro.Core");
-                var __typeResolver4 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver4, typeof(SearchPage.ea).GetTypeInfo().Assembly);
+                var __typeResolver4 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver4, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver4);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(428, 29)));
                 var __v3 = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__staticresource1).ProvideValue(__valueProvider4);
@@ -141,7 +141,7 @@ namespace Docunet.Views.TabbedPages {
                 __namespaceResolver3.Add("sfs", "clr-namespace:Syncfusion.XForms.Buttons;assembly=Syncfusion.Buttons.XForms");
                 __namespaceResolver3.Add("syncEffectsView", "clr-namespace:Syncfusion.XForms.EffectsView;assembly=Syncfusion.Core.XForms");
                 __namespaceResolver3.Add("vcc", "clr-namespace:Dordetro.Core.Converters;assembly=Dordetro.Core");
-                var __typeResolver3 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver3, typeof(SearchPage.ea).GetTypeInfo().Assembly);
+                var __typeResolver3 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver3, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver3);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(445, 55)));
                 var __v2 = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__refval4).ProvideValue(__valueProvider3);
@@ -193,7 +193,7 @@ namespace Docunet.Views.TabbedPages {
                 __namespaceResolver.Add("sfs", "clr-namespace:Syncfusion.XForms.Buttons;assembly=Syncfusion.Buttons.XForms");
                 __namespaceResolver.Add("syncEffectsView", "clr-namespace:Syncfusion.XForms.EffectsView;assembly=Syncfusion.Core.XForms");
                 __namespaceResolver.Add("vcc", "clr-namespace:Dordetro.Core.Converters;assembly=Dordetro.Core");
-                var __typeResolver = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver, typeof(SearchPage.ea).GetTypeInfo().Assembly);
+                var __typeResolver = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(441, 33)));
                 var __v = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__refval3).ProvideValue(__valueProvider);

@@ -29,7 +29,7 @@ namespace Docunet.Views.TabbedPages {
             SearchTableContentEntry = new LeftAlignedEntry();
             SearchSelectButtonGroup = new ButtonGroupView();
             SearchResultsData = new SfListView();
-            var leftSwipeLoader = new ea { root = this };
+            var leftSwipeLoader = new LeftSwipeNewTabTemplateLoader { root = this };
             LeftSwipeNewTabTemplate = new DataTemplate(leftSwipeLoader.LoadDataTemplate);
             leftSwipeLoader.parentValues = new object[] { LeftSwipeNewTabTemplate, SearchResultsData, SearchGrid, this };
             SearchActivityIndicator = new ActivityIndicator();
