@@ -38,51 +38,51 @@ namespace Docunet.Views
         RowDefinition rowDefinition = new RowDefinition();
         ((BindableObject) rowDefinition).SetValue(RowDefinition.HeightProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
         grid.RowDefinitions.Add(rowDefinition);
-        ColumnDefinition columnDefinition1 = new ColumnDefinition();
-        ((BindableObject) columnDefinition1).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("22"));
-        grid.ColumnDefinitions.Add(columnDefinition1);
-        ColumnDefinition columnDefinition2 = new ColumnDefinition();
-        ((BindableObject) columnDefinition2).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("*"));
-        grid.ColumnDefinitions.Add(columnDefinition2);
-        ColumnDefinition columnDefinition3 = new ColumnDefinition();
-        ((BindableObject) columnDefinition3).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
-        grid.ColumnDefinitions.Add(columnDefinition3);
+        ColumnDefinition markerColumn = new ColumnDefinition();
+        ((BindableObject) markerColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("22"));
+        grid.ColumnDefinitions.Add(markerColumn);
+        ColumnDefinition nameColumn = new ColumnDefinition();
+        ((BindableObject) nameColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("*"));
+        grid.ColumnDefinitions.Add(nameColumn);
+        ColumnDefinition installColumn = new ColumnDefinition();
+        ((BindableObject) installColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
+        grid.ColumnDefinitions.Add(installColumn);
 
         // The expand/collapse icon ignores input, so taps in the icon column fall through to
         // whatever lies beneath it.
-        Label label1 = new Label();
-        ((BindableObject) label1).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) label1).SetValue(Grid.ColumnProperty, (object) 0);
-        ((BindableObject) label1).SetValue(View.MarginProperty, (object) new Thickness(0.0, 0.0, 0.0, 0.0));
-        ((BindableObject) label1).SetValue(Label.FontFamilyProperty, (object) FontUtils.FontAwesome);
-        ((BindableObject) label1).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) label1).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Start"));
-        ((BindableObject) label1).SetValue(VisualElement.InputTransparentProperty, (object) true);
-        ((BindableObject) label1).SetBinding(Label.TextProperty, new Binding("IsExpanded", converter: (IValueConverter) FindResource("CollapsedConverter2")));
-        label1.SetDynamicResource(Label.TextColorProperty, "activeText");
-        ((BindableObject) label1).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
-        grid.Children.Add((View) label1);
+        Label expanderLabel = new Label();
+        ((BindableObject) expanderLabel).SetValue(Grid.RowProperty, (object) 0);
+        ((BindableObject) expanderLabel).SetValue(Grid.ColumnProperty, (object) 0);
+        ((BindableObject) expanderLabel).SetValue(View.MarginProperty, (object) new Thickness(0.0, 0.0, 0.0, 0.0));
+        ((BindableObject) expanderLabel).SetValue(Label.FontFamilyProperty, (object) FontUtils.FontAwesome);
+        ((BindableObject) expanderLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        ((BindableObject) expanderLabel).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Start"));
+        ((BindableObject) expanderLabel).SetValue(VisualElement.InputTransparentProperty, (object) true);
+        ((BindableObject) expanderLabel).SetBinding(Label.TextProperty, new Binding("IsExpanded", converter: (IValueConverter) FindResource("CollapsedConverter2")));
+        expanderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
+        ((BindableObject) expanderLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        grid.Children.Add((View) expanderLabel);
 
-        Label label2 = new Label();
-        ((BindableObject) label2).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) label2).SetValue(Grid.ColumnProperty, (object) 1);
-        ((BindableObject) label2).SetValue(View.MarginProperty, (object) new Thickness(0.0, 8.0, 5.0, 8.0));
-        ((BindableObject) label2).SetValue(Label.FontAttributesProperty, (object) new FontAttributesConverter().ConvertFromInvariantString("Bold"));
-        ((BindableObject) label2).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) label2).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.WordWrap);
-        ((BindableObject) label2).SetBinding(Label.TextProperty, new Binding("BindingContext.Name", source: root));
-        label2.SetDynamicResource(Label.TextColorProperty, "activeText");
-        ((BindableObject) label2).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) label2).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
-        grid.Children.Add((View) label2);
+        Label nameLabel = new Label();
+        ((BindableObject) nameLabel).SetValue(Grid.RowProperty, (object) 0);
+        ((BindableObject) nameLabel).SetValue(Grid.ColumnProperty, (object) 1);
+        ((BindableObject) nameLabel).SetValue(View.MarginProperty, (object) new Thickness(0.0, 8.0, 5.0, 8.0));
+        ((BindableObject) nameLabel).SetValue(Label.FontAttributesProperty, (object) new FontAttributesConverter().ConvertFromInvariantString("Bold"));
+        ((BindableObject) nameLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        ((BindableObject) nameLabel).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.WordWrap);
+        ((BindableObject) nameLabel).SetBinding(Label.TextProperty, new Binding("BindingContext.Name", source: root));
+        nameLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
+        ((BindableObject) nameLabel).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
+        ((BindableObject) nameLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        grid.Children.Add((View) nameLabel);
 
         // This transparent BoxView spans the name and install columns and sits after the name
         // label, so it is drawn above the name and takes its taps. The install label is added
         // after it, so taps on that column still reach the install label.
-        BoxView boxView = new BoxView();
-        ((BindableObject) boxView).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) boxView).SetValue(Grid.ColumnProperty, (object) 1);
-        ((BindableObject) boxView).SetValue(Grid.ColumnSpanProperty, (object) 2);
+        BoxView phoneTapTarget = new BoxView();
+        ((BindableObject) phoneTapTarget).SetValue(Grid.RowProperty, (object) 0);
+        ((BindableObject) phoneTapTarget).SetValue(Grid.ColumnProperty, (object) 1);
+        ((BindableObject) phoneTapTarget).SetValue(Grid.ColumnSpanProperty, (object) 2);
         // The full-width tap target exists only on phones; on tablet and desktop it is hidden, so
         // tapping the header there does nothing, and on an idiom OnIdiom does not cover it falls
         // back to false.
@@ -90,55 +90,55 @@ namespace Docunet.Views
         onIdiom.Desktop = false;
         onIdiom.Phone = true;
         onIdiom.Tablet = false;
-        ((BindableObject) boxView).SetValue(VisualElement.IsVisibleProperty, (object) (bool) onIdiom);
-        TapGestureRecognizer tapGestureRecognizer1 = new TapGestureRecognizer();
-        ((BindableObject) tapGestureRecognizer1).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: FindReference("DetailContainer")));
-        boxView.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer1);
-        grid.Children.Add((View) boxView);
+        ((BindableObject) phoneTapTarget).SetValue(VisualElement.IsVisibleProperty, (object) (bool) onIdiom);
+        TapGestureRecognizer showMasterTap = new TapGestureRecognizer();
+        ((BindableObject) showMasterTap).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: FindReference("DetailContainer")));
+        phoneTapTarget.GestureRecognizers.Add((IGestureRecognizer) showMasterTap);
+        grid.Children.Add((View) phoneTapTarget);
 
-        Label label3 = new Label();
-        ((BindableObject) label3).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) label3).SetValue(Grid.ColumnProperty, (object) 2);
+        Label installLabel = new Label();
+        ((BindableObject) installLabel).SetValue(Grid.RowProperty, (object) 0);
+        ((BindableObject) installLabel).SetValue(Grid.ColumnProperty, (object) 2);
         // Only iOS, Android and UWP set a margin here; on any other platform the install label
         // keeps the default margin of zero.
         switch (Device.RuntimePlatform)
         {
           case Device.iOS:
           case Device.Android:
-            label3.Margin = new Thickness(0.0, 0.0, 5.0, 0.0);
+            installLabel.Margin = new Thickness(0.0, 0.0, 5.0, 0.0);
             break;
           case Device.UWP:
-            label3.Margin = new Thickness(0.0, 0.0, 15.0, 0.0);
+            installLabel.Margin = new Thickness(0.0, 0.0, 15.0, 0.0);
             break;
         }
-        ((BindableObject) label3).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) label3).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) label3).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("End"));
-        ((BindableObject) label3).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.NoWrap);
-        ((BindableObject) label3).SetValue(VisualElement.MinimumWidthRequestProperty, (object) 110.0);
-        ((BindableObject) label3).SetBinding(Label.TextProperty, new Binding("BindingContext.UpdateGroupHeaderLabel", source: root));
-        label3.SetDynamicResource(Label.TextColorProperty, "activeHighlight");
-        ((BindableObject) label3).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) label3).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        ((BindableObject) installLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        ((BindableObject) installLabel).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
+        ((BindableObject) installLabel).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("End"));
+        ((BindableObject) installLabel).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.NoWrap);
+        ((BindableObject) installLabel).SetValue(VisualElement.MinimumWidthRequestProperty, (object) 110.0);
+        ((BindableObject) installLabel).SetBinding(Label.TextProperty, new Binding("BindingContext.UpdateGroupHeaderLabel", source: root));
+        installLabel.SetDynamicResource(Label.TextColorProperty, "activeHighlight");
+        ((BindableObject) installLabel).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
+        ((BindableObject) installLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
         // The command comes from the page's binding context, but the parameter is the group's own
         // binding context, so the command knows which group to install.
-        TapGestureRecognizer tapGestureRecognizer2 = new TapGestureRecognizer();
-        ((BindableObject) tapGestureRecognizer2).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.AttemptInstallCommand", source: FindReference("DetailContainer")));
-        ((BindableObject) tapGestureRecognizer2).SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("BindingContext", source: root));
-        label3.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer2);
+        TapGestureRecognizer installTap = new TapGestureRecognizer();
+        ((BindableObject) installTap).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.AttemptInstallCommand", source: FindReference("DetailContainer")));
+        ((BindableObject) installTap).SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("BindingContext", source: root));
+        installLabel.GestureRecognizers.Add((IGestureRecognizer) installTap);
         // HandEffect is attached only to the install label, the one element in the template that
         // starts an action with a parameter.
-        label3.Effects.Add((Xamarin.Forms.Effect) new HandEffect());
-        grid.Children.Add((View) label3);
+        installLabel.Effects.Add((Xamarin.Forms.Effect) new HandEffect());
+        grid.Children.Add((View) installLabel);
         root.Children.Add((View) grid);
 
         // The separator is one unit high at half opacity and uses the text colour, so it follows
         // the active theme.
-        BoxView boxView1 = new BoxView();
-        boxView1.SetDynamicResource(VisualElement.BackgroundColorProperty, "activeText");
-        ((BindableObject) boxView1).SetValue(VisualElement.HeightRequestProperty, (object) 1.0);
-        ((BindableObject) boxView1).SetValue(VisualElement.OpacityProperty, (object) 0.5);
-        root.Children.Add((View) boxView1);
+        BoxView separator = new BoxView();
+        separator.SetDynamicResource(VisualElement.BackgroundColorProperty, "activeText");
+        ((BindableObject) separator).SetValue(VisualElement.HeightRequestProperty, (object) 1.0);
+        ((BindableObject) separator).SetValue(VisualElement.OpacityProperty, (object) 0.5);
+        root.Children.Add((View) separator);
         return (object) root;
       }
 

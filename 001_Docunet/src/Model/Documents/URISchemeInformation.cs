@@ -425,9 +425,9 @@ namespace Docunet.Model.Documents
 
         {
 
-            var URISchencefullremoved = RemoveDocunetDeepLinkHeader(stringToSplit);
+            var uriWithoutHeader = RemoveDocunetDeepLinkHeader(stringToSplit);
 
-            string[] URISchemeArray = URISchencefullremoved.Split(new char[] { '/' });
+            string[] URISchemeArray = uriWithoutHeader.Split(new char[] { '/' });
 
             return URISchemeArray;
 

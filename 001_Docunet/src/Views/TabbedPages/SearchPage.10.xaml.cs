@@ -31,49 +31,49 @@ namespace Docunet.Views.TabbedPages {
             /// the template gets its own Grid, Image and gesture recognizer.
             /// </summary>
             internal object LoadDataTemplate() {
-                global::Xamarin.Forms.Xaml.StaticResourceExtension __staticresource1;
+                global::Xamarin.Forms.Xaml.StaticResourceExtension swipeOpenResource;
                 // The URI and the two numbers passed to RegisterSourceInfo only map each created
                 // object back to its place in the XAML file for tooling. They do not change layout
                 // or behaviour.
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__staticresource1 = new global::Xamarin.Forms.Xaml.StaticResourceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 428, 29);
-                global::Xamarin.Forms.RowDefinition __ctor0;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor0 = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 432, 34);
-                global::Xamarin.Forms.RowDefinition __ctor0H1;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor0H1 = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 433, 34);
-                global::Xamarin.Forms.RowDefinition __ctor0H2;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor0H2 = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 434, 34);
-                global::Xamarin.Forms.Xaml.ReferenceExtension __refval4;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__refval4 = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 55);
-                global::Xamarin.Forms.Xaml.BindingExtension __target40;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__target40 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 55);
-                global::Xamarin.Forms.Xaml.BindingExtension __target39;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__target39 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 147);
-                global::Xamarin.Forms.TapGestureRecognizer __ctor3;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor3 = new global::Xamarin.Forms.TapGestureRecognizer(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 34);
-                global::Xamarin.Forms.Xaml.ReferenceExtension __refval3;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__refval3 = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 441, 33);
-                global::Xamarin.Forms.Xaml.BindingExtension __target38;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__target38 = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 441, 33);
-                global::Xamarin.Forms.Image __ctor1;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor1 = new global::Xamarin.Forms.Image(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 436, 30);
-                global::Xamarin.Forms.Grid __ctor;
-                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(__ctor = new global::Xamarin.Forms.Grid(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 427, 26);
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(swipeOpenResource = new global::Xamarin.Forms.Xaml.StaticResourceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 428, 29);
+                global::Xamarin.Forms.RowDefinition topRow;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(topRow = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 432, 34);
+                global::Xamarin.Forms.RowDefinition iconRow;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(iconRow = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 433, 34);
+                global::Xamarin.Forms.RowDefinition bottomRow;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(bottomRow = new global::Xamarin.Forms.RowDefinition(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 434, 34);
+                global::Xamarin.Forms.Xaml.ReferenceExtension commandSourceReference;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(commandSourceReference = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 55);
+                global::Xamarin.Forms.Xaml.BindingExtension commandBinding;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(commandBinding = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 55);
+                global::Xamarin.Forms.Xaml.BindingExtension commandParameterBinding;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(commandParameterBinding = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 147);
+                global::Xamarin.Forms.TapGestureRecognizer swipeTap;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(swipeTap = new global::Xamarin.Forms.TapGestureRecognizer(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 445, 34);
+                global::Xamarin.Forms.Xaml.ReferenceExtension imageSourceReference;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(imageSourceReference = new global::Xamarin.Forms.Xaml.ReferenceExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 441, 33);
+                global::Xamarin.Forms.Xaml.BindingExtension imageSourceBinding;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(imageSourceBinding = new global::Xamarin.Forms.Xaml.BindingExtension(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 441, 33);
+                global::Xamarin.Forms.Image newTabIcon;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(newTabIcon = new global::Xamarin.Forms.Image(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 436, 30);
+                global::Xamarin.Forms.Grid swipeGrid;
+                global::Xamarin.Forms.Xaml.Diagnostics.VisualDiagnostics.RegisterSourceInfo(swipeGrid = new global::Xamarin.Forms.Grid(), new global::System.Uri(@"Views/TabbedPages/SearchPage.xaml" + ";assembly=" + @"Docunet", System.UriKind.RelativeOrAbsolute), 427, 26);
                 // Each template instance gets its own name scope. The x:Reference lookups for
                 // "SearchGrid" further down are passed this scope as their starting point. A name
                 // declared inside the template therefore resolves per cell, and other names are
                 // searched for among the parent values.
-                var nameScope1 = new global::Xamarin.Forms.Internals.NameScope();
-                global::Xamarin.Forms.Internals.NameScope.SetNameScope(__ctor, nameScope1);
+                var nameScope = new global::Xamarin.Forms.Internals.NameScope();
+                global::Xamarin.Forms.Internals.NameScope.SetNameScope(swipeGrid, nameScope);
                 // The resource lookup runs when the template is built. If no "swipeOpen" resource
                 // can be found, the lookup fails here rather than when the cell is drawn. The cast
                 // to Color below also expects the resource to hold a Color.
-                __staticresource1.Key = "swipeOpen";
+                swipeOpenResource.Key = "swipeOpen";
                 var __valueProvider4 = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider();
                 // The target list starts with the Grid and continues with parentValues. That chain
                 // is what lets the static resource lookup search resource dictionaries above the
                 // template, such as the page's. Dropping the parent values would hide those
                 // dictionaries from the lookup.
-                var __valueProvider4_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { __ctor }.Concat(parentValues).ToArray(), global::Xamarin.Forms.VisualElement.BackgroundColorProperty, nameScope1);
+                var __valueProvider4_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { swipeGrid }.Concat(parentValues).ToArray(), global::Xamarin.Forms.VisualElement.BackgroundColorProperty, nameScope);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider4_IProvideValueTarget);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider4_IProvideValueTarget);
                 var __namespaceResolver4 = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
@@ -97,30 +97,29 @@ namespace Docunet.Views.TabbedPages {
                 var __typeResolver4 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver4, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver4);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(428, 29)));
-                var __v3 = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__staticresource1).ProvideValue(__valueProvider4);
-                __ctor.BackgroundColor = (global::Xamarin.Forms.Color)__v3;
-                __ctor.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
-                __ctor.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
+                swipeGrid.BackgroundColor = (global::Xamarin.Forms.Color)((global::Xamarin.Forms.Xaml.IMarkupExtension)swipeOpenResource).ProvideValue(__valueProvider4);
+                swipeGrid.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
+                swipeGrid.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
                 // Row sizes are star, Auto, star. The Auto middle row holds the 32-unit icon, and
                 // the two star rows split the remaining height equally, which keeps the icon
                 // vertically centred in the cell. For example, in a 100-unit-high cell the outer
                 // rows get 34 each.
-                __ctor0.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)__ctor).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(__ctor0);
-                __ctor0H1.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)__ctor).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(__ctor0H1);
-                __ctor0H2.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)__ctor).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(__ctor0H2);
+                topRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(topRow);
+                iconRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(iconRow);
+                bottomRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(bottomRow);
                 // The command binding cannot use the cell's own BindingContext, because that is
                 // the search result itself. It is sourced from the element named "SearchGrid" and
                 // follows its BindingContext, so renaming that element in the page breaks both the
                 // tap command and the icon.
-                __refval4.Name = "SearchGrid";
+                commandSourceReference.Name = "SearchGrid";
                 var __valueProvider3 = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider();
                 // The object chain for the reference lookup is binding, then gesture recognizer,
                 // then Grid, then the parents. The lookup walks from the innermost element
                 // outward, so this order matters when the name is searched for.
-                var __valueProvider3_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { __target40, __ctor3, __ctor }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope1);
+                var __valueProvider3_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { commandBinding, swipeTap, swipeGrid }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider3_IProvideValueTarget);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider3_IProvideValueTarget);
                 var __namespaceResolver3 = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
@@ -144,35 +143,32 @@ namespace Docunet.Views.TabbedPages {
                 var __typeResolver3 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver3, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver3);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(445, 55)));
-                var __v2 = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__refval4).ProvideValue(__valueProvider3);
-                __target40.Source = __v2;
+                commandBinding.Source = ((global::Xamarin.Forms.Xaml.IMarkupExtension)commandSourceReference).ProvideValue(__valueProvider3);
                 // The tap runs a command held on the page-level binding context rather than
                 // anything on the item. If that context has no such property, the binding resolves
                 // to nothing and tapping does nothing.
-                __target40.Path = "BindingContext.SearchItemSwipedCommand";
-                var __v1 = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)__target40).ProvideValue(null);
-                __ctor3.SetBinding(global::Xamarin.Forms.TapGestureRecognizer.CommandProperty, __v1);
+                commandBinding.Path = "BindingContext.SearchItemSwipedCommand";
+                swipeTap.SetBinding(global::Xamarin.Forms.TapGestureRecognizer.CommandProperty, ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)commandBinding).ProvideValue(null));
                 // Path "." passes the cell's own binding context, the swiped search result, as the
                 // command parameter. The command therefore receives the result that was tapped
                 // rather than a selected item.
-                __target39.Path = ".";
-                var __v0 = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)__target39).ProvideValue(null);
-                __ctor3.SetBinding(global::Xamarin.Forms.TapGestureRecognizer.CommandParameterProperty, __v0);
-                ((global::Xamarin.Forms.View)__ctor).GestureRecognizers.Add((global::Xamarin.Forms.IGestureRecognizer)__ctor3);
+                commandParameterBinding.Path = ".";
+                swipeTap.SetBinding(global::Xamarin.Forms.TapGestureRecognizer.CommandParameterProperty, ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)commandParameterBinding).ProvideValue(null));
+                ((global::Xamarin.Forms.View)swipeGrid).GestureRecognizers.Add((global::Xamarin.Forms.IGestureRecognizer)swipeTap);
                 // Row 1 is the Auto row between the two star rows. Placing the icon in row 0 or
                 // row 2 would move it off centre.
-                __ctor1.SetValue(global::Xamarin.Forms.Grid.RowProperty, (Int32)1);
-                __ctor1.SetValue(global::Xamarin.Forms.VisualElement.BackgroundColorProperty, global::Xamarin.Forms.Color.Transparent);
+                newTabIcon.SetValue(global::Xamarin.Forms.Grid.RowProperty, (Int32)1);
+                newTabIcon.SetValue(global::Xamarin.Forms.VisualElement.BackgroundColorProperty, global::Xamarin.Forms.Color.Transparent);
                 // The 32 by 32 size request, together with centred horizontal and vertical
                 // options, keeps the icon square. It also stops the icon from stretching to the
                 // width of the cell.
-                __ctor1.SetValue(global::Xamarin.Forms.VisualElement.HeightRequestProperty, (Double)32);
-                __ctor1.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Center);
+                newTabIcon.SetValue(global::Xamarin.Forms.VisualElement.HeightRequestProperty, (Double)32);
+                newTabIcon.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Center);
                 // This is a second, independent reference to "SearchGrid", built with the Image as
                 // its target. It resolves the same way as the one for the command.
-                __refval3.Name = "SearchGrid";
+                imageSourceReference.Name = "SearchGrid";
                 var __valueProvider = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider();
-                var __valueProvider_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { __target38, __ctor1, __ctor }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope1);
+                var __valueProvider_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { imageSourceBinding, newTabIcon, swipeGrid }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider_IProvideValueTarget);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider_IProvideValueTarget);
                 var __namespaceResolver = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
@@ -196,18 +192,16 @@ namespace Docunet.Views.TabbedPages {
                 var __typeResolver = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(441, 33)));
-                var __v = ((global::Xamarin.Forms.Xaml.IMarkupExtension)__refval3).ProvideValue(__valueProvider);
-                __target38.Source = __v;
+                imageSourceBinding.Source = ((global::Xamarin.Forms.Xaml.IMarkupExtension)imageSourceReference).ProvideValue(__valueProvider);
                 // The icon source comes from the page-level binding context. As a result, every
                 // result shows the same image, and a change to that property updates all cells at
                 // once.
-                __target38.Path = "BindingContext.OpenInNewTabImage";
-                var __v0H1 = ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)__target38).ProvideValue(null);
-                __ctor1.SetBinding(global::Xamarin.Forms.Image.SourceProperty, __v0H1);
-                __ctor1.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Center);
-                __ctor1.SetValue(global::Xamarin.Forms.VisualElement.WidthRequestProperty, (Double)32);
-                ((global::System.Collections.Generic.ICollection<global::Xamarin.Forms.View>)__ctor.Children).Add(__ctor1);
-                return __ctor;
+                imageSourceBinding.Path = "BindingContext.OpenInNewTabImage";
+                newTabIcon.SetBinding(global::Xamarin.Forms.Image.SourceProperty, ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)imageSourceBinding).ProvideValue(null));
+                newTabIcon.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Center);
+                newTabIcon.SetValue(global::Xamarin.Forms.VisualElement.WidthRequestProperty, (Double)32);
+                ((global::System.Collections.Generic.ICollection<global::Xamarin.Forms.View>)swipeGrid.Children).Add(newTabIcon);
+                return swipeGrid;
             }
         }
     }
