@@ -102,7 +102,7 @@ namespace Docunet.Services
 
             string assetsFolder = common + DirectorySeparatorChar;
 
-            state = annotate.ext_libannotate_init(annotationsDb, assetsFolder, (int)0, userService.CurrentUser.DeviceID, userService.CurrentUser.Name);
+            state = annotate.ext_libannotate_init(annotationsDb, assetsFolder, 0, userService.CurrentUser.DeviceID, userService.CurrentUser.Name);
 
             // Every public operation checks this flag and returns a neutral value (empty, -1,
             // false) instead of calling the native library with a null state.

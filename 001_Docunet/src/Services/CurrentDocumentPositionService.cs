@@ -1544,7 +1544,7 @@ namespace Docunet.Services
         /// </summary>
         private void AddSearchInformationToTabHistory(string searchPhrase, bool exactPhrase)
         {
-            var tabHistory = CurrentActiveTab.CurrentPosition as ITabHistoryRecord;
+            var tabHistory = CurrentActiveTab.CurrentPosition;
             if (tabHistory != null)
             {
                 tabHistory.SearchPhrase = searchPhrase;

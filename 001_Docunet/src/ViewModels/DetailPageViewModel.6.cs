@@ -43,7 +43,7 @@ namespace Docunet.ViewModels
             }
             // Only reached outside TOC mode, because this handler can fire after the user has
             // switched to the TOC and scrolling then would move them out of it.
-            var onScroll = ((JToken)handler.Json).ToObject<OnScroll>();
+            var onScroll = handler.Json.ToObject<OnScroll>();
             await positionService.UpdateAnchorOnCurrentPosition(onScroll.Anchor);
         }
       
@@ -58,7 +58,7 @@ namespace Docunet.ViewModels
             // the TOC instead of updating position.
             if(!(this.CurrentTab?.CurrentPosition.GetDocument() is DocunetDocument))
             {
-                OnScroll onScroll = ((JToken)handler.Json).ToObject<OnScroll>();
+                OnScroll onScroll = handler.Json.ToObject<OnScroll>();
                 var checkedAnchor = positionService.CurrentAnchor; 
                 var tocScrolledAnchor = docunetWebViewService?.CurrentTableState?.CurrentSection?.Anchor ?? string.Empty;
                 await docunetWebViewService.GetAvailableLayersAsync();
@@ -98,7 +98,7 @@ namespace Docunet.ViewModels
         /// </summary>
         private async void OnSearchHighlight(DordetroActionHandler handler)
         {
-            SearchHighlight searchHighlight = ((JToken)handler.Json).ToObject<SearchHighlight>();
+            SearchHighlight searchHighlight = handler.Json.ToObject<SearchHighlight>();
             await docunetWebViewService.SearchHighlight(searchHighlight);
         }
 

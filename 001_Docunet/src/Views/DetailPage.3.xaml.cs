@@ -31,7 +31,7 @@ namespace Docunet.Views
 			{
 				//Ensure thumbnails shown
 
-				if ((this as DetailPage).DetailPageViewModel.ViewingThumbnails)
+				if (this.DetailPageViewModel.ViewingThumbnails)
 				{
 					if (!this.ThumbnailContainerFrame.IsVisible)
 					{

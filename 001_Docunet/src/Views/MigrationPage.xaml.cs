@@ -18,7 +18,7 @@ namespace Docunet.Views
             {
                 // Replaces the grid's whole padding; this top offset is added on top of the page's
                 // own 20-unit padding.
-                MigrationGrid.Padding = new Thickness(0, (double)ViewModels.ViewModelBase.HeightToPad, 0, 0);
+                MigrationGrid.Padding = new Thickness(0, ViewModels.ViewModelBase.HeightToPad, 0, 0);
             }
         }
     }

@@ -19,70 +19,70 @@ namespace Docunet.Views
       {
         StackLayout root = new StackLayout();
         NameScope nameScope = new NameScope();
-        NameScope.SetNameScope((BindableObject) root, (INameScope) nameScope);
-        ((INameScope) nameScope).RegisterName("UpdateGroupTemplate", (object) root);
+        NameScope.SetNameScope(root, nameScope);
+        ((INameScope) nameScope).RegisterName("UpdateGroupTemplate", root);
         // An existing StyleId is kept and not overwritten.
         if (root.StyleId == null)
           root.StyleId = "UpdateGroupTemplate";
-        ((BindableObject) root).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) root).SetValue(StackLayout.SpacingProperty, (object) 0.0);
-        ((BindableObject) root).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
+        root.SetValue(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand);
+        root.SetValue(StackLayout.SpacingProperty, 0.0);
+        root.SetValue(View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
 
         Grid grid = new Grid();
-        ((BindableObject) grid).SetValue(Xamarin.Forms.Layout.PaddingProperty, (object) new Thickness(5.0, 0.0, 5.0, 0.0));
+        grid.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(5.0, 0.0, 5.0, 0.0));
         grid.SetDynamicResource(VisualElement.BackgroundColorProperty, "activeBackground");
-        ((BindableObject) grid).SetValue(Grid.ColumnSpacingProperty, (object) 0.0);
-        ((BindableObject) grid).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) grid).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
+        grid.SetValue(Grid.ColumnSpacingProperty, 0.0);
+        grid.SetValue(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand);
+        grid.SetValue(View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
 
         RowDefinition rowDefinition = new RowDefinition();
-        ((BindableObject) rowDefinition).SetValue(RowDefinition.HeightProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
+        rowDefinition.SetValue(RowDefinition.HeightProperty, new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
         grid.RowDefinitions.Add(rowDefinition);
         ColumnDefinition markerColumn = new ColumnDefinition();
-        ((BindableObject) markerColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("22"));
+        markerColumn.SetValue(ColumnDefinition.WidthProperty, new GridLengthTypeConverter().ConvertFromInvariantString("22"));
         grid.ColumnDefinitions.Add(markerColumn);
         ColumnDefinition nameColumn = new ColumnDefinition();
-        ((BindableObject) nameColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("*"));
+        nameColumn.SetValue(ColumnDefinition.WidthProperty, new GridLengthTypeConverter().ConvertFromInvariantString("*"));
         grid.ColumnDefinitions.Add(nameColumn);
         ColumnDefinition installColumn = new ColumnDefinition();
-        ((BindableObject) installColumn).SetValue(ColumnDefinition.WidthProperty, (object) new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
+        installColumn.SetValue(ColumnDefinition.WidthProperty, new GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
         grid.ColumnDefinitions.Add(installColumn);
 
         // The expand/collapse icon ignores input, so taps in the icon column fall through to
         // whatever lies beneath it.
         Label expanderLabel = new Label();
-        ((BindableObject) expanderLabel).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) expanderLabel).SetValue(Grid.ColumnProperty, (object) 0);
-        ((BindableObject) expanderLabel).SetValue(View.MarginProperty, (object) new Thickness(0.0, 0.0, 0.0, 0.0));
-        ((BindableObject) expanderLabel).SetValue(Label.FontFamilyProperty, (object) FontUtils.FontAwesome);
-        ((BindableObject) expanderLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) expanderLabel).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Start"));
-        ((BindableObject) expanderLabel).SetValue(VisualElement.InputTransparentProperty, (object) true);
-        ((BindableObject) expanderLabel).SetBinding(Label.TextProperty, new Binding("IsExpanded", converter: (IValueConverter) FindResource("CollapsedConverter2")));
+        expanderLabel.SetValue(Grid.RowProperty, 0);
+        expanderLabel.SetValue(Grid.ColumnProperty, 0);
+        expanderLabel.SetValue(View.MarginProperty, new Thickness(0.0, 0.0, 0.0, 0.0));
+        expanderLabel.SetValue(Label.FontFamilyProperty, FontUtils.FontAwesome);
+        expanderLabel.SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        expanderLabel.SetValue(Label.HorizontalTextAlignmentProperty, new TextAlignmentConverter().ConvertFromInvariantString("Start"));
+        expanderLabel.SetValue(VisualElement.InputTransparentProperty, true);
+        expanderLabel.SetBinding(Label.TextProperty, new Binding("IsExpanded", converter: (IValueConverter) FindResource("CollapsedConverter2")));
         expanderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
-        ((BindableObject) expanderLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
-        grid.Children.Add((View) expanderLabel);
+        expanderLabel.SetValue(Label.VerticalTextAlignmentProperty, new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        grid.Children.Add(expanderLabel);
 
         Label nameLabel = new Label();
-        ((BindableObject) nameLabel).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) nameLabel).SetValue(Grid.ColumnProperty, (object) 1);
-        ((BindableObject) nameLabel).SetValue(View.MarginProperty, (object) new Thickness(0.0, 8.0, 5.0, 8.0));
-        ((BindableObject) nameLabel).SetValue(Label.FontAttributesProperty, (object) new FontAttributesConverter().ConvertFromInvariantString("Bold"));
-        ((BindableObject) nameLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) nameLabel).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.WordWrap);
-        ((BindableObject) nameLabel).SetBinding(Label.TextProperty, new Binding("BindingContext.Name", source: root));
+        nameLabel.SetValue(Grid.RowProperty, 0);
+        nameLabel.SetValue(Grid.ColumnProperty, 1);
+        nameLabel.SetValue(View.MarginProperty, new Thickness(0.0, 8.0, 5.0, 8.0));
+        nameLabel.SetValue(Label.FontAttributesProperty, new FontAttributesConverter().ConvertFromInvariantString("Bold"));
+        nameLabel.SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        nameLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.WordWrap);
+        nameLabel.SetBinding(Label.TextProperty, new Binding("BindingContext.Name", source: root));
         nameLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
-        ((BindableObject) nameLabel).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) nameLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
-        grid.Children.Add((View) nameLabel);
+        nameLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
+        nameLabel.SetValue(Label.VerticalTextAlignmentProperty, new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        grid.Children.Add(nameLabel);
 
         // This transparent BoxView spans the name and install columns and sits after the name
         // label, so it is drawn above the name and takes its taps. The install label is added
         // after it, so taps on that column still reach the install label.
         BoxView phoneTapTarget = new BoxView();
-        ((BindableObject) phoneTapTarget).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) phoneTapTarget).SetValue(Grid.ColumnProperty, (object) 1);
-        ((BindableObject) phoneTapTarget).SetValue(Grid.ColumnSpanProperty, (object) 2);
+        phoneTapTarget.SetValue(Grid.RowProperty, 0);
+        phoneTapTarget.SetValue(Grid.ColumnProperty, 1);
+        phoneTapTarget.SetValue(Grid.ColumnSpanProperty, 2);
         // The full-width tap target exists only on phones; on tablet and desktop it is hidden, so
         // tapping the header there does nothing, and on an idiom OnIdiom does not cover it falls
         // back to false.
@@ -90,15 +90,15 @@ namespace Docunet.Views
         onIdiom.Desktop = false;
         onIdiom.Phone = true;
         onIdiom.Tablet = false;
-        ((BindableObject) phoneTapTarget).SetValue(VisualElement.IsVisibleProperty, (object) (bool) onIdiom);
+        phoneTapTarget.SetValue(VisualElement.IsVisibleProperty, (bool) onIdiom);
         TapGestureRecognizer showMasterTap = new TapGestureRecognizer();
-        ((BindableObject) showMasterTap).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: FindReference("DetailContainer")));
-        phoneTapTarget.GestureRecognizers.Add((IGestureRecognizer) showMasterTap);
-        grid.Children.Add((View) phoneTapTarget);
+        showMasterTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ShowMasterCommand", source: FindReference("DetailContainer")));
+        phoneTapTarget.GestureRecognizers.Add(showMasterTap);
+        grid.Children.Add(phoneTapTarget);
 
         Label installLabel = new Label();
-        ((BindableObject) installLabel).SetValue(Grid.RowProperty, (object) 0);
-        ((BindableObject) installLabel).SetValue(Grid.ColumnProperty, (object) 2);
+        installLabel.SetValue(Grid.RowProperty, 0);
+        installLabel.SetValue(Grid.ColumnProperty, 2);
         // Only iOS, Android and UWP set a margin here; on any other platform the install label
         // keeps the default margin of zero.
         switch (Device.RuntimePlatform)
@@ -111,35 +111,35 @@ namespace Docunet.Views
             installLabel.Margin = new Thickness(0.0, 0.0, 15.0, 0.0);
             break;
         }
-        ((BindableObject) installLabel).SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
-        ((BindableObject) installLabel).SetValue(View.HorizontalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) installLabel).SetValue(Label.HorizontalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("End"));
-        ((BindableObject) installLabel).SetValue(Label.LineBreakModeProperty, (object) LineBreakMode.NoWrap);
-        ((BindableObject) installLabel).SetValue(VisualElement.MinimumWidthRequestProperty, (object) 110.0);
-        ((BindableObject) installLabel).SetBinding(Label.TextProperty, new Binding("BindingContext.UpdateGroupHeaderLabel", source: root));
+        installLabel.SetBinding(Label.FontSizeProperty, new Binding("BindingContext.TextScaleFactor", converter: (IValueConverter) FindResource("GroupTextSizeConverter"), source: FindReference("DetailContainer")));
+        installLabel.SetValue(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand);
+        installLabel.SetValue(Label.HorizontalTextAlignmentProperty, new TextAlignmentConverter().ConvertFromInvariantString("End"));
+        installLabel.SetValue(Label.LineBreakModeProperty, LineBreakMode.NoWrap);
+        installLabel.SetValue(VisualElement.MinimumWidthRequestProperty, 110.0);
+        installLabel.SetBinding(Label.TextProperty, new Binding("BindingContext.UpdateGroupHeaderLabel", source: root));
         installLabel.SetDynamicResource(Label.TextColorProperty, "activeHighlight");
-        ((BindableObject) installLabel).SetValue(View.VerticalOptionsProperty, (object) LayoutOptions.FillAndExpand);
-        ((BindableObject) installLabel).SetValue(Label.VerticalTextAlignmentProperty, (object) new TextAlignmentConverter().ConvertFromInvariantString("Center"));
+        installLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.FillAndExpand);
+        installLabel.SetValue(Label.VerticalTextAlignmentProperty, new TextAlignmentConverter().ConvertFromInvariantString("Center"));
         // The command comes from the page's binding context, but the parameter is the group's own
         // binding context, so the command knows which group to install.
         TapGestureRecognizer installTap = new TapGestureRecognizer();
-        ((BindableObject) installTap).SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.AttemptInstallCommand", source: FindReference("DetailContainer")));
-        ((BindableObject) installTap).SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("BindingContext", source: root));
-        installLabel.GestureRecognizers.Add((IGestureRecognizer) installTap);
+        installTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.AttemptInstallCommand", source: FindReference("DetailContainer")));
+        installTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("BindingContext", source: root));
+        installLabel.GestureRecognizers.Add(installTap);
         // HandEffect is attached only to the install label, the one element in the template that
         // starts an action with a parameter.
-        installLabel.Effects.Add((Xamarin.Forms.Effect) new HandEffect());
-        grid.Children.Add((View) installLabel);
-        root.Children.Add((View) grid);
+        installLabel.Effects.Add(new HandEffect());
+        grid.Children.Add(installLabel);
+        root.Children.Add(grid);
 
         // The separator is one unit high at half opacity and uses the text colour, so it follows
         // the active theme.
         BoxView separator = new BoxView();
         separator.SetDynamicResource(VisualElement.BackgroundColorProperty, "activeText");
-        ((BindableObject) separator).SetValue(VisualElement.HeightRequestProperty, (object) 1.0);
-        ((BindableObject) separator).SetValue(VisualElement.OpacityProperty, (object) 0.5);
-        root.Children.Add((View) separator);
-        return (object) root;
+        separator.SetValue(VisualElement.HeightRequestProperty, 1.0);
+        separator.SetValue(VisualElement.OpacityProperty, 0.5);
+        root.Children.Add(separator);
+        return root;
       }
 
       /// <summary>

@@ -19,21 +19,21 @@ namespace Docunet.Views.TabbedPages
             // FindByName returns null when no element with that name is in the page's name scope,
             // so each name must match an x:Name in the XAML exactly, including its casing and
             // spelling.
-            DocunetPageContainer = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.BorderGrid>((global::Xamarin.Forms.Element)this, "DocunetPageContainer");
-            AnnotationDoneButton = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Flex.Controls.FlexButton>((global::Xamarin.Forms.Element)this, "AnnotationDoneButton");
-            AnnotationEditButton = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Flex.Controls.FlexButton>((global::Xamarin.Forms.Element)this, "AnnotationEditButton");
-            GlobalAddBookmark = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.ImageWithToolTip>((global::Xamarin.Forms.Element)this, "GlobalAddBookmark");
-            AnnotationTableContentEntry = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.LeftAlignedEntry>((global::Xamarin.Forms.Element)this, "AnnotationTableContentEntry");
-            OnCurrentDocumentToggle = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.Buttons.SfSwitch>((global::Xamarin.Forms.Element)this, "OnCurrentDocumentToggle");
-            currentCategoryBackrgound = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.StackLayout>((global::Xamarin.Forms.Element)this, "currentCategoryBackrgound");
-            CurrentCategoryImage = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Image>((global::Xamarin.Forms.Element)this, "CurrentCategoryImage");
-            currentCategoryText = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>((global::Xamarin.Forms.Element)this, "currentCategoryText");
-            AnnotationResultsDataControl = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.ListView.XForms.SfListView>((global::Xamarin.Forms.Element)this, "AnnotationResultsDataControl");
+            DocunetPageContainer = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.BorderGrid>(this, "DocunetPageContainer");
+            AnnotationDoneButton = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Flex.Controls.FlexButton>(this, "AnnotationDoneButton");
+            AnnotationEditButton = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Flex.Controls.FlexButton>(this, "AnnotationEditButton");
+            GlobalAddBookmark = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.ImageWithToolTip>(this, "GlobalAddBookmark");
+            AnnotationTableContentEntry = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Docunet.Views.Custom.LeftAlignedEntry>(this, "AnnotationTableContentEntry");
+            OnCurrentDocumentToggle = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.Buttons.SfSwitch>(this, "OnCurrentDocumentToggle");
+            currentCategoryBackrgound = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.StackLayout>(this, "currentCategoryBackrgound");
+            CurrentCategoryImage = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Image>(this, "CurrentCategoryImage");
+            currentCategoryText = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "currentCategoryText");
+            AnnotationResultsDataControl = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.ListView.XForms.SfListView>(this, "AnnotationResultsDataControl");
             // The two swipe templates are looked up by name like the controls, so they must also
             // be registered in the page's name scope for these fields to be set.
-            LeftSwipeNewTabTemplate = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.DataTemplate>((global::Xamarin.Forms.Element)this, "LeftSwipeNewTabTemplate");
-            RightSwipeToDeleteTemplate = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.DataTemplate>((global::Xamarin.Forms.Element)this, "RightSwipeToDeleteTemplate");
-            AnnotationsToolTip = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>((global::Xamarin.Forms.Element)this, "AnnotationsToolTip");
+            LeftSwipeNewTabTemplate = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.DataTemplate>(this, "LeftSwipeNewTabTemplate");
+            RightSwipeToDeleteTemplate = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.DataTemplate>(this, "RightSwipeToDeleteTemplate");
+            AnnotationsToolTip = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "AnnotationsToolTip");
         }
     }
 }

@@ -46,7 +46,7 @@ namespace Docunet.Views.TabbedPages
             label.VerticalOptions = LayoutOptions.Center;
             // ProvideValue is called with a null service provider, so the extension must not need
             // one.
-            label.FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null);
+            label.FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null);
             layout.Children.Add(label);
             return layout;
         }

@@ -38,50 +38,50 @@ namespace Docunet.Views.TabbedPages
             };
 
             // Title
-            Label titleHeaderLabel = new Label() { Text = "Title", FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null), FontAttributes = FontAttributes.Bold };
+            Label titleHeaderLabel = new Label() { Text = "Title", FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null), FontAttributes = FontAttributes.Bold };
             // A dynamic resource rather than a fixed colour, so the text follows theme changes
             // while the panel is on screen.
             titleHeaderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(titleHeaderLabel, 0, 0);
             // ProvideValue is called with a null service provider; the size extension is used
             // outside XAML, so it must not need a provider.
-            Label titleValueLabel = new Label() { FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null) };
+            Label titleValueLabel = new Label() { FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null) };
             // Binds by property name only; if the context lacks "DocumentTitle" the label stays
             // empty rather than failing.
             titleValueLabel.SetBinding(Label.TextProperty, new Binding("DocumentTitle"));
             titleValueLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(titleValueLabel, 1, 0);
             // Revision
-            Label revisionHeaderLabel = new Label() { Text = "Revision", FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null), FontAttributes = FontAttributes.Bold };
+            Label revisionHeaderLabel = new Label() { Text = "Revision", FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null), FontAttributes = FontAttributes.Bold };
             revisionHeaderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             // Children.Add(view, column, row): caption in column 0, value in column 1 of the same
             // row.
             gridLayout.Children.Add(revisionHeaderLabel, 0, 1);
-            Label revisionValueLabel = new Label() { FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null) };
+            Label revisionValueLabel = new Label() { FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null) };
             revisionValueLabel.SetBinding(Label.TextProperty, new Binding("RevisionInfo"));
             revisionValueLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(revisionValueLabel, 1, 1);
             // Code
-            Label codeHeaderLabel = new Label() { Text = "Code", FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null), FontAttributes = FontAttributes.Bold };
+            Label codeHeaderLabel = new Label() { Text = "Code", FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null), FontAttributes = FontAttributes.Bold };
             codeHeaderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(codeHeaderLabel, 0, 2);
-            Label codeValueLabel = new Label() { FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null) };
+            Label codeValueLabel = new Label() { FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null) };
             codeValueLabel.SetBinding(Label.TextProperty, new Binding("Code"));
             codeValueLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(codeValueLabel, 1, 2);
             // Update Reason
-            Label updateReasonHeaderLabel = new Label() { Text = "Update Reason", FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null), FontAttributes = FontAttributes.Bold };
+            Label updateReasonHeaderLabel = new Label() { Text = "Update Reason", FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null), FontAttributes = FontAttributes.Bold };
             updateReasonHeaderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(updateReasonHeaderLabel, 0, 3);
-            Label updateReasonLabel = new Label() { FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null) };
+            Label updateReasonLabel = new Label() { FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null) };
             updateReasonLabel.SetBinding(Label.TextProperty, new Binding("UpdateReason"));
             updateReasonLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(updateReasonLabel, 1, 3);
             // TAG
-            Label tagHeaderLabel = new Label() { Text = "Tags", FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null), FontAttributes = FontAttributes.Bold };
+            Label tagHeaderLabel = new Label() { Text = "Tags", FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null), FontAttributes = FontAttributes.Bold };
             tagHeaderLabel.SetDynamicResource(Label.TextColorProperty, "activeText");
             gridLayout.Children.Add(tagHeaderLabel, 0, 4);
-            Label tagValueContentLabel = new Label() { FontSize = (double)((IMarkupExtension)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }).ProvideValue(null) };
+            Label tagValueContentLabel = new Label() { FontSize = (double)new Dordetro.Core.Extensions.CustomNamedSizeExtension() { NamedSize = Dordetro.Core.Extensions.DordetroNamedSize.Small, TargetType = "Label" }.ProvideValue(null) };
             // Binds "Tag", so the value shown is whatever text that property renders; no joining
             // of multiple tags happens here.
             tagValueContentLabel.SetBinding(Label.TextProperty, new Binding("Tag"));

@@ -75,7 +75,7 @@ namespace Docunet.Views.TabbedPages {
                 // dictionaries from the lookup.
                 var __valueProvider4_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { swipeGrid }.Concat(parentValues).ToArray(), global::Xamarin.Forms.VisualElement.BackgroundColorProperty, nameScope);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider4_IProvideValueTarget);
-                __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider4_IProvideValueTarget);
+                __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), __valueProvider4_IProvideValueTarget);
                 var __namespaceResolver4 = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
                 __namespaceResolver4.Add("", "http://xamarin.com/schemas/2014/forms");
                 __namespaceResolver4.Add("x", "http://schemas.microsoft.com/winfx/2009/xaml");
@@ -97,7 +97,7 @@ namespace Docunet.Views.TabbedPages {
                 var __typeResolver4 = new global::Xamarin.Forms.Xaml.Internals.XamlTypeResolver(__namespaceResolver4, typeof(SearchPage.LeftSwipeNewTabTemplateLoader).GetTypeInfo().Assembly);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXamlTypeResolver), __typeResolver4);
                 __valueProvider4.Add(typeof(global::Xamarin.Forms.Xaml.IXmlLineInfoProvider), new global::Xamarin.Forms.Xaml.Internals.XmlLineInfoProvider(new global::Xamarin.Forms.Xaml.XmlLineInfo(428, 29)));
-                swipeGrid.BackgroundColor = (global::Xamarin.Forms.Color)((global::Xamarin.Forms.Xaml.IMarkupExtension)swipeOpenResource).ProvideValue(__valueProvider4);
+                swipeGrid.BackgroundColor = (global::Xamarin.Forms.Color)swipeOpenResource.ProvideValue(__valueProvider4);
                 swipeGrid.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
                 swipeGrid.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Fill);
                 // Row sizes are star, Auto, star. The Auto middle row holds the 32-unit icon, and
@@ -105,11 +105,11 @@ namespace Docunet.Views.TabbedPages {
                 // vertically centred in the cell. For example, in a 100-unit-high cell the outer
                 // rows get 34 each.
                 topRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(topRow);
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)swipeGrid.GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty)).Add(topRow);
                 iconRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("Auto"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(iconRow);
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)swipeGrid.GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty)).Add(iconRow);
                 bottomRow.SetValue(global::Xamarin.Forms.RowDefinition.HeightProperty, new global::Xamarin.Forms.GridLengthTypeConverter().ConvertFromInvariantString("*"));
-                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)(((global::Xamarin.Forms.BindableObject)swipeGrid).GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty))).Add(bottomRow);
+                ((global::Xamarin.Forms.DefinitionCollection<global::Xamarin.Forms.RowDefinition>)swipeGrid.GetValue(global::Xamarin.Forms.Grid.RowDefinitionsProperty)).Add(bottomRow);
                 // The command binding cannot use the cell's own BindingContext, because that is
                 // the search result itself. It is sourced from the element named "SearchGrid" and
                 // follows its BindingContext, so renaming that element in the page breaks both the
@@ -121,7 +121,7 @@ namespace Docunet.Views.TabbedPages {
                 // outward, so this order matters when the name is searched for.
                 var __valueProvider3_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { commandBinding, swipeTap, swipeGrid }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope);
                 __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider3_IProvideValueTarget);
-                __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider3_IProvideValueTarget);
+                __valueProvider3.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), __valueProvider3_IProvideValueTarget);
                 var __namespaceResolver3 = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
                 __namespaceResolver3.Add("", "http://xamarin.com/schemas/2014/forms");
                 __namespaceResolver3.Add("x", "http://schemas.microsoft.com/winfx/2009/xaml");
@@ -154,10 +154,10 @@ namespace Docunet.Views.TabbedPages {
                 // rather than a selected item.
                 commandParameterBinding.Path = ".";
                 swipeTap.SetBinding(global::Xamarin.Forms.TapGestureRecognizer.CommandParameterProperty, ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)commandParameterBinding).ProvideValue(null));
-                ((global::Xamarin.Forms.View)swipeGrid).GestureRecognizers.Add((global::Xamarin.Forms.IGestureRecognizer)swipeTap);
+                swipeGrid.GestureRecognizers.Add(swipeTap);
                 // Row 1 is the Auto row between the two star rows. Placing the icon in row 0 or
                 // row 2 would move it off centre.
-                newTabIcon.SetValue(global::Xamarin.Forms.Grid.RowProperty, (Int32)1);
+                newTabIcon.SetValue(global::Xamarin.Forms.Grid.RowProperty, 1);
                 newTabIcon.SetValue(global::Xamarin.Forms.VisualElement.BackgroundColorProperty, global::Xamarin.Forms.Color.Transparent);
                 // The 32 by 32 size request, together with centred horizontal and vertical
                 // options, keeps the icon square. It also stops the icon from stretching to the
@@ -170,7 +170,7 @@ namespace Docunet.Views.TabbedPages {
                 var __valueProvider = new global::Xamarin.Forms.Xaml.Internals.XamlServiceProvider();
                 var __valueProvider_IProvideValueTarget = new global::Xamarin.Forms.Xaml.Internals.SimpleValueTargetProvider(new object[] { imageSourceBinding, newTabIcon, swipeGrid }.Concat(parentValues).ToArray(), typeof(global::Xamarin.Forms.Xaml.BindingExtension).GetRuntimeProperty("Source"), nameScope);
                 __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IProvideValueTarget), __valueProvider_IProvideValueTarget);
-                __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), (global::Xamarin.Forms.Xaml.IReferenceProvider)__valueProvider_IProvideValueTarget);
+                __valueProvider.Add(typeof(global::Xamarin.Forms.Xaml.IReferenceProvider), __valueProvider_IProvideValueTarget);
                 var __namespaceResolver = new global::Xamarin.Forms.Xaml.Internals.XmlNamespaceResolver();
                 __namespaceResolver.Add("", "http://xamarin.com/schemas/2014/forms");
                 __namespaceResolver.Add("x", "http://schemas.microsoft.com/winfx/2009/xaml");
@@ -200,7 +200,7 @@ namespace Docunet.Views.TabbedPages {
                 newTabIcon.SetBinding(global::Xamarin.Forms.Image.SourceProperty, ((global::Xamarin.Forms.Xaml.IMarkupExtension<global::Xamarin.Forms.BindingBase>)imageSourceBinding).ProvideValue(null));
                 newTabIcon.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.Center);
                 newTabIcon.SetValue(global::Xamarin.Forms.VisualElement.WidthRequestProperty, (Double)32);
-                ((global::System.Collections.Generic.ICollection<global::Xamarin.Forms.View>)swipeGrid.Children).Add(newTabIcon);
+                swipeGrid.Children.Add(newTabIcon);
                 return swipeGrid;
             }
         }

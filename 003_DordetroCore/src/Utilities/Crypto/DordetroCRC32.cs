@@ -22,7 +22,7 @@ namespace Dordetro.Core.Utilities.Crypto
             for (int i = 0; i < bytes.Length; ++i)
             {
                 byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-                crc = (uint)((crc >> 8) ^ Table[index]);
+                crc = (crc >> 8) ^ Table[index];
             }
             return ~crc;
         }
@@ -45,7 +45,7 @@ namespace Dordetro.Core.Utilities.Crypto
                 }
                 var currentByte = (byte)currentVal;
                 byte index = (byte)(((crc) & 0xff) ^ currentByte);
-                crc = (uint)((crc >> 8) ^ Table[index]);
+                crc = (crc >> 8) ^ Table[index];
             } while (currentVal != 0x0);
             return ~crc;
         }
@@ -73,7 +73,7 @@ namespace Dordetro.Core.Utilities.Crypto
                 {
                     if ((temp & 1) == 1)
                     {
-                        temp = (uint)((temp >> 1) ^ poly);
+                        temp = (temp >> 1) ^ poly;
                     }
                     else
                     {

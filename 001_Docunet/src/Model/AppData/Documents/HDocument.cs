@@ -492,7 +492,7 @@ namespace Docunet.Model.AppData.Documents
                         // in the HDocument will be shared with TagService, TagListService and TagTreeService
                         // See CXA0010257 where fetching SharedTag causes the Tree to not draw correctly
                         List<Tag> output = new List<Tag>();
-                        foreach (Tag tag in((Tag[])tags).ToList())
+                        foreach (Tag tag in tags.ToList())
                         {
                             Tag sharedTag = this.tagService.GetSharedTag(tag);
                             output.Add(sharedTag);
@@ -504,13 +504,13 @@ namespace Docunet.Model.AppData.Documents
 
                         return output;
                     }
-                    foreach(Tag tag in ((Tag[])tags).ToList())
+                    foreach(Tag tag in tags.ToList())
                     {
                         {
                             tag?.NotifySelectedTag(); // Forces the selected tag coloring to be rebuilt
                         }
                     }
-                    return ((Tag[])tags).ToList();
+                    return tags.ToList();
                 }
                 catch
                 {
