@@ -34,7 +34,7 @@ namespace Branonex
         {
             get
             {
-                return _SortDirection; ;
+                return _SortDirection;
             }
             set
             {

@@ -386,7 +386,7 @@ namespace Docunet.Services
         {
             if (!stateValid)
             {
-                return string.Empty; ;
+                return string.Empty;
             }
 
             IntPtr ptr = IntPtr.Zero;

@@ -191,7 +191,7 @@ namespace Docunet.Model.Documents
             {
                 return string.Empty;
             }
-            string DecodedUri = System.Web.HttpUtility.UrlDecode(uri.UriScheme.OriginalString.ToString());
+            string DecodedUri = System.Web.HttpUtility.UrlDecode(uri.UriScheme.OriginalString);
 
             return DecodedUri;
         }
@@ -313,7 +313,7 @@ namespace Docunet.Model.Documents
 
                 {
                     Code = Item2;
-                    LoggingService.Log("Got docCode - " + Item2, Category.Debug, Priority.High); ;
+                    LoggingService.Log("Got docCode - " + Item2, Category.Debug, Priority.High);
                     break;
 
                 }
