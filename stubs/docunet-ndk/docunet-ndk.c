@@ -1,7 +1,7 @@
 /*
  * Stand-in for the product's native library docunet-ndk.so (SQLite exports, libsearch, libannotate),
- * written from the P/Invoke declarations in 002_DocunetDroid/src/Externals/Search.cs and Annotate.cs
- * and their callers in 001_Docunet/src/Services (SearchService.cs, AnnotateService.cs, Extras/).
+ * written from the P/Invoke declarations in Docunet.Droid/Externals/Search.cs and Annotate.cs
+ * and their callers in Docunet/Services (SearchService.cs, AnnotateService.cs, Extras/).
  *
  * SQLite: the 12 sqlite3_* entry points are not defined here; the library links against libsqlite3,
  * and a symbol lookup through docunet-ndk.so finds them in that dependency.
