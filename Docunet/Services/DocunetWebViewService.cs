@@ -204,7 +204,7 @@ namespace Docunet.Services
             }
         }
 
-        private int selectedFilter = 0;
+        private int selectedFilter = DocumentScope.Doc;
         public int SelectedFilter
         {
             get => selectedFilter;

@@ -340,11 +340,11 @@ namespace Docunet.Services
                     if (managedResultSet.Count > 0)
                     {
                         // Five or fewer results never get a More or Less link.
-                        if (managedResultSet.Count > 5)
+                        if (managedResultSet.Count > DocunetConstants.MINSEARCHRESULTSTOSHOW)
                         {
                             // Filter 0 shows up to 50 rows without links. The other filters get
                             // links as soon as they exceed the 5-row first page.
-                            if (selectedFilter != 0 || managedResultSet.Count > 50)
+                            if (selectedFilter != DocumentScope.Doc || managedResultSet.Count > DocunetConstants.MORESEARCHRESULTSTOADD)
                             { 
                             // Reaching exactly the probe count means the native side had at least
                             // one row beyond the page, so the last row carries the More flag. A
