@@ -3,6 +3,7 @@ using System.ComponentModel;
 using Prism;
 using Prism.Ioc;
 using Prism.Mvvm;
+using Docunet.Extensions;
 using Docunet.Services;
 
 namespace Docunet.Model.Documents
@@ -34,7 +35,8 @@ namespace Docunet.Model.Documents
                         layoutService.ResetLayout();
                     }
 
-                    layoutService.OnTextSizeChanged += LayoutService_OnTextSizeChanged;
+                    // The handler holds this item only weakly, so the service does not keep it alive.
+                    layoutService.SubscribeTextSizeWeakly(this, (item, sender, size) => item.LayoutService_OnTextSizeChanged(sender, size));
                 }
 
                 return layoutService;

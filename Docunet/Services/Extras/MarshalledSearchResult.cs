@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Numerics;
+using Docunet.Extensions;
 using Docunet.Model.Documents;
 using Dordetro.Core.Model.ListView;
 using Dordetro.Core.Utilities.Unsafe;
@@ -181,8 +182,9 @@ namespace Docunet.Services.Extras
         {
             get
             {
-                // The layout service is resolved and subscribed to once per instance. A missing
-                // configuration is reset first so the TextSize read does not hit null.
+                // The layout service is resolved and subscribed to once per instance, holding this
+                // result only weakly. A missing configuration is reset first so the TextSize read
+                // does not hit null.
                 if (layoutService == null)
                 {
                     layoutService = (ILayoutService)Prism.PrismApplicationBase.Current.Container.Resolve(typeof(ILayoutService));
@@ -192,7 +194,7 @@ namespace Docunet.Services.Extras
                         layoutService.ResetLayout();
                     }
 
-                    layoutService.OnTextSizeChanged += LayoutService_OnTextSizeChanged;
+                    layoutService.SubscribeTextSizeWeakly(this, (result, sender, size) => result.LayoutService_OnTextSizeChanged(sender, size));
                 }
 
                 return layoutService;

@@ -51,6 +51,18 @@ namespace Docunet.Tests.App
 
             var html = search.HighlightSearchText("<html><body><p>Switch the fuel pump on.</p></body></html>", hit, "fuel pump", true, 1);
             Assert.Equal("<html><body><p>Switch the <span class=\"search-highlight\" data-page=\"1\" data-index=\"0\">fuel pump</span> on.</p></body></html>", html);
+
+            WeakReference ShowResult()
+            {
+                var shown = new MarshalledSearchResult(document);
+                Assert.True(shown.TextScaleFactor > 0);
+                return new WeakReference(shown);
+            }
+            var discarded = ShowResult();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(discarded.IsAlive, "the layout service does not keep a shown result alive");
         }
 
         [Fact]
