@@ -475,16 +475,15 @@ namespace Docunet.Services
 				IDocumentResponse newItem = null;
 				if (item is DocumentResponse documentResponse)
 				{
-					newItem = documentResponse;
+					newItem = new DocumentResponse { Group = documentResponse.Group };
 				}
 				else if (item is HDocumentResponse documentH)
 				{
-					newItem = documentH;
+					newItem = new HDocumentResponse { Parent = documentH.Parent };
 				}
 
-				// The first item of each group is added to the same collection again with
-				// NoDocumentsPresent set. Because it is the same instance, the flag also applies
-				// to the original entry, and PerformDownloads skips entries with this flag.
+				// A new item in the group of the first one is added with NoDocumentsPresent set;
+				// PerformDownloads skips entries with this flag.
 				if (newItem != null)
 				{
 					newItem.NoDocumentsPresent = true;
