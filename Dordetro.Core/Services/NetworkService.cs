@@ -992,8 +992,7 @@ namespace Dordetro.Core.Services
         /// <summary>
         /// The multipart upload uses client.PostAsync directly, so it is sent once, without HMAC
         /// signature headers and without the retry loop. Any failure, including a non-OK status, is
-        /// caught and its message returned as the result string, so callers cannot tell success
-        /// from failure by type.
+        /// thrown to the caller.
         /// </summary>
         public async Task<string> PostFilesAsyncContent(IList<IDictionary<string, IFile>> files, string reference, string uri, CancellationToken token = default(CancellationToken), UserProfile user = null, IProgress<DownloadBytesProgress> reporter = null)
         {
@@ -1044,9 +1043,9 @@ namespace Dordetro.Core.Services
                         }
                     }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                    return e.Message;
+                    throw;
                 }
             });
         }

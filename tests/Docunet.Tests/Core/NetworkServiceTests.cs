@@ -83,6 +83,7 @@ namespace Docunet.Tests.Core
             var (network, user) = Device("127.0.0.78");
 
             Assert.Equal(UserUtils.UserRegistered.DontKnow, await network.IsUserRegistered(user));
+            await Assert.ThrowsAnyAsync<Exception>(() => network.PostFilesAsyncContent(new List<IDictionary<string, PCLStorage.IFile>>(), "report-1", "http://127.0.0.78/upload", user: user));
         }
     }
 }
