@@ -210,9 +210,13 @@ namespace Docunet.Services
         {
             var names = documents?.OfType<HDocument>().SelectMany(d => (d.Response as HDocumentResponse)?.Tags ?? new Tag[0]).Select(t => t.Name)
                 .Where(n => !string.IsNullOrEmpty(n)).Distinct().OrderBy(n => n).ToList() ?? new List<string>();
-            var checkedNames = DocumentFilters.Where(f => f.IsChecked).Select(f => f.Name).ToList();
-            DocumentFilters.Clear();
-            DocumentFilters.AddRange(names.Select(n => new DocumentFilterItem { Name = n, IsChecked = checkedNames.Contains(n) }));
+            // Installs that end together rebuild the list at once.
+            lock (DocumentFilters)
+            {
+                var checkedNames = DocumentFilters.Where(f => f.IsChecked).Select(f => f.Name).ToList();
+                DocumentFilters.Clear();
+                DocumentFilters.AddRange(names.Select(n => new DocumentFilterItem { Name = n, IsChecked = checkedNames.Contains(n) }));
+            }
             DocumentFilterChanged?.Invoke(this, EventArgs.Empty);
         }
 
