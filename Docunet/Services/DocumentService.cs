@@ -210,7 +210,7 @@ namespace Docunet.Services
         {
             var names = documents?.OfType<HDocument>().SelectMany(d => (d.Response as HDocumentResponse)?.Tags ?? new Tag[0]).Select(t => t.Name)
                 .Where(n => !string.IsNullOrEmpty(n)).Distinct().OrderBy(n => n).ToList() ?? new List<string>();
-            // Installs that end together rebuild the list at once.
+            // Installs that end together may rebuild the list at the same time.
             lock (DocumentFilters)
             {
                 var checkedNames = DocumentFilters.Where(f => f.IsChecked).Select(f => f.Name).ToList();
