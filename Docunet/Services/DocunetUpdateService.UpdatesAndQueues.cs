@@ -587,7 +587,11 @@ namespace Docunet.Services
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             AvailableUpdates.Remove(response);
-                            Updates.Remove(response);
+                            // The next pass of an install loop copies Updates under this lock.
+                            lock (installGate)
+                            {
+                                Updates.Remove(response);
+                            }
                             RemoveFromUpdateTree(response);
                         });
                     }
